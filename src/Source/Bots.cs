@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Cymerio
+{
+    internal sealed class BotTag : MonoBehaviour
+    {
+    }
+}
