@@ -10,7 +10,7 @@ sealed class Announcer : MonoBehaviour
 {
     static Announcer I;
 
-    public enum Line { Fight, Victory, Defeat, Knockout, DoubleKnockout, Eliminated, LastLife, DoubleKill, MultiKill, Streak5, Streak10, Streak15, TakenLead, LostLead, FiveFragsLeft, OneFragLeft, OneMinute, Welcome, NewRecord }
+    public enum Line { Fight, Victory, Defeat, Knockout, DoubleKnockout, Eliminated, LastLife, DoubleKill, MultiKill, Streak5, Streak10, Streak15, TakenLead, LostLead, FiveFragsLeft, OneFragLeft, OneMinute, Welcome, NewRecord, YouTopFrag = Victory, MatchOver = Defeat }
 
     AudioSource src;
     AudioClip[] clips;

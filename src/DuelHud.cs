@@ -103,22 +103,22 @@ namespace Cymerio.Duels
         // A line the size of the subtitles, in the middle of the screen.
         public void Say(string text)
         {
-            using (UI.Swap(Theme.Hud())) SayIn(text);
+            using (Theme.Hud()) SayIn(text);
         }
 
         public void Show(bool on)
         {
-            using (UI.Swap(Theme.Hud())) ShowIn(on);
+            using (Theme.Hud()) ShowIn(on);
         }
 
         public void Results(string text, ulong winner, int team = 0)
         {
-            using (UI.Swap(Theme.Hud())) ResultsIn(text, winner, team);
+            using (Theme.Hud()) ResultsIn(text, winner, team);
         }
 
         public void Update()
         {
-            using (UI.Swap(Theme.Hud()))
+            using (Theme.Hud())
             {
                 Recolor();
                 UpdateIn();
@@ -127,12 +127,12 @@ namespace Cymerio.Duels
 
         public void HitNumber(ulong victim, Vector3 at, float value)
         {
-            using (UI.Swap(Theme.Hud())) HitNumberIn(victim, at, value);
+            using (Theme.Hud()) HitNumberIn(victim, at, value);
         }
 
         public void TickHitNumbers()
         {
-            using (UI.Swap(Theme.Hud())) TickHitNumbersIn();
+            using (Theme.Hud()) TickHitNumbersIn();
         }
 
         // A knock number's colour, from white through yellow and orange to red

@@ -178,7 +178,6 @@ namespace Cymerio.Duels
 
         const float AssistWindow = 8f;
         const float AssistMin = 1f;
-        Weapon ggKillWeapon;
 
         public static bool SmashActive
         {

@@ -571,8 +571,8 @@ namespace Cymerio.Duels
             if (cc == null)
                 return;
             if (cc.isGrounded)
-                groundAt = Time.time;
-            int now = !SmashDown && Time.time - groundAt < BeamSend ? 1 : 0;
+                groundedAt = Time.time;
+            int now = !SmashDown && Time.time - groundedAt < BeamSend ? 1 : 0;
             if (now == groundSent && Time.time - groundSentAt < 1f)
                 return;
             groundSent = now;

@@ -1,4 +1,3 @@
-using Shell = ModMenu.ModMenu;
 using UnityEngine;
 using BepInEx;
 using ComputerysModdingUtilities;
@@ -8,7 +7,6 @@ using System.Collections.Generic;
 using UnityEngine.UI;
 using TMPro;
 using System.Linq;
-using UI;
 
 namespace Cymerio.Duels
 {

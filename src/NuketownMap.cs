@@ -106,7 +106,7 @@ static class NuketownMap
         "grain", "metal", "glass", "grass|grain", "asphalt", "planks", "fabric", "fabric"
     };
 
-    static IMapSink s;
+    static IMapSink s { get { return MapDraw.S; } set { MapDraw.S = value; } }
 
     // The street runs along x; a walk lies on either side of it.
     const float StreetZ   = 6;
@@ -121,10 +121,7 @@ static class NuketownMap
 
     const float RidgeZ = -19.5f; // midway between the front and back walls
 
-    static Color[] P(float r, float g, float b, float r2, float g2, float b2)
-    {
-        return new[] { new Color(r, g, b), new Color(r2, g2, b2) };
-    }
+    static Color[] P(float r, float g, float b, float r2, float g2, float b2) => MapDraw.P(r, g, b, r2, g2, b2);
 
     public static void Build(IMapSink sink)
     {
@@ -146,105 +143,17 @@ static class NuketownMap
     }
 
     /// Rotates v by k quarter turns about Y.
-    public static Vector3 Turn(Vector3 v, int k)
-    {
-        for (int i = 0; i < (k & 3); i++)
-            v = new Vector3(v.z, v.y, -v.x);
-        return v;
-    }
+    public static Vector3 Turn(Vector3 v, int k) => MapDraw.Turn(v, k);
 
-    static void B(int k, float x0, float y0, float z0, float x1, float y1, float z1, int m)
-    {
-        Vector3 a = Turn(new Vector3(x0, y0, z0), k);
-        Vector3 b = Turn(new Vector3(x1, y1, z1), k);
-        s.Box(Vector3.Min(a, b), Vector3.Max(a, b), m);
-    }
+    static void B(int k, float x0, float y0, float z0, float x1, float y1, float z1, int m) => MapDraw.B(k, x0, y0, z0, x1, y1, z1, m);
 
-    static void Tn(int k, float cx, float cy, float cz, float yaw, float sx, float sy, float sz, int m)
-    {
-        s.Turned(Turn(new Vector3(cx, cy, cz), k), yaw + 90f * k, new Vector3(sx, sy, sz), m);
-    }
+    static void Tn(int k, float cx, float cy, float cz, float yaw, float sx, float sy, float sz, int m) => MapDraw.Tn(k, cx, cy, cz, yaw, sx, sy, sz, m);
 
     /// A wall running along x; holes are (x0, x1, y0, y1) quadruples.
-    static void WallX(int k, float x0, float x1, float z0, float z1, float y0, float y1, int m, params float[] holes)
-    {
-        Cut(x0, x1, y0, y1, holes, (a0, a1, b0, b1) => B(k, a0, b0, z0, a1, b1, z1, m));
-    }
+    static void WallX(int k, float x0, float x1, float z0, float z1, float y0, float y1, int m, params float[] holes) => MapDraw.WallX(k, x0, x1, z0, z1, y0, y1, m, holes);
 
     /// A wall running along z; holes are (z0, z1, y0, y1) quadruples.
-    static void WallZ(int k, float z0, float z1, float x0, float x1, float y0, float y1, int m, params float[] holes)
-    {
-        Cut(z0, z1, y0, y1, holes, (a0, a1, b0, b1) => B(k, x0, b0, a0, x1, b1, a1, m));
-    }
-
-    /// Splits the span a0..a1 x y0..y1 around the holes and hands each solid piece to emit,
-    /// merging neighbouring strips whose solid spans are the same.
-    static void Cut(float a0, float a1, float y0, float y1, float[] holes, Action<float, float, float, float> emit)
-    {
-        var edges = new List<float> { a0, a1 };
-        for (int i = 0; i + 3 < holes.Length; i += 4)
-        {
-            edges.Add(Mathf.Clamp(holes[i], a0, a1));
-            edges.Add(Mathf.Clamp(holes[i + 1], a0, a1));
-        }
-        edges.Sort();
-
-        List<float> run = null;
-        float runStart = a0;
-        for (int e = 0; e + 1 < edges.Count; e++)
-        {
-            float lo = edges[e], hi = edges[e + 1];
-            if (hi - lo < 0.001f) continue;
-            float mid = (lo + hi) * 0.5f;
-
-            var solid = new List<float> { y0, y1 };
-            for (int i = 0; i + 3 < holes.Length; i += 4)
-            {
-                if (mid <= holes[i] || mid >= holes[i + 1]) continue;
-                var next = new List<float>();
-                for (int j = 0; j + 1 < solid.Count; j += 2)
-                {
-                    float bottom = solid[j], top = solid[j + 1];
-                    if (holes[i + 2] > bottom)
-                    {
-                        next.Add(bottom);
-                        next.Add(Mathf.Min(top, holes[i + 2]));
-                    }
-                    if (holes[i + 3] < top)
-                    {
-                        next.Add(Mathf.Max(bottom, holes[i + 3]));
-                        next.Add(top);
-                    }
-                }
-                solid = next;
-            }
-            for (int j = solid.Count - 2; j >= 0; j -= 2)
-                if (solid[j + 1] - solid[j] < 0.001f)
-                    solid.RemoveRange(j, 2);
-
-            if (run == null || !Same(run, solid))
-            {
-                if (run != null) Emit(run, runStart, lo, emit);
-                run = solid;
-                runStart = lo;
-            }
-        }
-        if (run != null) Emit(run, runStart, a1, emit);
-    }
-
-    static bool Same(List<float> a, List<float> b)
-    {
-        if (a.Count != b.Count) return false;
-        for (int i = 0; i < a.Count; i++)
-            if (Mathf.Abs(a[i] - b[i]) > 0.001f) return false;
-        return true;
-    }
-
-    static void Emit(List<float> solid, float from, float to, Action<float, float, float, float> emit)
-    {
-        for (int i = 0; i + 1 < solid.Count; i += 2)
-            emit(from, to, solid[i], solid[i + 1]);
-    }
+    static void WallZ(int k, float z0, float z1, float x0, float x1, float y0, float y1, int m, params float[] holes) => MapDraw.WallZ(k, z0, z1, x0, x1, y0, y1, m, holes);
 
     static void Ground()
     {
@@ -253,14 +162,7 @@ static class NuketownMap
 
     static void Boundary()
     {
-        s.Invisible(new Vector3(-HalfX - 1, WallH, -HalfZ - 1), new Vector3(HalfX + 1, Ceiling, -HalfZ));
-        s.Invisible(new Vector3(-HalfX - 1, WallH, HalfZ), new Vector3(HalfX + 1, Ceiling, HalfZ + 1));
-        s.Invisible(new Vector3(-HalfX - 1, WallH, -HalfZ), new Vector3(-HalfX, Ceiling, HalfZ));
-        s.Invisible(new Vector3(HalfX, WallH, -HalfZ), new Vector3(HalfX + 1, Ceiling, HalfZ));
-        B(0, -HalfX - 1, -1, -HalfZ - 1, HalfX + 1, WallH, -HalfZ, Sand);
-        B(0, -HalfX - 1, -1, HalfZ, HalfX + 1, WallH, HalfZ + 1, Sand);
-        B(0, -HalfX - 1, -1, -HalfZ, -HalfX, WallH, HalfZ, Sand);
-        B(0, HalfX, -1, -HalfZ, HalfX + 1, WallH, HalfZ, Sand);
+        MapDraw.Boundary(HalfX, HalfZ, WallH, Ceiling, Sand);
         B(0, -HalfX, 0, -HalfZ, HalfX, 2.2f, -30.88f, Fence);
         B(0, -HalfX, 0, 30.88f, HalfX, 2.2f, HalfZ, Fence);
     }
@@ -346,11 +248,7 @@ static class NuketownMap
         s.Octagon(center, across, y0, y1, m);
     }
 
-    static void Tree(int k, float x, float z, float y0, float h, float crown)
-    {
-        B(k, x - 0.25f, y0, z - 0.25f, x + 0.25f, y0 + h, z + 0.25f, Bark);
-        B(k, x - crown, y0 + h - 0.6f, z - crown, x + crown, y0 + h + crown * 1.1f, z + crown, Leaves);
-    }
+    static void Tree(int k, float x, float z, float y0, float h, float crown) => MapDraw.Tree(k, x, z, y0, h, crown, Bark, Leaves);
 
     static void Side(int k, int walls, int roof, int car)
     {
@@ -433,10 +331,7 @@ static class NuketownMap
         B(k, -16.6f, F2, -24.6f, -15.2f, 5.4f, -23f, Wood);
     }
 
-    static void TiltK(int k, Vector3 from, Vector3 to, float width, float thick, int m)
-    {
-        s.Tilt(Turn(from, k), Turn(to, k), width, thick, m);
-    }
+    static void TiltK(int k, Vector3 from, Vector3 to, float width, float thick, int m) => MapDraw.Ramp(k, from, to, width, thick, m);
 
     static void GableK(int k, float x0, float x1, float z0, float z1, float apexZ, float y0, float y1, int m)
     {
@@ -447,25 +342,7 @@ static class NuketownMap
     }
 
     /// A flight of steps from one level to the other, with a walkable slope laid over it.
-    static void Stairs(int k, Vector3 from, Vector3 to, float width, int m)
-    {
-        float rise = to.y - from.y;
-        int steps = Mathf.Max(2, Mathf.CeilToInt(rise / 0.3f));
-        Vector3 flat = new Vector3(to.x - from.x, 0f, to.z - from.z);
-        float length = flat.magnitude;
-        Vector3 dir = flat / length;
-        Vector3 side = new Vector3(dir.z, 0f, -dir.x) * (width * 0.5f);
-        float tread = length / steps;
-        for (int i = 0; i < steps; i++)
-        {
-            Vector3 p0 = from + dir * (tread * i);
-            Vector3 p1 = from + dir * (tread * (i + 1));
-            Vector3 lo = Vector3.Min(Vector3.Min(p0 - side, p0 + side), Vector3.Min(p1 - side, p1 + side));
-            Vector3 hi = Vector3.Max(Vector3.Max(p0 - side, p0 + side), Vector3.Max(p1 - side, p1 + side));
-            B(k, lo.x, from.y, lo.z, hi.x, from.y + rise * (i + 1) / steps, hi.z, m);
-        }
-        s.Slope(Turn(from - dir * tread, k), Turn(to - dir * tread, k), width);
-    }
+    static void Stairs(int k, Vector3 from, Vector3 to, float width, int m) => MapDraw.Stairs(k, from, to, width, m);
 
     static void Garage(int k, int walls, int car)
     {

@@ -38,7 +38,9 @@ namespace Cymerio
             Harmony = new Harmony(Guid);
 
             CorePatches.Apply();
+            Game.PatchEnterScene();
             Lobby.Apply();
+            RealNames.Patch();
 
             gameObject.AddComponent<Shell>();
             gameObject.AddComponent<Net>();

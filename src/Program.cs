@@ -386,12 +386,12 @@ namespace Cymerio.Routes {
             FirstPersonController me = Game.LocalPlayer;
             if (!OnRouteMap()) {
                 if (hudCanvas != null && hudCanvas.gameObject.activeSelf) ShowHud(false);
-                GameHud.Restore();
+                HudLock.Restore();
                 if (st != St.Idle) { st = St.Idle; againOnSpawn = false; }
                 Ghosts.Clear();
                 return;
             }
-            if (me != null) GameHud.Apply(me);
+            if (me != null) HudLock.Force(me);
             if (appliedFor != null && (hudCanvas == null || !hudCanvas.gameObject.activeSelf)) ShowHud(true);
             if (appliedFor == null && me != null && InstanceFinder.IsServer && !Game.OthersPresent) {
                 string why;

@@ -252,9 +252,9 @@ namespace Cymerio.Duels
             {
                 foreach (float sx in new float[] { 1f, -1f })
                 {
-                    p.Add(new Pad { Center = new Vector3(11f * sx, 0f, 30f * sz), Launch = new Vector3(3.5f * sx, 17f, -13f * sz) });
-                    p.Add(new Pad { Center = new Vector3(30f * sz, 0f, 11f * sx), Launch = new Vector3(-13f * sz, 17f, 3.5f * sx) });
-                    p.Add(new Pad { Center = new Vector3(26.5f * sx, 2f, 26.5f * sz), Launch = new Vector3(-8.4f * sx, 16f, -8.4f * sz) });
+                    p.Add(new Pad { Center = new Vector3(11f * sx, 0f, 30f * sz), Half = new Vector2(1.2f, 1.2f), Launch = new Vector3(3.5f * sx, 17f, -13f * sz) });
+                    p.Add(new Pad { Center = new Vector3(30f * sz, 0f, 11f * sx), Half = new Vector2(1.2f, 1.2f), Launch = new Vector3(-13f * sz, 17f, 3.5f * sx) });
+                    p.Add(new Pad { Center = new Vector3(26.5f * sx, 2f, 26.5f * sz), Half = new Vector2(1.2f, 1.2f), Launch = new Vector3(-8.4f * sx, 16f, -8.4f * sz) });
                     p.Add(new Pad { Center = new Vector3(12f * sx, 3f, 12f * sz), Half = new Vector2(1.2f, 1.2f), Launch = new Vector3(-5f * sx, 16f, -5f * sz) });
                 }
             }

@@ -195,7 +195,7 @@ namespace Cymerio
             input.SetTextWithoutNotify(o.Text ?? "");
 
             if (o.Changed != null)
-                input.onValueChanged.AddListener(v => o.Changed(v));
+                input.onValueChanged.AddListener(v => { if (input.key != null) { focusKey = input.key; focusCaret = input.stringPosition; focusFrame = Time.frameCount; } o.Changed(v); });
 
             if (o.Left != null)
                 input.onEndEdit.AddListener(v => o.Left(v));

@@ -161,7 +161,6 @@ namespace Cymerio.AimTrainer {
             var list = ui.Scroller(18, top2, 330, viewH, total, scrolled, v => scrolled = v);
 
             // The scrollbar takes the right edge when the list needs scrolling, rows are laid out inside it.
-            const float textRight = 74f;
             float y = 0f, w = 324 - (total > viewH ? 10f : 0f);
             if (pinned) { y = BoardRow(ui, list, mine, y, w, rowH, moreH, me); UI.At(UI.Panel(list, UI.Tint(0.12f)).rectTransform, 0, y + 5f, w, 1); y += 14f; }
             foreach (var r in rows) { y = BoardRow(ui, list, r, y, w, rowH, moreH, me); y += 4f; }
@@ -173,6 +172,7 @@ namespace Cymerio.AimTrainer {
         // One board row: rank, face, name over accuracy, and the score on the right.
         // Clicking it opens that player's card.
         float BoardRow(PageUI ui, RectTransform list, Boards.Row r, float y, float w, float rowH, float moreH, ulong me) {
+            const float textRight = 74f;
             bool open = r.Steam == opened;
             // Your row and the open one are accented.
             UI.At((r.Steam == me || open ? (Graphic)UI.Accent(list) : UI.Panel(list, UI.MenuRow, UI.RoundSmall)).rectTransform, 0, y, w, rowH);

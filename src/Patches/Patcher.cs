@@ -24,7 +24,7 @@ namespace Cymerio
         { Pre(target, method, host, null, postfix); }
 
         // A priority of 0 or more is set on the prefix; below that Harmony's default stays.
-        public static void Patch(MethodBase m, Type host, string prefix, string postfix, int priority = -1)
+        public static void Patch(MethodBase m, Type host, string prefix, string postfix = null, int priority = -1)
         {
             try
             {

@@ -21,7 +21,7 @@ namespace Cymerio.Duels
                 return;
             }
             Lobby.MakeRoom();
-            if (Shell.IsOpen) Shell.I.Close(save: false);
+            if (Shell.IsOpen) Shell.I.Close(byUser: false);
             if (Game.InMainMenu)
             {
                 if (!Game.EnterExplore(null)) return;     // the menu refused
@@ -123,10 +123,10 @@ namespace Cymerio.Duels
             ModeDef def = ModeDef.Get(mode);
             // The instagibs have both moves: bounce is played when it's asked for.
             if (def == InstagibMaps.Def && Cfg.InstagibBounce.Value) def = InstagibMaps.BounceDef;
-            if (Active) Leave(keepHost: false);
+            if (Active) Leave(teleportBack: false);
             // One match at a time. The aim trainer can be open, so it's closed,
             // quietly, rather than refused.
-            if (Trainer.I != null && Trainer.I.InArena) Trainer.I.LeaveArena(silent: true);
+            if (Trainer.I != null && Trainer.I.InArena) Trainer.I.LeaveArena(teleportBack: false);
 
             var ids = new List<ulong>();
             var underdogs = new List<ulong>();
@@ -198,8 +198,8 @@ namespace Cymerio.Duels
             }
             lateStart = null;
 
-            if (Active) Leave(keepHost: false);
-            if (Trainer.I != null && Trainer.I.InArena) Trainer.I.LeaveArena(silent: true);
+            if (Active) Leave(teleportBack: false);
+            if (Trainer.I != null && Trainer.I.InArena) Trainer.I.LeaveArena(teleportBack: false);
             host = from;
             Mode = ModeDef.Get((DuelMode)(f.Length > 6 ? Int(f[6]) : 0));
             stageIndex = f.Length > 7 ? Mathf.Clamp(Int(f[7]), 0, Mode.Stages.Length - 1) : 0;
@@ -255,19 +255,19 @@ namespace Cymerio.Duels
             {
                 Plugin.Log.LogError("Duel start failed: " + e);
                 Game.Notify("the match failed to start, check the log");
-                Leave(keepHost: true);
+                Leave(teleportBack: true);
                 return;
             }
             Cover.Hide();                                            // the match is arranged, let go of the screen
 
             gear.ApplyViewmodel(p);
             if (hud == null) hud = new DuelHud(this);
-            hud.Show(countdown: true);
+            hud.Show(on: true);
             if (Spectating) hud.Say("you're spectating");
             else if (ggMelee) hud.Say(PageUI.KeyLabel(Cfg.GunGameKeys[1].Value.MainKey) + " for your stylus, a stylus kill sends them back a gun");
             StartCountdown();
 
-            if (Shell.IsOpen) Shell.I.Close(save: false);
+            if (Shell.IsOpen) Shell.I.Close(byUser: false);
         }
 
         // BuildStage: our arena for the chosen stage, then anything that has to stand
@@ -304,7 +304,7 @@ namespace Cymerio.Duels
                 Plugin.Log.LogError("Duel arena failed: " + e);
                 Game.Notify("the arena failed to load, check the log");
                 Cover.Hide();
-                Leave(keepHost: true);
+                Leave(teleportBack: true);
                 HomeBox.Fallback();
                 return false;
             }
@@ -502,7 +502,7 @@ namespace Cymerio.Duels
             FirstPersonController p = Game.LocalPlayer;
 
             if (p == null && IsHost) { HostEnd(); return; }
-            if (p == null || !Game.InSession(host)) { Leave(keepHost: false); return; }
+            if (p == null || !Game.InSession(host)) { Leave(teleportBack: false); return; }
 
             // The game's between-rounds flag stays off while a match is on.
             if (PauseManager.BetweenRounds) PauseManager.BetweenRounds = false;

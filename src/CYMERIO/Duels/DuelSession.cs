@@ -652,14 +652,14 @@ namespace Cymerio.Duels
             if (fell)
             {
                 Feed(byPlayer
-                    ? who + " was knocked into the void by " + FeedName(killer)
+                    ? who + " was knocked into the void by " + FeedName(killer, false)
                     : who + " fell into the void");
                 return;
             }
             if (!byPlayer) { Feed(who + " died"); return; }
             string weapon = with ?? (Mode.GunGame ? GunGame.NameAt(LevelOf(killer)) : Stage.Weapon);
             bool vowel = weapon.Length > 0 && "aeiouAEIOU".IndexOf(weapon[0]) >= 0;
-            Feed(who + " was killed with " + (vowel ? "an" : "a") + " <b><color=white>" + weapon + "</color></b> by " + FeedName(killer));
+            Feed(who + " was killed with " + (vowel ? "an" : "a") + " <b><color=white>" + weapon + "</color></b> by " + FeedName(killer, false));
         }
 
         /// <summary>

@@ -420,7 +420,7 @@ internal sealed partial class DuelSession : MonoBehaviour
             var ph = HealthOf(id);
             if (ph == null) continue;
             Snap(ph.gameObject);
-            if (!roster.Contains(id) || (Mode.Smash && LineOf(id).State != State.Stock))
+            if (!roster.Contains(id) || (Mode.Smash && LineOf(id).State != 0))
                 Ghost(ph);
             else
             {

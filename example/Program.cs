@@ -1,0 +1,57 @@
+// The host: does BepInEx's and Unity's part and no more. Boots the game stand-in, loads the plug-in through the
+// chainloader, then runs frames from commands on standard input, one a line (see README).
+using System;
+using System.Globalization;
+using System.IO;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.UI;
+
+internal static class Program
+{
+    private static void Main()
+    {
+        GameStandIn.Boot();
+        Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "Cymerio.dll"));
+        string line;
+        while ((line = Console.ReadLine()) != null && Run(line.Trim())) { }
+        EngineLoop.Quit();
+    }
+
+    // One command; false on quit.
+    private static bool Run(string line)
+    {
+        int sp = line.IndexOf(' ');
+        string cmd = (sp < 0 ? line : line.Substring(0, sp)).ToLowerInvariant();
+        string arg = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+        try
+        {
+            switch (cmd)
+            {
+                case "": break;
+                case "quit": return false;
+                case "frames": EngineLoop.Frames(int.Parse(arg, CultureInfo.InvariantCulture)); break;
+                case "wait": EngineLoop.Wait(float.Parse(arg, CultureInfo.InvariantCulture)); break;
+                case "key": EngineLoop.Press(Key(arg)); EngineLoop.Frame(); break;
+                case "hold": EngineLoop.Hold(Key(arg)); break;
+                case "release": EngineLoop.Release(Key(arg)); break;
+                case "click": if (!UiDriver.Click(arg)) Console.WriteLine("nothing to click: " + arg); break;
+                case "type": if (!UiDriver.Type(arg)) Console.WriteLine("no input field has the focus"); break;
+                case "screen": foreach (string text in UiDriver.Screen()) Console.WriteLine(text); break;
+                case "look":
+                    string[] a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (GameStandIn.Local == null) Console.WriteLine("no player yet");
+                    else GameStandIn.Look(float.Parse(a[0], CultureInfo.InvariantCulture), float.Parse(a[1], CultureInfo.InvariantCulture));
+                    break;
+                default: Console.WriteLine("unknown command: " + line); break;
+            }
+        }
+        catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+        {
+            Console.WriteLine("bad command: " + line);
+        }
+        return true;
+    }
+
+    private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+}

@@ -1,0 +1,309 @@
+// Stand-in for STRAFTAT (the game itself): what the game sets up on its own: the "MainMenu" scene with its managers,
+// the weapon and character prefabs, the maps' scenes with their spawn points and item spawners, the local player.
+using System.Collections.Generic;
+using FishNet;
+using FishNet.Component.Transforming;
+using FishNet.Connection;
+using FishNet.Object;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+
+public static class GameStandIn
+{
+    // The weapons: prefab name, the name the game shows, the kind (w weapon, s shotgun, d launcher, m melee, r revolver, b both hands).
+    private static readonly string[] Weapons =
+    {
+        "Kusma|Kusma|w", "Silenzzio|Silenzzio|w", "SmithCarbine|Smith Carbine|w", "Yangtse|Yangtse|w", "FG42|FG42|w",
+        "M2000|M2000|w", "SawedOff|Sawed Off|s", "Havoc|Havoc|s", "Shotgun|Shotgun|s", "Kanye|Kanye|w",
+        "Revolver|Revolver|r", "Webley|Webley|r", "Gust|Gust|w", "Flamberge|Flamberge|w", "SMG|SMG|w", "Minigun|Minigun|b",
+        "QCW05|QCW05|w", "BeamLoad|Beam Load|w", "HandCanon|Hand Canon|w", "Glock|Glock|w", "Gun|Pistol|w", "AK-K|AK-K|w",
+        "AR15|AR15|w", "AAA12|AAA12|s", "Mac10|Mac10|w", "HK_G11|HK G11|w", "Katana|Katana|m", "Warden|Warden|w",
+        "Keso|Keso|w", "Elephant|Elephant|w", "Bayshore|Bayshore|w", "Impetus|Impetus|w", "Crisis|Crisis|w",
+        "Bender|Bender|w", "DF_Torrent|Torrent|w", "GlaiveGun|Glaive Gun|w", "Dispenser|Dispenser|w", "Hill_H15|Hill H15|w",
+        "Gamma|Gamma|w", "GammaGen2|Gamma Gen 2|w", "Bukanee|Bukanee|w", "Phoenix|Phoenix|w", "HK_Caws|HK Caws|s",
+        "Mortini|Mortini|w", "Tromblonj|Tromblonj|w", "Serac|Serac|w", "DualLauncher|Dual Launcher|d",
+        "RocketLauncher|Rocket Launcher|d", "Prophet|Prophet|w", "BlankState|Blank State|w", "Oklahoma|Oklahoma|w",
+        "Stylus|Stylus|m", "HandGrenade|Hand Grenade|w",
+    };
+
+    // The maps: spawn points of the 4 player list, of the plain list, and the spawners (item, x, y, z).
+    private static readonly Dictionary<string, (Vector3[] four, Vector3[] two, (string, Vector3)[] items)> Maps =
+        new Dictionary<string, (Vector3[], Vector3[], (string, Vector3)[])>
+        {
+            ["Adobe_00"] = (new[] { new Vector3(-10, 0, -10), new Vector3(10, 0, -10), new Vector3(-10, 0, 10), new Vector3(10, 0, 10) },
+                new[] { new Vector3(0, 0, -15), new Vector3(0, 0, 15) },
+                new[] { ("AK-K", new Vector3(15, 0.5f, 0)), ("AK-K", new Vector3(-15, 1.7f, 10)), ("Gun", new Vector3(0, 0.5f, 8)), ("SawedOff", new Vector3(-8, 0.5f, -8)) }),
+            ["Rooftops_00"] = (new[] { new Vector3(-12, 0, -12), new Vector3(12, 0, -12), new Vector3(-12, 0, 12), new Vector3(12, 0, 12) },
+                new[] { new Vector3(-16, 0, 0), new Vector3(16, 0, 0) },
+                new[] { ("Gun", new Vector3(5, 0.5f, 5)), ("SmithCarbine", new Vector3(-10, 0.5f, 12)), ("HandGrenade", new Vector3(12, 0.5f, -6)) }),
+        };
+
+    public const int HitboxLayer = 11, BodyLayer = 8;
+
+    private static GameObject prefabs, canvas;
+
+    public static FirstPersonController Local => ClientInstance.Instance != null ? ClientInstance.Instance.PlayerSpawner.player : null;
+
+    // Turns the local player to the yaw (degrees around up) and pitch (degrees down).
+    public static void Look(float yaw, float pitch)
+    {
+        FirstPersonController p = Local;
+        if (p == null) return;
+        p.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+        p.rotationX = Mathf.Clamp(pitch, -90f, 90f);
+        p.playerCameraHolder.transform.localRotation = Quaternion.Euler(p.rotationX, 0f, 0f);
+    }
+
+    internal static T Ui<T>(string name, Transform parent) where T : Component
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return go.AddComponent<T>();
+    }
+
+    private static TextMeshProUGUI Text(string text, Transform parent)
+    {
+        var t = Ui<TextMeshProUGUI>(text, parent);
+        t.text = text;
+        return t;
+    }
+
+    public static void Boot()
+    {
+        UnityEngine.SceneManagement.SceneManager.Builder = Build;
+        FishNet.Managing.Scened.SceneManager.Loader = (conn, scene) => UnityEngine.SceneManagement.SceneManager.LoadScene(scene);
+
+        prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        Object.DontDestroyOnLoad(prefabs);
+        var root = new GameObject("Game");
+        Object.DontDestroyOnLoad(root);
+        canvas = Ui<Canvas>("Game UI", root.transform).gameObject;
+
+        var pause = root.AddComponent<PauseManager>();
+        var menu = new GameObject("Pause menu", typeof(RectTransform));
+        menu.transform.SetParent(canvas.transform, false);
+        Text("PAUSED", menu.transform);
+        menu.SetActive(false);
+        var hud = new GameObject("Minimalist UI", typeof(RectTransform));
+        hud.transform.SetParent(canvas.transform, false);
+        Text("4", hud.transform);
+        hud.SetActive(false);
+        pause.Build(menu, hud);
+        pause.pressMenuClip = AudioClip.Create("press", 2205, 1, 44100, false);
+        pause.genericMenuClip = AudioClip.Create("hover", 2205, 1, 44100, false);
+        pause.releaseMenuClip = AudioClip.Create("release", 2205, 1, 44100, false);
+
+        root.AddComponent<SoundManager>();
+        root.AddComponent<Settings>();
+        root.AddComponent<MatchLogs>().parentForChatLines = root.transform;
+        root.AddComponent<Crosshair>();
+        var maps = root.AddComponent<MapsManager>();
+        maps.allMaps = new[]
+        {
+            new Map { mapName = "Adobe_00", isUnlocked = true }, new Map { mapName = "Adobe_00 night", isUnlocked = false, isAltMap = true },
+            new Map { mapName = "Rooftops_00", isUnlocked = true },
+        };
+        var cosmetics = root.AddComponent<CosmeticsManager>();
+        cosmetics.mats = new[] { Named(new Material(Shader.Find("Standard")), "default suit"), Named(new Material(Shader.Find("Standard")), "red suit"), Named(new Material(Shader.Find("Standard")), "blue suit") };
+        cosmetics.hats = new[] { Prefab("cap"), Prefab("crown"), Prefab("tophat") };
+
+        var spawner = root.AddComponent<SpawnerManager>();
+        var weapons = new List<GameObject>();
+        foreach (string w in Weapons) weapons.Add(WeaponPrefab(w.Split('|')));
+        spawner.allWeapons = weapons.ToArray();
+        SpawnerManager.PopulateAllWeapons();
+
+        var net = new GameObject("Network");
+        Object.DontDestroyOnLoad(net);
+        net.AddComponent<NetworkObject>();
+        net.AddComponent<SceneMotor>();
+        net.AddComponent<GameManager>();
+        net.AddComponent<ScoreManager>();
+        net.AddComponent<RoundManager>();
+
+        Ui<SteamLobby>("Steam lobby", canvas.transform);
+        Ui<LobbyController>("Lobby", canvas.transform);
+
+        var client = new GameObject("Client");
+        Object.DontDestroyOnLoad(client);
+        client.AddComponent<NetworkObject>();
+        client.AddComponent<PlayerManager>().SetPrefab(CharacterPrefab());
+        client.AddComponent<ClientInstance>();
+        ScoreManager.Instance.PlayerIdToTeamId[0] = 0;
+        ScoreManager.Instance.TeamIdToPlayerIds[0] = new List<int> { 0 };
+
+        UnityEngine.SceneManagement.SceneManager.LoadNow("MainMenu");
+    }
+
+    private static Material Named(Material m, string name) { m.name = name; return m; }
+
+    private static GameObject Prefab(string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(prefabs.transform, false);
+        return go;
+    }
+
+    private static readonly AudioClip[] clips =
+    {
+        AudioClip.Create("head hit", 4410, 1, 44100, false), AudioClip.Create("body hit", 4410, 1, 44100, false),
+        AudioClip.Create("death", 8820, 1, 44100, false),
+    };
+
+    private static GameObject WeaponPrefab(string[] w)
+    {
+        GameObject go = Prefab(w[0]);
+        go.AddComponent<NetworkObject>();
+        go.AddComponent<AudioSource>();
+        Weapon weapon = w[2] == "s" ? go.AddComponent<Shotgun>() : w[2] == "d" ? go.AddComponent<DualLauncher>()
+            : w[2] == "m" ? go.AddComponent<MeleeWeapon>() : go.AddComponent<Weapon>();
+        weapon.revolverShake = w[2] == "r";
+        weapon.requireBothHands = w[2] == "b";
+        weapon.needsAmmo = w[2] != "m";
+        weapon.audio = go.GetComponent<AudioSource>();
+        weapon.headHitClip = clips[0];
+        weapon.bodyHitClip = clips[1];
+        weapon.deathClip = clips[2];
+        weapon.playerLayer = ~(1 << BodyLayer);
+        if (weapon is DualLauncher d) d.projectile = Rocket();
+        go.AddComponent<ItemBehaviour>().weaponName = w[1];
+        go.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.8f);
+        return go;
+    }
+
+    private static PredictedProjectile rocket;
+    private static PredictedProjectile Rocket()
+    {
+        if (rocket != null) return rocket;
+        GameObject go = Prefab("Rocket");
+        go.AddComponent<NetworkObject>();
+        rocket = go.AddComponent<PredictedProjectile>();
+        rocket.explosionAudio = go.AddComponent<AudioSource>();
+        return rocket;
+    }
+
+    // The body every player and bot is made from.
+    private static GameObject CharacterPrefab()
+    {
+        GameObject go = Prefab("Player");
+        go.layer = BodyLayer;
+        go.AddComponent<NetworkObject>();
+        go.AddComponent<NetworkTransform>();
+        var cc = go.AddComponent<CharacterController>();
+        cc.height = 2f;
+        cc.radius = 0.4f;
+        cc.center = new Vector3(0f, 1f, 0f);
+        go.AddComponent<Animator>();
+        go.AddComponent<CustomAddForce>();
+        go.AddComponent<SlopeSlide>();
+
+        var holder = new GameObject("CameraHolder");
+        holder.transform.SetParent(go.transform, false);
+        holder.transform.localPosition = new Vector3(0f, 1.7f, 0f);
+        var lean = new GameObject("Lean");
+        lean.transform.SetParent(holder.transform, false);
+        var camera = new GameObject("Camera");
+        camera.tag = "MainCamera";
+        camera.transform.SetParent(lean.transform, false);
+        var cam = camera.AddComponent<Camera>();
+        cam.fieldOfView = 103f;
+        var arms = new GameObject("FPArms");
+        arms.transform.SetParent(camera.transform, false);
+
+        var graphics = new GameObject("Graphics");
+        graphics.transform.SetParent(go.transform, false);
+        Hitbox("Body_Col", graphics.transform, new Vector3(0f, 1f, 0f), new Vector3(0.6f, 1.2f, 0.4f));
+        Hitbox("Neck_1_Col", graphics.transform, new Vector3(0f, 1.55f, 0f), new Vector3(0.2f, 0.2f, 0.2f));
+        GameObject head = Hitbox("Head_Col", graphics.transform, new Vector3(0f, 1.8f, 0f), new Vector3(0.35f, 0.35f, 0.35f));
+        var hatSpot = new GameObject("HatPosition");
+        hatSpot.transform.SetParent(head.transform, false);
+        var info = new GameObject("VisualInfo");
+        info.transform.SetParent(go.transform, false);
+        var tag = new GameObject("Container");
+        tag.transform.SetParent(info.transform, false);
+
+        var p = go.AddComponent<FirstPersonController>();
+        p.characterController = cc;
+        p.playerCameraHolder = holder;
+        p.playerCamera = cam;
+        p.customForceScript = go.GetComponent<CustomAddForce>();
+        p.slopeSlideScript = go.GetComponent<SlopeSlide>();
+        p.move = new InputAction("Move", KeyCode.W, KeyCode.S, KeyCode.A, KeyCode.D);
+        p.jump = new InputAction("Jump", KeyCode.Space);
+        p.crouch = new InputAction("Crouch", KeyCode.LeftControl);
+        p.fire1 = new InputAction("Fire1", KeyCode.Mouse0);
+        p.fire2 = new InputAction("Fire2", KeyCode.Mouse1);
+        p.zoom = new InputAction("Zoom", KeyCode.Mouse1);
+        p.leanLeft = new InputAction("LeanLeft", KeyCode.Q);
+        p.leanRight = new InputAction("LeanRight", KeyCode.E);
+        var health = go.AddComponent<PlayerHealth>();
+        health.graphics = graphics;
+        var pickup = go.AddComponent<PlayerPickup>();
+        pickup.fpArms = arms.AddComponent<FPArms>();
+        pickup.globalAnimator = go.GetComponent<Animator>();
+        p.playerPickupScript = pickup;
+        var setup = go.AddComponent<PlayerSetup>();
+        setup.hatToWearPosition = hatSpot.transform;
+        setup.normalMat = new Material(Shader.Find("Standard"));
+        go.AddComponent<PlayerValues>();
+        go.AddComponent<PlayerShoot>();
+        info.AddComponent<VisualInfo>().container = tag;
+        return go;
+    }
+
+    private static GameObject Hitbox(string name, Transform parent, Vector3 at, Vector3 size)
+    {
+        var go = new GameObject(name);
+        go.layer = HitboxLayer;
+        go.transform.SetParent(parent, false);
+        go.transform.localPosition = at;
+        go.AddComponent<BoxCollider>().size = size;
+        return go;
+    }
+
+    // Fills a scene that is loading: a map gets its ground, spawn points and spawners, and the host's player.
+    private static void Build(Scene scene)
+    {
+        if (!Maps.TryGetValue(scene.name, out var map)) return;
+        var ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        ground.name = "Ground";
+        ground.transform.position = new Vector3(0f, -0.5f, 0f);
+        ground.transform.localScale = new Vector3(120f, 1f, 120f);
+        var balcony = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        balcony.name = "Balcony";
+        balcony.transform.position = new Vector3(-15f, 0.6f, 10f);
+        balcony.transform.localScale = new Vector3(6f, 1.2f, 6f);
+        var camera = new GameObject("Main Camera");
+        camera.AddComponent<KillCam>();
+
+        Points("Spawnpoints4Player", map.four);
+        Transform two = Points("Spawnpoints", map.two);
+        foreach (var (item, at) in map.items)
+        {
+            var sp = new GameObject("ItemSpawner " + item).AddComponent<ItemSpawner>();
+            sp.transform.position = at;
+            sp.itemToSpawn = SpawnerManager.NameToWeaponDict[item];
+        }
+
+        if (!InstanceFinder.IsServer || ClientInstance.Instance == null) return;
+        Transform spawn = two.GetChild(0);
+        ClientInstance.Instance.PlayerSpawner.SpawnPlayer(0, 0, spawn.position, spawn.rotation);
+    }
+
+    private static Transform Points(string tag, Vector3[] at)
+    {
+        var list = new GameObject(tag);
+        list.tag = tag;
+        for (int i = 0; i < at.Length; i++)
+        {
+            var sp = new GameObject("SpawnPoint " + i).AddComponent<SpawnPoint>();
+            sp.transform.SetParent(list.transform, false);
+            sp.transform.position = at[i];
+            sp.transform.rotation = Quaternion.LookRotation(-at[i].normalized);
+        }
+        return list.transform;
+    }
+}

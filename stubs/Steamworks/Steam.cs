@@ -1,0 +1,177 @@
+// Stand-in for Steamworks.NET (Steamworks): SteamUser, SteamFriends, SteamMatchmaking, SteamUtils, CSteamID, HAuthTicket,
+// AppId_t, EResult, EFriendFlags, Callback<T> and the *_t callback structs the mod reads. One local user, no friends, no avatars.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace Steamworks
+{
+    public enum EResult
+    {
+        k_EResultOK = 1,
+        k_EResultInvalidParam = 8,
+    }
+
+    [Flags]
+    public enum EFriendFlags
+    {
+        k_EFriendFlagNone = 0x00,
+        k_EFriendFlagImmediate = 0x04,
+    }
+
+    public struct CSteamID : IEquatable<CSteamID>
+    {
+        public ulong m_SteamID;
+
+        public CSteamID(ulong ulSteamID) { m_SteamID = ulSteamID; }
+
+        public bool Equals(CSteamID other) => m_SteamID == other.m_SteamID;
+        public override bool Equals(object obj) => obj is CSteamID o && Equals(o);
+        public override int GetHashCode() => m_SteamID.GetHashCode();
+        public override string ToString() => m_SteamID.ToString(CultureInfo.InvariantCulture);
+    }
+
+    public struct HAuthTicket : IEquatable<HAuthTicket>
+    {
+        public static readonly HAuthTicket Invalid = new HAuthTicket(0);
+
+        internal uint m_HAuthTicket;
+
+        internal HAuthTicket(uint value) { m_HAuthTicket = value; }
+
+        public static bool operator ==(HAuthTicket a, HAuthTicket b) => a.m_HAuthTicket == b.m_HAuthTicket;
+        public static bool operator !=(HAuthTicket a, HAuthTicket b) => a.m_HAuthTicket != b.m_HAuthTicket;
+        public bool Equals(HAuthTicket other) => m_HAuthTicket == other.m_HAuthTicket;
+        public override bool Equals(object obj) => obj is HAuthTicket o && Equals(o);
+        public override int GetHashCode() => m_HAuthTicket.GetHashCode();
+    }
+
+    public struct AppId_t
+    {
+        public uint m_AppId;
+
+        internal AppId_t(uint value) { m_AppId = value; }
+    }
+
+    public struct GetTicketForWebApiResponse_t
+    {
+        public HAuthTicket m_hAuthTicket;
+        public EResult m_eResult;
+        public int m_cubTicket;
+        public byte[] m_rgubTicket;
+    }
+
+    public struct LobbyCreated_t
+    {
+        public EResult m_eResult;
+        public ulong m_ulSteamIDLobby;
+    }
+
+    public sealed class Callback<T>
+    {
+        public delegate void DispatchDelegate(T param);
+
+        private static readonly List<Callback<T>> live = new List<Callback<T>>();
+        private readonly DispatchDelegate func;
+
+        private Callback(DispatchDelegate func) { this.func = func; }
+
+        public static Callback<T> Create(DispatchDelegate func)
+        {
+            var c = new Callback<T>(func);
+            live.Add(c);
+            return c;
+        }
+
+        // What Steam's callback pump does when a result of this kind comes in.
+        internal static void Dispatch(T param)
+        {
+            foreach (Callback<T> c in live.ToArray()) c.func(param);
+        }
+    }
+
+    public static class SteamUser
+    {
+        // The setting STEAM_ID, or a fixed id that is on no ban list.
+        internal static ulong LocalId
+        {
+            get
+            {
+                string s = Environment.GetEnvironmentVariable("STEAM_ID");
+                return !string.IsNullOrEmpty(s) && ulong.TryParse(s, out ulong id) ? id : 76561190000000001UL;
+            }
+        }
+
+        private static uint lastTicket;
+        private static readonly HashSet<uint> open = new HashSet<uint>();
+
+        public static CSteamID GetSteamID() => new CSteamID(LocalId);
+
+        // The answer comes through Callback<GetTicketForWebApiResponse_t>: the user's id (8 bytes, little end first)
+        // and 8 random bytes.
+        public static HAuthTicket GetAuthTicketForWebApi(string pchIdentity)
+        {
+            var h = new HAuthTicket(++lastTicket);
+            open.Add(h.m_HAuthTicket);
+            byte[] ticket = new byte[16];
+            BitConverter.GetBytes(LocalId).CopyTo(ticket, 0);
+            Random.Shared.NextBytes(new Span<byte>(ticket, 8, 8));
+            Callback<GetTicketForWebApiResponse_t>.Dispatch(new GetTicketForWebApiResponse_t
+            {
+                m_hAuthTicket = h, m_eResult = EResult.k_EResultOK, m_cubTicket = ticket.Length, m_rgubTicket = ticket,
+            });
+            return h;
+        }
+
+        public static void CancelAuthTicket(HAuthTicket hAuthTicket) { open.Remove(hAuthTicket.m_HAuthTicket); }
+    }
+
+    public static class SteamFriends
+    {
+        public static string GetPersonaName()
+        {
+            string s = Environment.GetEnvironmentVariable("STEAM_NAME");
+            return string.IsNullOrEmpty(s) ? "player" : s;
+        }
+
+        // Steam knows only the local user here: anyone else is "[unknown]", as Steam says of strangers.
+        public static string GetFriendPersonaName(CSteamID steamIDFriend) =>
+            steamIDFriend.m_SteamID == SteamUser.LocalId ? GetPersonaName() : "[unknown]";
+
+        public static bool HasFriend(CSteamID steamIDFriend, EFriendFlags iFriendFlags) => false;
+
+        public static string GetPlayerNickname(CSteamID steamIDPlayer) => null;
+
+        // No avatars: 0 is "not loaded".
+        public static int GetLargeFriendAvatar(CSteamID steamIDFriend) => 0;
+        public static int GetMediumFriendAvatar(CSteamID steamIDFriend) => 0;
+
+        public static bool RequestUserInformation(CSteamID steamIDUser, bool bRequireNameOnly) => false;
+    }
+
+    public static class SteamMatchmaking
+    {
+        // The only member of any lobby here is the local user, who owns it.
+        public static CSteamID GetLobbyOwner(CSteamID steamIDLobby) => steamIDLobby.m_SteamID == 0 ? new CSteamID(0) : SteamUser.GetSteamID();
+
+        public static int GetNumLobbyMembers(CSteamID steamIDLobby) => steamIDLobby.m_SteamID == 0 ? 0 : 1;
+
+        public static CSteamID GetLobbyMemberByIndex(CSteamID steamIDLobby, int iMember) =>
+            iMember == 0 && steamIDLobby.m_SteamID != 0 ? SteamUser.GetSteamID() : new CSteamID(0);
+    }
+
+    public static class SteamUtils
+    {
+        // STRAFTAT's app id.
+        public static AppId_t GetAppID() => new AppId_t(2386720);
+
+        // There are no images: every handle is unknown.
+        public static bool GetImageSize(int iImage, out uint pnWidth, out uint pnHeight)
+        {
+            pnWidth = pnHeight = 0;
+            return false;
+        }
+
+        public static bool GetImageRGBA(int iImage, byte[] pubDest, int nDestBufferSize) => false;
+    }
+}

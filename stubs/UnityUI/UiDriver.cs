@@ -1,0 +1,110 @@
+// Stand-in for the player's eyes and mouse on Unity's UI: lists the visible texts, clicks an element by its text, types into the focused field.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TMPro;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public static class UiDriver
+    {
+        static readonly List<GameObject> hovered = new List<GameObject>();
+
+        // Unity gives these components a RectTransform; the engine stand-in swaps it in for the plain Transform
+        internal static void EnsureRect(GameObject go)
+        {
+            if (go != null && !(go.transform is RectTransform)) go.AddComponent<RectTransform>();
+        }
+
+        // every active, visible text: root canvases by sorting order, each walked depth first
+        static IEnumerable<TMP_Text> Texts()
+        {
+            var roots = Object.FindObjectsOfType<Canvas>().Where(c => c.isRootCanvas).OrderBy(c => c.sortingOrder).ToList();
+            foreach (Canvas c in roots)
+                foreach (TMP_Text t in Walk(c.transform))
+                    yield return t;
+        }
+
+        static IEnumerable<TMP_Text> Walk(Transform at)
+        {
+            GameObject go = at.gameObject;
+            if (!go.activeInHierarchy || Engine.Doomed(go)) yield break;   // a destroyed object is gone before the frame is drawn
+            Canvas canvas = go.GetComponent<Canvas>();
+            if (canvas != null && !canvas.enabled) yield break;
+            CanvasGroup group = go.GetComponent<CanvasGroup>();
+            if (group != null && group.enabled && group.alpha <= 0f) yield break;
+            foreach (TMP_Text t in go.GetComponents<TMP_Text>())
+                if (t.enabled && !Engine.Doomed(t) && t.color.a > 0f && t.Shown.Trim().Length > 0) yield return t;
+            for (int i = 0; i < at.childCount; i++)
+                foreach (TMP_Text t in Walk(at.GetChild(i)))
+                    yield return t;
+        }
+
+        public static List<string> Screen() => Texts().Select(t => t.Shown).ToList();
+
+        // the first matching text that something takes a click for wins, else the first match
+        public static bool Click(string text)
+        {
+            string want = (text ?? "").Trim();
+            var found = Texts().Where(t => string.Equals(t.Shown.Trim(), want, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (found.Count == 0) return false;
+            TMP_Text pick = found.FirstOrDefault(t => ExecuteEvents.GetEventHandler<IPointerClickHandler>(t.gameObject) != null
+                || ExecuteEvents.GetEventHandler<IPointerDownHandler>(t.gameObject) != null) ?? found[0];
+            Press(pick.gameObject);
+            return true;
+        }
+
+        // what the input module does for a left click on the object: enter, down (moving the selection), up, click
+        static void Press(GameObject hit)
+        {
+            EventSystem es = EventSystem.current;
+            var rt = hit.transform as RectTransform;
+            Vector2 at = rt != null ? rt.ToScreen(rt.rect.center) : Vector2.zero;
+            EngineLoop.MousePos = at;
+            var e = new PointerEventData(es) { button = PointerEventData.InputButton.Left, clickCount = 1, position = at, pressPosition = at, pointerEnter = hit };
+
+            var chain = new List<GameObject>();
+            for (Transform t = hit.transform; t != null; t = t.parent) chain.Add(t.gameObject);
+            foreach (GameObject old in hovered)
+                if (old != null && !chain.Contains(old)) ExecuteEvents.Execute(old, e, ExecuteEvents.pointerExitHandler);
+            foreach (GameObject now in chain)
+                if (!hovered.Contains(now)) ExecuteEvents.Execute(now, e, ExecuteEvents.pointerEnterHandler);
+            hovered.Clear();
+            hovered.AddRange(chain);
+
+            if (es != null && ExecuteEvents.GetEventHandler<ISelectHandler>(hit) != es.currentSelectedGameObject) es.SetSelectedGameObject(null, e);
+            GameObject click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
+            GameObject press = ExecuteEvents.ExecuteHierarchy(hit, e, ExecuteEvents.pointerDownHandler) ?? click;
+            e.pointerPress = press;
+            if (press == null) return;
+            ExecuteEvents.Execute(press, e, ExecuteEvents.pointerUpHandler);
+            if (press == click) ExecuteEvents.Execute(press, e, ExecuteEvents.pointerClickHandler);
+        }
+
+        // the selected field; one that is waiting to take the focus gets the frame it waits for
+        static TMP_InputField Focused()
+        {
+            GameObject sel = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+            TMP_InputField f = sel != null ? sel.GetComponent<TMP_InputField>() : null;
+            if (f == null || !f.isActiveAndEnabled) return null;
+            if (!f.isFocused) EngineLoop.Frame();
+            return f != null && f.isFocused ? f : null;
+        }
+
+        // a key a frame, as a player types: a field that rebuilds itself on a change finds its focus again
+        public static bool Type(string text)
+        {
+            foreach (char c in text ?? "")
+            {
+                TMP_InputField f = Focused();
+                if (f == null) return false;
+                f.Append(c);
+                EngineLoop.Frame();
+            }
+            return true;
+        }
+
+        public static void Submit() => Focused()?.Submit();
+    }
+}

@@ -1,0 +1,104 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Cymerio.AimTrainer;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Cymerio.Tests;
+
+// The arena (issue 6): a scenario builds its room around the player, shots reach the trainer through
+// ArenaPatches, the visuals tab repaints the standing room, and leaving goes to the box.
+[Collection("game")]
+public class ArenaTests
+{
+    const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+    static Arena Room => (Arena)typeof(Trainer).GetField("arena", All).GetValue(Trainer.I);
+    static FirstPersonController Me => Game.LocalPlayer;
+
+    static bool Holds()
+    {
+        GameObject held = Me.GetComponent<PlayerPickup>().sync___get_value_objInHand();
+        return held != null && Trainer.I.IsTrainerWeapon(held.GetComponent<Weapon>());
+    }
+
+    // From the main menu into a scenario's room, as the scenario page's play button does.
+    static void StartScenario()
+    {
+        TestHost.Home();
+        Cfg.Countdown.Value = 0;
+        if (!Trainer.Active) Trainer.I.RequestStart(ScenarioId.GroundClicking);
+        for (int i = 0; i < 1800 && (!Trainer.Active || Trainer.Countdown); i++) EngineLoop.Frame();
+        Assert.True(Trainer.Active, "the scenario did not start");
+    }
+
+    [Fact]
+    public void ScenarioBuildsItsRoomAroundThePlayer()
+    {
+        StartScenario();
+        ScenarioDef def = Scenarios.Get(ScenarioId.GroundClicking);
+        Vector3 at = Me.transform.position;
+        Assert.True((Room.Local(at) - def.Start).magnitude < 1f, "not at the scenario's start: " + Room.Local(at));
+        foreach (Vector3 way in new[] { Vector3.down, Vector3.forward, Vector3.back, Vector3.left, Vector3.right })
+        {
+            Assert.True(Physics.RaycastAll(at + Vector3.up, way, 100f, ~0, QueryTriggerInteraction.Ignore).Any(h => Room.Owns(h.collider)), "no wall " + way);
+        }
+    }
+
+    [Fact]
+    public void PlayerShotReachesTheTrainer()
+    {
+        StartScenario();
+        for (int i = 0; i < 300 && !Holds(); i++) EngineLoop.Frame();
+        Assert.True(Holds(), "no gun from the trainer");
+        object stats = typeof(Trainer).GetField("stats", All).GetValue(Trainer.I);
+        FieldInfo shots = stats.GetType().GetField("Shots");
+        int before = (int)shots.GetValue(stats);
+        EngineLoop.Press(KeyCode.Mouse0);
+        EngineLoop.Frames(2);
+        Assert.True((int)shots.GetValue(stats) > before, "the shot was not counted, " + typeof(Trainer).GetField("state", All).GetValue(Trainer.I)
+            + ", paused " + Trainer.RunPaused + ", duel " + Duels.DuelSession.Active + ", menu " + Shell.IsOpen + ", pause " + PauseManager.Instance.pause);
+    }
+
+    [Fact]
+    public void VisualsRepaintTheStandingRoom()
+    {
+        StartScenario();
+        EngineLoop.Press(KeyCode.F7);
+        EngineLoop.Frames(2);
+        Assert.True(UiDriver.Click("visuals"));
+        EngineLoop.Frames(2);
+        Assert.True(UiDriver.Click("sky"));
+        EngineLoop.Frames(2);
+        Assert.True(UiDriver.Click("blackout"));
+        EngineLoop.Frames(2);
+        Assert.Equal(Color.black, Me.playerCamera.backgroundColor);
+
+        string was = Room.Floor.name;
+        Cfg.Floor.Texture.Value = "Grid Dark";
+        Assert.True(UiDriver.Click("visuals"));
+        EngineLoop.Frames(2);
+        Assert.True(UiDriver.Click("floor"));
+        EngineLoop.Frames(2);
+        Assert.True(UiDriver.Click(">"));
+        EngineLoop.Frames(2);
+        Assert.Equal("Grid Light", Cfg.Floor.Texture.Value);
+        Assert.Equal("AT_Grid Light", Room.Floor.name);
+        Shell.I.Close(false);
+        EngineLoop.Frames(2);
+    }
+
+    [Fact]
+    public void LeavingGoesToTheBox()
+    {
+        StartScenario();
+        EngineLoop.Press(KeyCode.F7);
+        EngineLoop.Frames(2);
+        Assert.True(UiDriver.Click("leave"));
+        EngineLoop.Frames(3);
+        Assert.False(Trainer.Active);
+        Assert.True(HomeBox.InBox, "not in the box: " + Me.transform.position);
+    }
+}

@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Cymerio.AimTrainer;
+using Cymerio.Duels;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Cymerio.Tests;
+
+// Duels end to end (issue 8): the multiplayer pages, a match started by a host alone, its board and
+// its end; then the rules the modes rest on, driven through the session's own methods.
+[Collection("game")]
+public class DuelsTests
+{
+    const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+    const ulong Other = 76561190000000042UL;
+
+    static DuelSession Duel => DuelSession.I;
+    static object Call(string name, params object[] args) => typeof(DuelSession).GetMethod(name, All).Invoke(Duel, args);
+    static T Get<T>(string name) => (T)typeof(DuelSession).GetField(name, All).GetValue(Duel);
+    static void Set(string name, object v) => typeof(DuelSession).GetField(name, All).SetValue(Duel, v);
+    static bool Shows(string text) => UiDriver.Screen().Any(t => t.Contains(text, StringComparison.OrdinalIgnoreCase));
+
+    static void OpenMultiplayer()
+    {
+        TestHost.Home();
+        EngineLoop.Press(KeyCode.F7);
+        EngineLoop.Frames(2);
+        Assert.True(UiDriver.Click("play"));
+        EngineLoop.Frames(2);
+        Assert.True(UiDriver.Click("multiplayer"));
+        EngineLoop.Frames(2);
+    }
+
+    // A host alone starts the vamp playground from its page and waits for the countdown.
+    static void StartVamp()
+    {
+        if (DuelSession.Active) Duel.LeaveSelf();
+        OpenMultiplayer();
+        Assert.True(UiDriver.Click("vamp playground"));
+        EngineLoop.Frames(2);
+        Assert.True(UiDriver.Click("start"));
+        for (int i = 0; i < 1200 && !DuelSession.Active; i++) EngineLoop.Frame();
+        Assert.True(DuelSession.Active, "the match did not start");
+    }
+
+    // A second member on the board, as the host keeps one for a player on another machine.
+    static void AddOther(ModeDef mode)
+    {
+        Duel.Mode = mode;
+        Get<List<ulong>>("roster").Add(Other);
+        foreach (ulong id in Duel.Roster) Duel.Board[id] = new DuelSession.Line { Lives = mode.Lives };
+        Set("graceUntil", -1f);
+    }
+
+    [Fact]
+    public void MultiplayerListsEveryMode()
+    {
+        OpenMultiplayer();
+        foreach (string name in new[] { "vamp playground", "instagib", "vamp 1v1", "smash", "vamp lg 1v1", "gun game" })
+            Assert.True(Shows(name), name);
+    }
+
+    [Fact]
+    public void ModePageStepsItsMapPicker()
+    {
+        OpenMultiplayer();
+        Cfg.SmashMap.Value = "apex";
+        Assert.True(UiDriver.Click("smash"));
+        EngineLoop.Frames(2);
+        Assert.True(Shows("apex (small)"));
+        Assert.True(UiDriver.Click(">"));
+        EngineLoop.Frames(2);
+        Assert.Equal("foundry", Cfg.SmashMap.Value);
+        Assert.True(Shows("foundry (medium)"));
+    }
+
+    [Fact]
+    public void StartBuildsTheStageAndCountsDown()
+    {
+        StartVamp();
+        Assert.True(Duel.IsHost);
+        Assert.Contains(Net.Me, Duel.Roster);
+        Assert.True(Duel.InArenaSpace(GameStandIn.Local.transform.position));
+        Assert.True(DuelSession.Frozen);
+        EngineLoop.Wait(Duel.CountdownLeft + 0.5f);
+        Assert.False(DuelSession.Frozen);
+        Assert.False(Duel.Over);
+        Duel.LeaveSelf();
+    }
+
+    [Fact]
+    public void KillThroughTheHookScoresAndEndLeaves()
+    {
+        StartVamp();
+        EngineLoop.Wait(Duel.CountdownLeft + 0.5f);
+        var me = GameStandIn.Local.GetComponent<PlayerHealth>();
+        Assert.False(Duel.HostRemoveHealth(me, 999f));      // the session takes the kill over
+        Assert.Equal(1, Duel.LineOf(Net.Me).Deaths);
+        EngineLoop.Press(KeyCode.F7);                      // the menu opens on the match's page
+        EngineLoop.Frames(2);
+        Assert.True(UiDriver.Click("end"));
+        EngineLoop.Frames(2);
+        Assert.False(DuelSession.Active);
+        Assert.True(HomeBox.InBox);
+    }
+
+    [Fact]
+    public void EveryStageBuilds()
+    {
+        TestHost.Start();
+        foreach (ModeDef mode in ModeDef.All)
+            foreach (Stage stage in mode.Stages)
+            {
+                var arena = new Arena(Arena.FindSpace(mode.Space), 0, "");
+                stage.Build(arena);
+                Assert.True(arena.HasExtent, mode.Name + ", " + stage.Name);
+                Assert.NotEmpty(stage.Spawns);
+                foreach (Vector3 at in stage.Spawns)
+                    Assert.True(Mathf.Abs(at.x) <= stage.Half.x && Mathf.Abs(at.z) <= stage.Half.z, mode.Name + ", " + stage.Name + " spawn " + at);
+                arena.Destroy();
+            }
+    }
+
+    [Fact]
+    public void RoundsAndLimitsFollowTheSettings()
+    {
+        TestHost.Start();
+        Cfg.DuelRounds.Value = 17;
+        DuelSession.Limits(Vamp1v1Maps.Def, out float time, out int kills);
+        Assert.Equal(15, kills);
+        Cfg.LgRounds.Value = 40;
+        DuelSession.Limits(VampLgMaps.Def, out time, out kills);
+        Assert.Equal(20, kills);
+        Cfg.InstagibMinutes.Value = 12;
+        Cfg.InstagibFrags.Value = 5;
+        DuelSession.Limits(InstagibMaps.Def, out time, out kills);
+        Assert.Equal(12 * 60f, time);
+        Assert.Equal(20, kills);
+    }
+
+    [Fact]
+    public void FragLimitEndsTheMatch()
+    {
+        StartVamp();
+        AddOther(VampMap.Def);
+        Set("killLimit", 2);
+        Call("Frag", Other, Net.Me, false);
+        Assert.False(Duel.Over);
+        Call("Frag", Other, Net.Me, false);
+        Assert.True(Duel.Over);
+        Assert.Equal(2, Duel.LineOf(Net.Me).Kills);
+        Assert.Equal(2, Duel.LineOf(Other).Deaths);
+        Duel.LeaveSelf();
+    }
+
+    [Fact]
+    public void TimeLimitGivesTheLeaderTheMatch()
+    {
+        StartVamp();
+        AddOther(VampMap.Def);
+        Set("killLimit", 0);
+        Call("Frag", Other, Net.Me, false);
+        Set("timeLimit", 1f);
+        EngineLoop.Wait(Duel.CountdownLeft + 1.5f);
+        Assert.True(Duel.Over);
+        Assert.Equal(Net.Me, (ulong)Call("Leader"));
+        Duel.LeaveSelf();
+    }
+
+    [Fact]
+    public void RoundModeMovesToTheNextRoundThenEnds()
+    {
+        StartVamp();
+        AddOther(Vamp1v1Maps.Def);
+        Set("killLimit", 2);
+        Call("Frag", Other, Net.Me, false);
+        Assert.False(Duel.Over);
+        Assert.Equal(1, Duel.LineOf(Net.Me).Kills);
+        Call("Frag", Net.Me, 0UL, false);                  // a fall gives the round to the other player
+        Assert.Equal(1, Duel.LineOf(Other).Kills);
+        Call("Frag", Other, Net.Me, false);
+        Assert.True(Duel.Over);
+        Duel.LeaveSelf();
+    }
+
+    [Fact]
+    public void SmashHitsRaisePercentAndLivesRunOut()
+    {
+        StartVamp();
+        AddOther(SmashMaps.Def);
+        Assert.Equal(5, Duel.LineOf(Other).Lives);
+        // our smith hit on the other player: 12 percent a hit
+        Call("OnSmashHit", Net.Me, new[] { Other.ToString(), ((int)GunKind.Smith).ToString(), "1", "1", "0", "0" });
+        Assert.Equal(12f, Duel.LineOf(Other).Pct, 3);
+        Call("OnSmashHit", Net.Me, new[] { Other.ToString(), ((int)GunKind.Smith).ToString(), "1", "1", "0", "0" });
+        Assert.Equal(24f, Duel.LineOf(Other).Pct, 3);
+        for (int life = 4; life >= 0; life--)
+        {
+            Call("HostKnockedOut", Other);
+            Assert.Equal(life, Duel.LineOf(Other).Lives);
+            Assert.Equal(0f, Duel.LineOf(Other).Pct);
+            if (life > 0) Duel.LineOf(Other).State = 0;
+        }
+        Assert.Equal(2, Duel.LineOf(Other).State);
+        Assert.Equal(1, Duel.LineOf(Net.Me).Kills);      // only the first knock out followed our hits
+        Assert.True(Duel.Over);
+        Duel.LeaveSelf();
+    }
+
+    [Fact]
+    public void SmashKnockbackGrowsWithPercentUpToTheCap()
+    {
+        StartVamp();
+        AddOther(SmashMaps.Def);
+        var me = GameStandIn.Local;
+        Duel.LineOf(Net.Me).Pct = 990f;
+        me.moveDirection = Vector3.zero;
+        Call("OnSmashHit", Other, new[] { Net.Me.ToString(), ((int)GunKind.Rocket).ToString(), "1", "1", "0", "0" });
+        EngineLoop.Frame();                               // the push comes back to us as a message
+        Assert.Equal(999f, Duel.LineOf(Net.Me).Pct, 1);   // percent stops at 999
+        Assert.InRange(me.moveDirection.y, 60f * 0.55f - 1f, 60f * 0.55f); // the knock is capped at 60, less a frame's fall
+        Duel.LeaveSelf();
+    }
+
+    [Fact]
+    public void GunGameKillsAndAssistsClimbTheLadder()
+    {
+        StartVamp();
+        AddOther(GunGameMaps.Def);
+        const ulong Third = Other + 1;
+        Get<List<ulong>>("roster").Add(Third);
+        Duel.Board[Third] = new DuelSession.Line();
+        Call("GgFrag", Other, Net.Me, false);
+        Assert.Equal(1, Duel.LevelOf(Net.Me));
+        Call("NoteDealt", Third, Other, 2f);
+        Call("GgFrag", Third, Net.Me, false);
+        Assert.Equal(1, Duel.LineOf(Other).Assists);
+        Call("NoteDealt", Third, Other, 2f);
+        Call("GgFrag", Third, Net.Me, false);
+        Assert.Equal(1, Duel.LevelOf(Other));              // two assists are a level
+        Assert.Equal(0, Duel.LineOf(Other).Assists);
+        Duel.LineOf(Net.Me).Level = GunGame.Last;
+        Call("GgFrag", Other, Net.Me, false);              // at the last gun only the impetus wins
+        Assert.False(Duel.Over);
+        Duel.LeaveSelf();
+    }
+}

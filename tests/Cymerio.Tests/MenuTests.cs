@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using Cymerio.Routes;
+using Cymerio.Social;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Cymerio.Tests;
+
+// The F7 menu (issue 5): its tabs and pages, a setting that outlives a restart, the menu key,
+// the search box, the profile page and the audio picks.
+[Collection("game")]
+public class MenuTests
+{
+    static bool Shows(string text) => UiDriver.Screen().Any(t => t.Trim().Equals(text, StringComparison.OrdinalIgnoreCase));
+
+    static void Open()
+    {
+        TestHost.Home();
+        EngineLoop.Press(CoreConfig.MenuKey.Value.MainKey);
+        EngineLoop.Frames(2);
+        Assert.True(Shell.IsOpen);
+    }
+
+    static void Click(params string[] path)
+    {
+        foreach (string p in path)
+        {
+            Assert.True(UiDriver.Click(p), "nothing to click: " + p);
+            EngineLoop.Frames(2);
+        }
+    }
+
+    [Fact]
+    public void MenuKeyShowsTheTabs()
+    {
+        Open();
+        foreach (string tab in new[] { "play", "visuals", "audio", "settings" }) Assert.True(Shows(tab), tab);
+    }
+
+    [Fact]
+    public void EachSettingsPageOpens()
+    {
+        Open();
+        Click("settings", "general");
+        Assert.True(Shows("menu key"));
+        foreach (var page in new[] { ("aim trainer", "stats hud"), ("route trainer", "timer"), ("multiplayer", "weapon keys") })
+        {
+            Click("settings", page.Item1);
+            Assert.True(UiDriver.Screen().Any(t => t.Contains(page.Item2, StringComparison.OrdinalIgnoreCase)), page.Item1);
+        }
+    }
+
+    // A toggle set on the route trainer page is in the config file after quitting, and read back on the next start.
+    [Fact]
+    public void ToggleOutlivesARestart()
+    {
+        Open();
+        RouteTrainer.TimerHud.Value = true;
+        Click("settings", "route trainer", "timer");
+        Assert.False(RouteTrainer.TimerHud.Value);
+        EngineLoop.Quit();
+        string file = Path.Combine(TestHost.ConfigDir, "brarafen.straftat.cymerio.cfg");
+        Assert.Contains("Timer hud = false", File.ReadAllText(file));
+        var again = new ConfigFile(file, false);
+        Assert.False(again.Bind("Route trainer", "Timer hud", true, "").Value);
+        RouteTrainer.TimerHud.Value = true;
+    }
+
+    [Fact]
+    public void MenuKeyCanBeRebound()
+    {
+        Open();
+        Click("settings", "general");
+        Shell.I.StartRebind(CoreConfig.MenuKey);
+        EngineLoop.Press(KeyCode.F6);
+        EngineLoop.Frames(2);
+        Assert.Equal(KeyCode.F6, CoreConfig.MenuKey.Value.MainKey);
+        Shell.I.Close(false);
+        EngineLoop.Frames(2);
+        EngineLoop.Press(KeyCode.F6);
+        EngineLoop.Frames(2);
+        Assert.True(Shell.IsOpen);
+        CoreConfig.MenuKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F7);
+    }
+
+    [Fact]
+    public void SearchFindsAScenarioByAWord()
+    {
+        Open();
+        Click("settings", "search");
+        // typed one key a frame; the nonsense goes on the end of the word
+        foreach (var (word, answer) in new[] { ("strafes", "silenzzio ground strafes"), ("qqxq", "nothing matches that") })
+        {
+            foreach (char c in word) { Assert.True(UiDriver.Type(c.ToString())); EngineLoop.Frame(); }
+            EngineLoop.Frames(2);
+            Assert.True(UiDriver.Screen().Any(t => t.Contains(answer, StringComparison.OrdinalIgnoreCase)), word);
+        }
+    }
+
+    [Fact]
+    public void ProfileCardOpensTheProfilePage()
+    {
+        Open();
+        typeof(Shell).GetMethod("OpenProfile", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(Shell.I, null);
+        EngineLoop.Frames(2);
+        Assert.True(Shows("find a player"));
+    }
+
+    [Fact]
+    public void AudioPicksStepThroughTheirNames()
+    {
+        Open();
+        Cfg.HitSound.Value = "default";
+        Click("audio", ">");
+        Assert.Equal("wood knock", Cfg.HitSound.Value);
+        Assert.True(Shows("wood knock"));
+        Click("<");
+        Assert.Equal("default", Cfg.HitSound.Value);
+    }
+}

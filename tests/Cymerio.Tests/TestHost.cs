@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Cymerio.Tests;
+
+[CollectionDefinition("game")]
+public sealed class GameCollection { }
+
+// Does BepInEx's and Unity's part once for the whole run: a fresh config folder, the game in its
+// main menu, the plug-in loaded by the chainloader, a few frames run.
+internal static class TestHost
+{
+    public static readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "cymerio-tests-" + Environment.ProcessId);
+    static bool started;
+
+    public static void Start()
+    {
+        if (started) return;
+        started = true;
+        Directory.CreateDirectory(ConfigDir);
+        Environment.SetEnvironmentVariable("BEPINEX_CONFIG", ConfigDir);
+        GameStandIn.Boot();
+        Chainloader.LoadPlugins(typeof(Plugin).Assembly);
+        EngineLoop.Frames(3);
+    }
+
+    // back to the main menu with the menu shut, as a new user finds the game
+    public static void Home()
+    {
+        Start();
+        if (Shell.IsOpen) Shell.I.Close(false);
+        EngineLoop.Frames(2);
+    }
+}
