@@ -24,12 +24,12 @@ public class ArenaTests
         return held != null && Trainer.I.IsTrainerWeapon(held.GetComponent<Weapon>());
     }
 
-    // From the main menu into a scenario's room, as the scenario page's play button does.
+    // Into a scenario's room, as the scenario page's play button (or the restart key) does.
     static void StartScenario()
     {
         TestHost.Home();
         Cfg.Countdown.Value = 0;
-        if (!Trainer.Active) Trainer.I.RequestStart(ScenarioId.GroundClicking);
+        Trainer.I.RequestStart(ScenarioId.GroundClicking);
         for (int i = 0; i < 1800 && (!Trainer.Active || Trainer.Countdown); i++) EngineLoop.Frame();
         Assert.True(Trainer.Active, "the scenario did not start");
     }
@@ -56,10 +56,12 @@ public class ArenaTests
         object stats = typeof(Trainer).GetField("stats", All).GetValue(Trainer.I);
         FieldInfo shots = stats.GetType().GetField("Shots");
         int before = (int)shots.GetValue(stats);
+        Weapon gun = Me.GetComponent<PlayerPickup>().sync___get_value_objInHand().GetComponent<Weapon>();
         EngineLoop.Press(KeyCode.Mouse0);
         EngineLoop.Frames(2);
         Assert.True((int)shots.GetValue(stats) > before, "the shot was not counted, " + typeof(Trainer).GetField("state", All).GetValue(Trainer.I)
-            + ", paused " + Trainer.RunPaused + ", duel " + Duels.DuelSession.Active + ", menu " + Shell.IsOpen + ", pause " + PauseManager.Instance.pause);
+            + ", paused " + Trainer.RunPaused + ", duel " + Duels.DuelSession.Active + ", menu " + Shell.IsOpen + ", pause " + PauseManager.Instance.pause
+            + ", ammo " + gun.sync___get_value_currentAmmo() + ", reloading " + gun.isReloading + ", right " + gun.inRightHand);
     }
 
     [Fact]

@@ -98,8 +98,9 @@ public class DuelsTests
         StartVamp();
         EngineLoop.Wait(Duel.CountdownLeft + 0.5f);
         var me = GameStandIn.Local.GetComponent<PlayerHealth>();
-        Assert.False(Duel.HostRemoveHealth(me, 999f));      // the session takes the kill over
+        me.RemoveHealth(999f);                             // the game's own damage, hooked by the mod
         Assert.Equal(1, Duel.LineOf(Net.Me).Deaths);
+        Assert.True(me.sync___get_value_health() > 0f);     // the session took the kill over: back to full
         EngineLoop.Press(KeyCode.F7);                      // the menu opens on the match's page
         EngineLoop.Frames(2);
         Assert.True(UiDriver.Click("end"));
