@@ -170,7 +170,6 @@ public static class GameStandIn
         weapon.playerLayer = ~(1 << BodyLayer);
         if (weapon is DualLauncher d) d.projectile = Rocket();
         go.AddComponent<ItemBehaviour>().weaponName = w[1];
-        go.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.8f);
         return go;
     }
 

@@ -79,7 +79,10 @@ public class SteamLobby : MonoBehaviour
     {
         Instance = this;
         MaxPlayersDropdown = GameStandIn.Ui<TMP_Dropdown>("Max players", transform);
+        MaxPlayersDropdown.captionText = GameStandIn.Ui<TextMeshProUGUI>("Label", MaxPlayersDropdown.transform);
         for (int i = 2; i <= 4; i++) MaxPlayersDropdown.options.Add(new TMP_Dropdown.OptionData(i + " Players"));
+        MaxPlayersDropdown.RefreshShownValue();
+        MaxPlayersDropdown.onValueChanged.AddListener(v => SetMaxPlayers(MaxPlayersDropdown));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -206,6 +206,7 @@ public class PlayerHealth : NetworkBehaviour
     public bool sync___get_value_isKilled() => isKilled;
     public void sync___set_value_isKilled(bool value, bool asServer) { isKilled = value; }
     public void sync___set_value_isShot(bool value, bool asServer) { isShot = value; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void sync___set_value_killer(Transform value, bool asServer) { killer = value; }
     public PlayerValues sync___get_value_playerValues() => playerValues;
 }
@@ -254,12 +255,8 @@ public class PlayerPickup : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PickupObject(GameObject obj)
     {
-        var item = obj.GetComponent<ItemBehaviour>();
-        item.isTaken = true;
-        item.rootObject = gameObject;
-        item.playerPickup = this;
         var weapon = obj.GetComponent<Weapon>();
-        if (weapon != null) { weapon.rootObject = gameObject; weapon.inRightHand = true; }
+        if (weapon != null) weapon.inRightHand = true;
         var cam = GetComponent<FirstPersonController>().playerCamera;
         obj.transform.SetParent(cam.transform, false);
         obj.transform.localPosition = new Vector3(0.3f, -0.3f, 0.6f);
@@ -277,8 +274,18 @@ public class PlayerPickup : NetworkBehaviour
 
     public GameObject sync___get_value_objInHand() => objInHand;
     public GameObject sync___get_value_objInLeftHand() => objInLeftHand;
-    public void sync___set_value_objInHand(GameObject value, bool asServer) { objInHand = value; }
-    public void sync___set_value_objInLeftHand(GameObject value, bool asServer) { objInLeftHand = value; }
+    public void sync___set_value_objInHand(GameObject value, bool asServer) { objInHand = value; Hold(value); }
+    public void sync___set_value_objInLeftHand(GameObject value, bool asServer) { objInLeftHand = value; Hold(value); }
+
+    // What a hand takes becomes the holder's, on every client.
+    private void Hold(GameObject obj)
+    {
+        if (obj == null) return;
+        var item = obj.GetComponent<ItemBehaviour>();
+        if (item != null) { item.isTaken = true; item.rootObject = gameObject; item.playerPickup = this; }
+        var weapon = obj.GetComponent<Weapon>();
+        if (weapon != null) weapon.rootObject = gameObject;
+    }
     public void sync___set_value_hasObjectInHand(bool value, bool asServer) { hasObjectInHand = value; }
 }
 

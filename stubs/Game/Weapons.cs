@@ -39,6 +39,8 @@ public class Weapon : NetworkBehaviour
         fireTimer -= Time.deltaTime;
         FirstPersonController p = rootObject != null ? rootObject.GetComponent<FirstPersonController>() : null;
         if (p == null || !p.IsOwner || (!inRightHand && !inLeftHand)) return;
+        PlayerPickup hands = rootObject.GetComponent<PlayerPickup>();
+        if (hands.objInHand != gameObject && hands.objInLeftHand != gameObject) return;
         InputAction fire = inLeftHand != invertFire ? p.fire2 : p.fire1;
         if (Input.GetKeyDown(KeyCode.R) && !isReloading && currentAmmo < chargerSize) StartCoroutine(Reload());
         isClicked = fire != null && fire.IsPressed();

@@ -78,7 +78,6 @@ namespace TMPro
         // activation lands in the next LateUpdate, as in TMP
         void ActivateNow()
         {
-            
             if (!activateNext) return;
             activateNext = false;
             allowInput = true;
@@ -89,7 +88,6 @@ namespace TMPro
 
         public void DeactivateInputField()
         {
-            
             activateNext = false;
             if (!allowInput) return;
             allowInput = false;
@@ -107,10 +105,7 @@ namespace TMPro
         internal void Append(char c)
         {
             if (!allowInput) return;
-            if (c == '\n' || c == '\r')
-            {
-                if (lineType != LineType.MultiLineNewline) { onSubmit.Invoke(m_Text); DeactivateInputField(); return; }
-            }
+            if ((c == '\n' || c == '\r') && lineType != LineType.MultiLineNewline) { Submit(); return; }
             if (onValidateInput != null) c = onValidateInput(m_Text, focus, c);
             if (c == '\0') return;
             int from = Mathf.Min(anchor, focus), to = Mathf.Max(anchor, focus);

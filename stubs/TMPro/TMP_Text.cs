@@ -11,7 +11,7 @@ namespace UnityEngine.TextCore
     public struct FaceInfo
     {
         public int pointSize;
-        public float ascentLine, capLine, meanLine, baseline, descentLine, lineHeight;
+        public float ascentLine, capLine, meanLine, lineHeight;
     }
 }
 
@@ -33,10 +33,10 @@ namespace TMPro
     public class TMP_FontAsset : UnityEngine.Object
     {
         public Material material;
-        public FaceInfo faceInfo = new FaceInfo { pointSize = 90, ascentLine = 81f, capLine = 63f, meanLine = 45f, baseline = 0f, descentLine = -21f, lineHeight = 108f };
+        public FaceInfo faceInfo = new FaceInfo { pointSize = 90, ascentLine = 81f, capLine = 63f, meanLine = 45f, lineHeight = 108f };
         public List<TMP_FontAsset> fallbackFontAssetTable;
         // the characters the face holds; printable ASCII and Latin-1 unless set
-        public string characters;
+        internal string characters;
 
         public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false)
         {
@@ -88,15 +88,12 @@ namespace TMPro
 
     public struct TMP_CharacterInfo
     {
-        public char character;
-        public int lineNumber;
         public float baseLine;
     }
 
     public class TMP_TextInfo
     {
         public int characterCount;
-        public int lineCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
     }
 
@@ -187,9 +184,7 @@ namespace TMPro
             return new Vector2(most * Advance, lines.Count * LineHeight);
         }
 
-        public Vector2 GetPreferredValues() => GetPreferredValues(m_text);
         public Vector2 GetPreferredValues(string text) => Measure(text, 0f) + new Vector2(margin.x + margin.z, margin.y + margin.w);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_text, width, height);
         public Vector2 GetPreferredValues(string text, float width, float height)
             => Measure(text, width - margin.x - margin.z) + new Vector2(margin.x + margin.z, margin.y + margin.w);
 
@@ -227,10 +222,9 @@ namespace TMPro
             var chars = new List<TMP_CharacterInfo>();
             for (int n = 0; n < lines.Count; n++)
                 foreach (char c in lines[n])
-                    chars.Add(new TMP_CharacterInfo { character = c, lineNumber = n, baseLine = b.yMax - font.faceInfo.ascentLine * Scale - n * LineHeight });
+                    chars.Add(new TMP_CharacterInfo { baseLine = b.yMax - font.faceInfo.ascentLine * Scale - n * LineHeight });
             info.characterInfo = chars.ToArray();
             info.characterCount = chars.Count;
-            info.lineCount = lines.Count;
             return m_textInfo = info;
         }
     }

@@ -15,23 +15,18 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-        public bool used { get; private set; }
-        public void Use() { used = true; }
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0 }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position;
         public Vector2 delta;
-        public Vector2 pressPosition;
         public Vector2 scrollDelta;
         public int clickCount;
         public InputButton button;
-        public GameObject pointerEnter;
-        public GameObject pointerPress;
         public Camera enterEventCamera => null;   // every canvas here maps straight onto the screen
         public Camera pressEventCamera => null;
     }
@@ -40,7 +35,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IPointerMoveHandler : IEventSystemHandler { void OnPointerMove(PointerEventData eventData); }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
@@ -57,9 +51,7 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, e) => h.OnPointerEnter((PointerEventData)e);
         public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, e) => h.OnPointerExit((PointerEventData)e);
         public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown((PointerEventData)e);
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, e) => h.OnPointerUp((PointerEventData)e);
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, e) => h.OnPointerClick((PointerEventData)e);
-        public static EventFunction<IPointerMoveHandler> pointerMoveHandler { get; } = (h, e) => h.OnPointerMove((PointerEventData)e);
         public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, e) => h.OnScroll((PointerEventData)e);
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, e) => h.OnSelect(e);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, e) => h.OnDeselect(e);
@@ -131,15 +123,15 @@ namespace UnityEngine.EventSystems
     // reads nothing itself: the pointer comes from UiDriver.Click
     public class StandaloneInputModule : UIBehaviour { }
 
-    public enum EventTriggerType { PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3, PointerClick = 4, Drag = 5, Drop = 6, Scroll = 7 }
+    public enum EventTriggerType { PointerEnter = 0, PointerExit = 1 }
 
-    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler, IDragHandler, IScrollHandler
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         public class TriggerEvent : UnityEvent<BaseEventData> { }
 
         public class Entry
         {
-            public EventTriggerType eventID = EventTriggerType.PointerClick;
+            public EventTriggerType eventID;
             public TriggerEvent callback = new TriggerEvent();
         }
 
@@ -154,10 +146,5 @@ namespace UnityEngine.EventSystems
 
         public virtual void OnPointerEnter(PointerEventData e) => Run(EventTriggerType.PointerEnter, e);
         public virtual void OnPointerExit(PointerEventData e) => Run(EventTriggerType.PointerExit, e);
-        public virtual void OnPointerDown(PointerEventData e) => Run(EventTriggerType.PointerDown, e);
-        public virtual void OnPointerUp(PointerEventData e) => Run(EventTriggerType.PointerUp, e);
-        public virtual void OnPointerClick(PointerEventData e) => Run(EventTriggerType.PointerClick, e);
-        public virtual void OnDrag(PointerEventData e) => Run(EventTriggerType.Drag, e);
-        public virtual void OnScroll(PointerEventData e) => Run(EventTriggerType.Scroll, e);
     }
 }

@@ -27,24 +27,20 @@ namespace UnityEngine.UI
         public Mode mode;
     }
 
-    // the pointer states tint the target graphic the way Unity's colour transition does
-    public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, IPointerDownHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
+        public enum Transition { None = 0, ColorTint = 1 }
 
         public ColorBlock colors = ColorBlock.defaultColorBlock;
         public Navigation navigation = new Navigation { mode = Navigation.Mode.Automatic };
         public Graphic targetGraphic;
         public Transition transition = Transition.ColorTint;
-        bool m_Interactable = true;
-        bool hovered, pressed, selected;
-
-        public bool interactable { get => m_Interactable; set { m_Interactable = value; Tint(); } }
+        public bool interactable = true;
 
         // a canvas group above that turns interaction off wins
         public virtual bool IsInteractable()
         {
-            if (!m_Interactable) return false;
+            if (!interactable) return false;
             foreach (CanvasGroup g in GetComponentsInParent<CanvasGroup>(true))
                 if (g.enabled && !g.interactable) return false;
             return true;
@@ -55,27 +51,14 @@ namespace UnityEngine.UI
             if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject);
         }
 
-        void Tint()
-        {
-            if (transition != Transition.ColorTint || targetGraphic == null) return;
-            Color c = !IsInteractable() ? colors.disabledColor : pressed ? colors.pressedColor : hovered ? colors.highlightedColor
-                : selected ? colors.selectedColor : colors.normalColor;
-            targetGraphic.CrossFadeColor(c * colors.colorMultiplier, colors.fadeDuration, true, true);
-        }
-
-        public virtual void OnPointerEnter(PointerEventData eventData) { hovered = true; Tint(); }
-        public virtual void OnPointerExit(PointerEventData eventData) { hovered = false; Tint(); }
+        // a press selects what can be navigated to
         public virtual void OnPointerDown(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
+            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(gameObject, eventData);
-            pressed = true;
-            Tint();
         }
-        public virtual void OnPointerUp(PointerEventData eventData) { pressed = false; Tint(); }
-        public virtual void OnSelect(BaseEventData eventData) { selected = true; Tint(); }
-        public virtual void OnDeselect(BaseEventData eventData) { selected = false; Tint(); }
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -99,15 +82,16 @@ namespace UnityEngine.UI
         float m_Value;
         public UnityEvent<float> onValueChanged = new UnityEvent<float>();
 
-        public float value { get => m_Value; set => Set(value, true); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-
-        void Set(float input, bool notify)
+        public float value
         {
-            float v = Mathf.Clamp(input, Mathf.Min(minValue, maxValue), Mathf.Max(minValue, maxValue));
-            if (v == m_Value) return;
-            m_Value = v;
-            if (notify) onValueChanged.Invoke(v);
+            get => m_Value;
+            set
+            {
+                float v = Mathf.Clamp(value, Mathf.Min(minValue, maxValue), Mathf.Max(minValue, maxValue));
+                if (v == m_Value) return;
+                m_Value = v;
+                onValueChanged.Invoke(v);
+            }
         }
     }
 
@@ -123,7 +107,7 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
+        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1 }
 
         public RectTransform content, viewport;
         public bool horizontal = true, vertical = true, inertia = true;

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine.EventSystems;
 
@@ -43,26 +44,29 @@ namespace UnityEngine.UI
 
         public static List<string> Screen() => Texts().Select(t => t.Shown).ToList();
 
-        // the first matching text that something takes a click for wins, else the first match
+        // runs of spaces and line breaks count as one space
+        static string Plain(string s) => Regex.Replace(s, "\\s+", " ").Trim();
+
+        // the top-most drawn (last in order) match that something takes a click for wins, as Unity's raycaster picks the top graphic
         public static bool Click(string text)
         {
-            string want = (text ?? "").Trim();
-            var found = Texts().Where(t => string.Equals(t.Shown.Trim(), want, StringComparison.OrdinalIgnoreCase)).ToList();
+            string want = Plain(text ?? "");
+            var found = Texts().Where(t => string.Equals(Plain(t.Shown), want, StringComparison.OrdinalIgnoreCase)).ToList();
             if (found.Count == 0) return false;
-            TMP_Text pick = found.FirstOrDefault(t => ExecuteEvents.GetEventHandler<IPointerClickHandler>(t.gameObject) != null
-                || ExecuteEvents.GetEventHandler<IPointerDownHandler>(t.gameObject) != null) ?? found[0];
+            TMP_Text pick = found.LastOrDefault(t => ExecuteEvents.GetEventHandler<IPointerClickHandler>(t.gameObject) != null
+                || ExecuteEvents.GetEventHandler<IPointerDownHandler>(t.gameObject) != null) ?? found[found.Count - 1];
             Press(pick.gameObject);
             return true;
         }
 
-        // what the input module does for a left click on the object: enter, down (moving the selection), up, click
+        // what the input module does for a left click on the object: enter, down (moving the selection), click
         static void Press(GameObject hit)
         {
             EventSystem es = EventSystem.current;
             var rt = hit.transform as RectTransform;
             Vector2 at = rt != null ? rt.ToScreen(rt.rect.center) : Vector2.zero;
             EngineLoop.MousePos = at;
-            var e = new PointerEventData(es) { button = PointerEventData.InputButton.Left, clickCount = 1, position = at, pressPosition = at, pointerEnter = hit };
+            var e = new PointerEventData(es) { button = PointerEventData.InputButton.Left, clickCount = 1, position = at };
 
             var chain = new List<GameObject>();
             for (Transform t = hit.transform; t != null; t = t.parent) chain.Add(t.gameObject);
@@ -76,10 +80,7 @@ namespace UnityEngine.UI
             if (es != null && ExecuteEvents.GetEventHandler<ISelectHandler>(hit) != es.currentSelectedGameObject) es.SetSelectedGameObject(null, e);
             GameObject click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
             GameObject press = ExecuteEvents.ExecuteHierarchy(hit, e, ExecuteEvents.pointerDownHandler) ?? click;
-            e.pointerPress = press;
-            if (press == null) return;
-            ExecuteEvents.Execute(press, e, ExecuteEvents.pointerUpHandler);
-            if (press == click) ExecuteEvents.Execute(press, e, ExecuteEvents.pointerClickHandler);
+            if (press != null && press == click) ExecuteEvents.Execute(press, e, ExecuteEvents.pointerClickHandler);
         }
 
         // the selected field; one that is waiting to take the focus gets the frame it waits for

@@ -86,9 +86,14 @@ public class DuelsTests
         Assert.Contains(Net.Me, Duel.Roster);
         Assert.True(Duel.InArenaSpace(GameStandIn.Local.transform.position));
         Assert.True(DuelSession.Frozen);
-        EngineLoop.Wait(Duel.CountdownLeft + 0.5f);
+        EngineLoop.Wait(Duel.CountdownLeft - 1.5f);
+        Assert.Contains("2", UiDriver.Screen());           // the HUD counts down
+        EngineLoop.Wait(2f);
         Assert.False(DuelSession.Frozen);
         Assert.False(Duel.Over);
+        GameObject held = GameStandIn.Local.GetComponent<PlayerPickup>().sync___get_value_objInHand();
+        Assert.NotNull(held);                              // the host handed out the stage's gun
+        Assert.Equal(Duel.Stage.Weapon, held.GetComponent<ItemBehaviour>().weaponName);
         Duel.LeaveSelf();
     }
 

@@ -20,7 +20,6 @@ namespace UnityEngine
         // right after AddComponent made it, before Awake (stand-ins add what they require here)
         internal virtual void Added() { }
 
-
         public T GetComponent<T>() => m_go.GetComponent<T>();
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>();

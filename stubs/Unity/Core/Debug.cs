@@ -17,7 +17,7 @@ namespace UnityEngine
         void Log(LogType logType, object message);
     }
 
-    public class Logger : ILogger
+    sealed class Logger : ILogger
     {
         public Logger(ILogHandler logHandler) { this.logHandler = logHandler; }
         public ILogHandler logHandler { get; set; }

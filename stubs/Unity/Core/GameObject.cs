@@ -53,7 +53,6 @@ namespace UnityEngine
                 return true;
             }
         }
-        public SceneManagement.Scene scene => new SceneManagement.Scene(transform.root.gameObject.sceneHandle);
 
         public void SetActive(bool value)
         {

@@ -45,22 +45,14 @@ namespace UnityEngine
             now = new HashSet<KeyCode>(held);
             now.UnionWith(pressed);
             pressed.Clear();
-            mouseScrollDelta = scroll;
-            scroll = Vector2.zero;
         }
 
-        static Vector2 scroll;
-        internal static void Scroll(float y) => scroll.y += y;
-
         public static Vector3 mousePosition { get; internal set; } = new Vector3(960, 540, 0);
-        public static Vector2 mouseScrollDelta { get; private set; }
 
         public static bool GetKey(KeyCode k) => now.Contains(k);
         public static bool GetKeyDown(KeyCode k) => now.Contains(k) && !before.Contains(k);
         public static bool GetKeyUp(KeyCode k) => !now.Contains(k) && before.Contains(k);
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
     }
 
     public enum CursorLockMode { None, Locked, Confined }

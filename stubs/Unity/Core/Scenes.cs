@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.SceneManagement (Unity engine): Scene, SceneManager, LoadSceneMode.
+// Stand-in for UnityEngine.SceneManagement (Unity engine): Scene, SceneManager.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,8 +6,6 @@ using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
-
     public struct Scene : IEquatable<Scene>
     {
         readonly int m_handle;
@@ -28,12 +26,11 @@ namespace UnityEngine.SceneManagement
         static readonly Dictionary<int, string> names = new Dictionary<int, string> { { DontDestroyHandle, "DontDestroyOnLoad" } };
         static int nextHandle = 1;
         static int active;
-        static readonly List<(string name, LoadSceneMode mode)> queue = new List<(string, LoadSceneMode)>();
+        static readonly List<string> queue = new List<string>();
 
         public static event UnityAction<Scene, Scene> activeSceneChanged;
-        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
-        // the game stand-in fills a scene that is being loaded (by name) before sceneLoaded is sent
+        // the game stand-in fills a scene that is being loaded (by name); the new scene is active while it runs
         internal static Action<Scene> Builder;
 
         internal static int ActiveHandle => active;
@@ -57,32 +54,28 @@ namespace UnityEngine.SceneManagement
         }
 
         // loads happen at the start of the next frame, as in Unity
-        public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
-        public static void LoadScene(string name, LoadSceneMode mode) => queue.Add((name, mode));
+        public static void LoadScene(string name) => queue.Add(name);
 
         internal static void RunPending()
         {
             var now = queue.ToList();
             queue.Clear();
-            foreach (var q in now) LoadNow(q.name, q.mode);
+            foreach (string name in now) LoadNow(name);
         }
 
-        // loads a scene at once: a single load unloads every other scene (not DontDestroyOnLoad)
-        internal static Scene LoadNow(string name, LoadSceneMode mode = LoadSceneMode.Single)
+        // loads a scene at once: every other scene but DontDestroyOnLoad is unloaded, the game stand-in fills the new one
+        internal static Scene LoadNow(string name)
         {
-            if (mode == LoadSceneMode.Single)
-                foreach (int h in names.Keys.Where(k => k > 0).ToList())
-                {
-                    Engine.UnloadScene(h);
-                    names.Remove(h);
-                }
+            foreach (int h in names.Keys.Where(k => k > 0).ToList())
+            {
+                Engine.UnloadScene(h);
+                names.Remove(h);
+            }
             Scene s = CreateScene(name);
-            int keep = active;
             active = s.handle;
             Builder?.Invoke(s);
-            active = keep;
-            if (mode == LoadSceneMode.Single || active == 0) SetActiveScene(s);
-            sceneLoaded?.Invoke(s, mode);
+            active = 0;
+            SetActiveScene(s);
             return s;
         }
 

@@ -28,7 +28,17 @@ namespace UnityEngine
             return values;
         }
         static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("=", "\\e");
-        static string Unescape(string s) => s.Replace("\\e", "=").Replace("\\r", "\r").Replace("\\n", "\n").Replace("\\\\", "\\");
+        static string Unescape(string s)
+        {
+            var sb = new System.Text.StringBuilder();
+            for (int i = 0; i < s.Length; i++)
+            {
+                if (s[i] != '\\' || i + 1 == s.Length) { sb.Append(s[i]); continue; }
+                char c = s[++i];
+                sb.Append(c == 'n' ? '\n' : c == 'r' ? '\r' : c == 'e' ? '=' : c);
+            }
+            return sb.ToString();
+        }
 
         public static void Save()
         {

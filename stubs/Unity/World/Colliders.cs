@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine (Unity engine): Collider, BoxCollider, SphereCollider, CapsuleCollider, MeshCollider (by its mesh's bounds), CharacterController, CollisionFlags.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -8,7 +9,12 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // every collider made (AddComponent and Instantiate construct them); the destroyed ones are dropped as they are met
+        internal static readonly List<Collider> Made = new List<Collider>();
         private bool on = true;
+
+        public Collider() { Made.Add(this); }
+
         public bool enabled { get => on; set => on = value; }
         public bool isTrigger { get; set; }
 

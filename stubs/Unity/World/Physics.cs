@@ -32,13 +32,10 @@ namespace UnityEngine
         // every live, enabled collider on an active object that the mask and the trigger rule let in
         internal static IEnumerable<Collider> Live(int mask, QueryTriggerInteraction q)
         {
-            foreach (GameObject go in Engine.LiveObjects())
-            {
-                if (((1 << go.layer) & mask) == 0 || !go.activeInHierarchy) continue;
-                foreach (Component c in go.components)
-                    if (c is Collider col && !col.destroyed && col.enabled && (!col.isTrigger || q != QueryTriggerInteraction.Ignore))
-                        yield return col;
-            }
+            Collider.Made.RemoveAll(c => c.destroyed);
+            foreach (Collider c in Collider.Made.ToArray())
+                if (c.enabled && c.gameObject != null && ((1 << c.gameObject.layer) & mask) != 0 && (!c.isTrigger || q != QueryTriggerInteraction.Ignore)
+                    && c.gameObject.activeInHierarchy) yield return c;
         }
 
         internal static bool Ignoring(Collider a, Collider b) => ignored.Contains((a, b)) || ignored.Contains((b, a));
@@ -175,6 +172,7 @@ namespace UnityEngine
                 direction = -d;
                 return true;
             }
+            // two boxes: the first stands as the largest ball inside it
             if (a.Box) a = Solid.Pill(a.C, a.C, Math.Min(a.H.x, Math.Min(a.H.y, a.H.z)));
             return b.PushOut(a.A, a.B, a.Rad, out direction, out distance);
         }
