@@ -74,6 +74,7 @@ public class SteamLobby : MonoBehaviour
     public ulong CurrentLobbyID;
     public bool inSteamLobby, isInExplorationMap;
     private MenuHUDTween[] lobby3D = new MenuHUDTween[0];
+    private string explorationMap;
 
     private void Awake()
     {
@@ -116,15 +117,17 @@ public class SteamLobby : MonoBehaviour
         InstanceFinder.ServerManager.Spawn(me.gameObject, InstanceFinder.ServerManager.Host);
         LobbyController.Instance.LocalPlayerController = me;
         LobbyController.Instance.UpdatePlayerList();
+        if (isInExplorationMap) SceneMotor.Instance.EnterScene(explorationMap, InstanceFinder.ServerManager.Host);
     }
 
     // Explore mode: a lobby of one, then the map.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EnterExplorationMap(string mapName)
     {
-        if (!inSteamLobby) CreateLobbyDirect();
+        explorationMap = mapName;
         isInExplorationMap = true;
-        SceneMotor.Instance.EnterScene(mapName, InstanceFinder.ServerManager.Host);
+        if (!inSteamLobby) CreateLobbyDirect();
+        else SceneMotor.Instance.EnterScene(mapName, InstanceFinder.ServerManager.Host);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

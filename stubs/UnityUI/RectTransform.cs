@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine (Unity UI module): RectTransform, RectTransformUtility, Canvas, CanvasGroup, RenderMode.
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -12,9 +11,9 @@ namespace UnityEngine
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f);
         Vector2 m_Pivot = new Vector2(0.5f, 0.5f), m_AnchoredPosition, m_SizeDelta = new Vector2(100f, 100f);
 
-        public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Sync(); } }
-        public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Sync(); } }
-        public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Sync(); } }
+        public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
+        public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
+        public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
         // under a plain Transform the anchored position is the local position
         public Vector2 anchoredPosition
         {
@@ -23,10 +22,9 @@ namespace UnityEngine
             {
                 if (parent is RectTransform) m_AnchoredPosition = value;
                 else m_localPosition = new Vector3(value.x, value.y, m_localPosition.z);
-                Sync();
             }
         }
-        public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Sync(); } }
+        public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
 
         public Vector2 offsetMin
         {
@@ -132,12 +130,6 @@ namespace UnityEngine
         {
             get { Canvas root = RootCanvas(); return root != null ? Vector3.one * root.scaleFactor : m_localScale; }
             set => m_localScale = value;
-        }
-
-        void Sync()
-        {
-            Vector2 p = LocalPivot();
-            m_localPosition = new Vector3(p.x, p.y, m_localPosition.z);
         }
     }
 

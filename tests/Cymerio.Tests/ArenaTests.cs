@@ -11,7 +11,7 @@ namespace Cymerio.Tests;
 // The arena (issue 6): a scenario builds its room around the player, shots reach the trainer through
 // ArenaPatches, the visuals tab repaints the standing room, and leaving goes to the box.
 [Collection("game")]
-public class ArenaTests
+public class ArenaTests : IDisposable
 {
     const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
@@ -32,6 +32,14 @@ public class ArenaTests
         Trainer.I.RequestStart(ScenarioId.GroundClicking);
         for (int i = 0; i < 1800 && (!Trainer.Active || Trainer.Countdown); i++) EngineLoop.Frame();
         Assert.True(Trainer.Active, "the scenario did not start");
+    }
+
+    // the next test finds no run going
+    public void Dispose()
+    {
+        if (Shell.IsOpen) Shell.I.Close(false);
+        if (Trainer.I != null && Trainer.I.InArena) Trainer.I.LeaveArena(true);
+        EngineLoop.Frames(2);
     }
 
     [Fact]
@@ -59,9 +67,7 @@ public class ArenaTests
         Weapon gun = Me.GetComponent<PlayerPickup>().sync___get_value_objInHand().GetComponent<Weapon>();
         EngineLoop.Press(KeyCode.Mouse0);
         EngineLoop.Frames(2);
-        Assert.True((int)shots.GetValue(stats) > before, "the shot was not counted, " + typeof(Trainer).GetField("state", All).GetValue(Trainer.I)
-            + ", paused " + Trainer.RunPaused + ", duel " + Duels.DuelSession.Active + ", menu " + Shell.IsOpen + ", pause " + PauseManager.Instance.pause
-            + ", ammo " + gun.sync___get_value_currentAmmo() + ", reloading " + gun.isReloading + ", right " + gun.inRightHand);
+        Assert.True((int)shots.GetValue(stats) > before, "the shot was not counted, paused " + Trainer.RunPaused + ", ammo " + gun.sync___get_value_currentAmmo());
     }
 
     [Fact]
@@ -88,8 +94,6 @@ public class ArenaTests
         EngineLoop.Frames(2);
         Assert.Equal("Grid Light", Cfg.Floor.Texture.Value);
         Assert.Equal("AT_Grid Light", Room.Floor.name);
-        Shell.I.Close(false);
-        EngineLoop.Frames(2);
     }
 
     [Fact]
@@ -102,5 +106,32 @@ public class ArenaTests
         EngineLoop.Frames(3);
         Assert.False(Trainer.Active);
         Assert.True(HomeBox.InBox, "not in the box: " + Me.transform.position);
+    }
+
+    // A new room goes where no collider stands, the rooms already standing included.
+    [Fact]
+    public void FindSpaceKeepsClearOfEveryCollider()
+    {
+        StartScenario();
+        Vector3 half = new Vector3(40f, 8f, 80f);
+        Vector3 site = Arena.FindSpace(half);
+        var spot = new Bounds(site, half * 2f);
+        Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Collider>(), c => c.bounds.Intersects(spot));
+    }
+
+    // End merges the parts into one drawn mesh; what the player walks on stays solid.
+    [Fact]
+    public void MergedPartsStaySolid()
+    {
+        StartScenario();
+        var a = new Arena(Arena.FindSpace(new Vector3(10f, 5f, 10f)), 0, "Untagged");
+        a.Begin();
+        a.Box(new Vector3(-2f, 0f, -2f), new Vector3(2f, 1.5f, 2f));
+        a.Ramp(new Vector3(0f, 0f, 3f), new Vector3(0f, 1.5f, 8f), 2f, 0.5f);
+        a.End(true);
+        Assert.Single(a.Root.GetComponentsInChildren<MeshRenderer>().Where(r => r.enabled));
+        Assert.Equal(1.5f, a.Local(a.Ground(0f, 0f)).y, 3);
+        Assert.InRange(a.Local(a.Ground(0f, 5.5f)).y, 0.7f, 0.8f);
+        a.Destroy();
     }
 }

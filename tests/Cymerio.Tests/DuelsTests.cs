@@ -72,7 +72,11 @@ public class DuelsTests
         Assert.True(UiDriver.Click("smash"));
         EngineLoop.Frames(2);
         Assert.True(Shows("apex (small)"));
-        Assert.True(UiDriver.Click(">"));
+        // the map picker's own ">": the first button after the shown map (the page has more pickers)
+        Transform shown = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().First(t => t.text == "apex (small)").transform;
+        Transform page = shown.parent;
+        Enumerable.Range(shown.GetSiblingIndex(), page.childCount - shown.GetSiblingIndex())
+            .Select(i => page.GetChild(i).GetComponent<Button>()).First(b => b != null).onClick.Invoke();
         EngineLoop.Frames(2);
         Assert.Equal("foundry", Cfg.SmashMap.Value);
         Assert.True(Shows("foundry (medium)"));

@@ -75,8 +75,8 @@ public class MenuTests
     public void MenuKeyCanBeRebound()
     {
         Open();
-        Click("settings", "general");
-        Shell.I.StartRebind(CoreConfig.MenuKey);
+        Click("settings", "general", "menu key");
+        Assert.True(Shows("press a key"));
         EngineLoop.Press(KeyCode.F6);
         EngineLoop.Frames(2);
         Assert.Equal(KeyCode.F6, CoreConfig.MenuKey.Value.MainKey);
@@ -85,7 +85,7 @@ public class MenuTests
         EngineLoop.Press(KeyCode.F6);
         EngineLoop.Frames(2);
         Assert.True(Shell.IsOpen);
-        CoreConfig.MenuKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F7);
+        CoreConfig.MenuKey.Value = new KeyboardShortcut(KeyCode.F7);
     }
 
     [Fact]
@@ -115,11 +115,14 @@ public class MenuTests
     public void AudioPicksStepThroughTheirNames()
     {
         Open();
-        Cfg.HitSound.Value = "default";
+        var picks = new[] { (Cfg.HitSound, "wood knock"), (Cfg.HeadSound, "hollow block"), (Cfg.KillSound, "soft tom") };
+        foreach (var (entry, _) in picks) entry.Value = "default";
         Click("audio", ">");
-        Assert.Equal("wood knock", Cfg.HitSound.Value);
-        Assert.True(Shows("wood knock"));
+        var moved = picks.Where(p => p.Item1.Value != "default").ToList();
+        Assert.Single(moved);
+        Assert.Equal(moved[0].Item2, moved[0].Item1.Value);
+        Assert.True(Shows(moved[0].Item2));
         Click("<");
-        Assert.Equal("default", Cfg.HitSound.Value);
+        Assert.All(picks, p => Assert.Equal("default", p.Item1.Value));
     }
 }

@@ -29,10 +29,19 @@ internal static class TestHost
         EngineLoop.Frames(3);
     }
 
-    // back to the main menu with the menu shut, as a new user finds the game
+    // back to the main menu with nothing running and the menu shut, as a new user finds the game
     public static void Home()
     {
         Start();
+        if (AimTrainer.Trainer.Active) AimTrainer.Trainer.I.LeaveArena(false);
+        if (Duels.DuelSession.Active) Duels.DuelSession.I.LeaveSelf();
+        if (Routes.RouteTrainer.Running) Routes.RouteTrainer.I.Stop();
+        if (!Game.InMainMenu)
+        {
+            HomeBox.Leave();
+            for (int i = 0; i < 600 && !Game.InMainMenu; i++) EngineLoop.Frame();
+            EngineLoop.Wait(20f);   // the mod opens no map within 20 s of the last one
+        }
         if (Shell.IsOpen) Shell.I.Close(false);
         EngineLoop.Frames(2);
     }

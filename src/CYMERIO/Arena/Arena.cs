@@ -64,37 +64,31 @@ namespace Cymerio
 
         // ------------------------------------------------------------ statics
 
-        /// <summary>A spot beside everything the map has colliders for, with room for size.</summary>
-        public static Vector3 FindSpace(Vector3 size)
+        /// <summary>A spot beside everything that has a collider (the map, the box, other rooms), with room for half on each side.</summary>
+        public static Vector3 FindSpace(Vector3 half)
         {
             bool any = false;
             Bounds map = default;
             List<Bounds> all = new List<Bounds>();
             foreach (Collider c in UnityEngine.Object.FindObjectsOfType<Collider>())
             {
-                if (c == null || Mine(c)) continue;
+                if (c == null) continue;
                 Bounds b = c.bounds;
                 all.Add(b);
                 if (!any) { map = b; any = true; }
                 else map.Encapsulate(b);
             }
             if (!any) return new Vector3(0f, 0f, 0f);
-            Vector3 at = new Vector3(map.max.x + size.x + 50f, map.center.y, map.center.z);
+            Vector3 at = new Vector3(map.max.x + half.x + 50f, map.center.y, map.center.z);
             for (int tries = 0; tries < 20; tries++)
             {
-                Bounds want = new Bounds(at, size * 2f);
+                Bounds want = new Bounds(at, half * 2f);
                 bool clear = true;
                 foreach (Bounds b in all) if (b.Intersects(want)) { clear = false; break; }
                 if (clear) break;
-                at.x += size.x * 2f;
+                at.x += half.x * 2f;
             }
             return at;
-        }
-
-        private static bool Mine(Collider c)
-        {
-            foreach (Arena a in live) if (a.owned.Contains(c)) return true;
-            return false;
         }
 
         /// <summary>The layer and tag of what the player stands on, so the game treats the room as ground.</summary>

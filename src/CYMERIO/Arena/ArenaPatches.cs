@@ -11,8 +11,9 @@ namespace Cymerio
     internal static class ArenaPatches
     {
         private static readonly Type T = typeof(ArenaPatches);
-        // Damage dealt inside GiveDamage was already seen there.
-        private static int inDamage;
+        // Damage dealt inside GiveDamage was already seen there (that victim, that frame).
+        private static PlayerHealth inDamage;
+        private static int damageFrame = -1;
 
         public static void Apply()
         {
@@ -54,7 +55,8 @@ namespace Cymerio
         // Smash turns hits into knockback; the match's host keeps the score; otherwise the game's damage stands.
         private static bool DamagePrefix(Weapon __instance, float __0, PlayerHealth __1, string __2)
         {
-            inDamage++;
+            inDamage = __1;
+            damageFrame = Time.frameCount;
             if (Trainer.Active && !Trainer.I.Hurts(__1)) return false;
             DuelSession d = DuelSession.I;
             if (d == null) return true;
@@ -65,12 +67,12 @@ namespace Cymerio
 
         private static void DamagePostfix()
         {
-            inDamage--;
+            inDamage = null;
         }
 
         private static bool RemoveHealthPrefix(PlayerHealth __instance, float __0)
         {
-            if (inDamage > 0 || DuelSession.I == null) return true;
+            if ((__instance == inDamage && Time.frameCount == damageFrame) || DuelSession.I == null) return true;
             return DuelSession.I.HostRemoveHealth(__instance, __0);
         }
 

@@ -190,7 +190,14 @@ namespace UnityEngine
 
     public partial class Transform
     {
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                Matrix4x4 own = Matrix4x4.TRS(localPosition, localRotation, localScale);
+                return m_parent != null ? m_parent.localToWorldMatrix * own : own;
+            }
+        }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
     }
 
