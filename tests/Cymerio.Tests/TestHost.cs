@@ -25,9 +25,19 @@ internal static class TestHost
         Directory.CreateDirectory(ConfigDir);
         Environment.SetEnvironmentVariable("BEPINEX_CONFIG", ConfigDir);
         GameStandIn.Boot();
-        Chainloader.LoadPlugins(typeof(Plugin).Assembly);
-        EngineLoop.Frames(3);
+        TextWriter was = Console.Out, log = new StringWriter();
+        Console.SetOut(log);
+        try
+        {
+            Chainloader.LoadPlugins(typeof(Plugin).Assembly);
+            EngineLoop.Frames(3);
+        }
+        finally { Console.SetOut(was); }
+        StartLog = log.ToString();
     }
+
+    // what the plug-in logged while it loaded and ran its first frames
+    public static string StartLog { get; private set; }
 
     // back to the main menu with nothing running and the menu shut, as a new user finds the game
     public static void Home()
