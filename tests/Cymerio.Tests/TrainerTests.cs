@@ -137,10 +137,7 @@ public class TrainerTests
             if (b == null) return false;
             float side = Mathf.Sign(Room.Local(b.T.position).x);
             if (Mathf.Abs(Room.Local(Me.transform.position).x - side * 9f) > 1f) Gear.Teleport(Me, Room.World(new Vector3(side * 9f, 0f, 6f)), 0f);
-            bool ok = AimAtBot(true);
-            if (ok && Time.frameCount % 3 == 0) { var cam = Me.playerCamera.transform; Console.WriteLine("DBG2 f" + Time.frameCount + " hits " + Stat("Hits") + " shots " + Stat("Shots") + " kills " + Stat("Kills") + " ammo " + Me.GetComponent<PlayerPickup>().sync___get_value_objInHand().GetComponent<Weapon>().sync___get_value_currentAmmo() + " cam " + Room.Local(cam.position) + " fw " + cam.forward + " hits " + string.Join(";", Physics.RaycastAll(cam.position, cam.forward, 600f, -1, QueryTriggerInteraction.Collide).OrderBy(h => h.distance).Select(h => h.collider.name + "@" + h.distance.ToString("0.0") + " L" + h.collider.gameObject.layer + " " + h.collider.transform.root.name))); }
-            if (Time.frameCount % 30 == 0) Console.WriteLine("DBG bot " + Room.Local(b.T.position) + " me " + Room.Local(Me.transform.position) + " aim " + ok + " unseen " + (b.Unseen != null) + " frozen " + b.Frozen + " shots " + Stat("Shots") + " gun " + string.Join("/", new[]{Me.GetComponent<PlayerPickup>().sync___get_value_objInHand()}.Where(g => g != null).Select(g => g.GetComponent<Weapon>()).Select(w => w.name + " ammo " + w.sync___get_value_currentAmmo() + " rel " + w.isReloading + " clicked " + w.isClicked)));
-            return ok;
+            return AimAtBot(true);
         });
         float shots = Stat("Shots"), hits = Stat("Hits"), kills = Stat("Kills"), heads = Stat("HeadHits");
         // one hit kills here, so every hit is a kill and every head hit a head kill
@@ -149,7 +146,7 @@ public class TrainerTests
         Trainer.I.LeaveArena(true);
     }
 
-    // Clear: a hundred a kill with a quarter at most taken for misses; heads count as any hit.
+    // Clear: a hundred a kill with a quarter at most taken for misses.
     [Fact]
     public void ClearScoresAHundredAKillWithASmallAccuracyPenalty()
     {

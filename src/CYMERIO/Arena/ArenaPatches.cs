@@ -32,6 +32,9 @@ namespace Cymerio
             foreach (MethodInfo m in Patcher.Find((t, m) => typeof(Weapon).IsAssignableFrom(t)
                 && m.Name == "KillServer" && Patcher.Takes(m, typeof(PlayerHealth))))
                 Patcher.Patch(m, T, nameof(ShooterKillPrefix));
+            foreach (MethodInfo m in Patcher.Find((t, m) => t == typeof(PlayerHealth)
+                && m.Name.StartsWith("RpcLogic___ExplodeForAll", StringComparison.Ordinal)))
+                Patcher.Patch(m, T, nameof(ExplodePrefix));
             Patcher.Pre(typeof(PredictedProjectile), "Update", T, nameof(ProjectilePrefix));
             Patcher.Post(typeof(PredictedProjectile), "Start", T, nameof(ProjectileStartPostfix));
             Patcher.Pre(typeof(FirstPersonController), "HandleZoom", typeof(DuelSession), nameof(DuelSession.ZoomPrefix));
@@ -89,6 +92,12 @@ namespace Cymerio
         private static bool ShooterKillPrefix(Weapon __instance, PlayerHealth __0)
         {
             return DuelSession.I == null || DuelSession.I.ShooterKill(__instance, __0);
+        }
+
+        // A match member's body is spared the game's death: the match respawns it.
+        private static bool ExplodePrefix(PlayerHealth __instance)
+        {
+            return DuelSession.I == null || !DuelSession.I.Spare(__instance);
         }
 
         // The impact of our own gun plays; in vamp the others' impacts are muted.

@@ -34,7 +34,6 @@ namespace Cymerio
                 box.Room(Half, Half, Half, High);
                 box.Box(new Vector3(-Half - 1f, High, -Half - 1f), new Vector3(Half + 1f, High + 1f, Half + 1f));
                 box.End(true);
-                box.Roofed = true;
                 box.ApplyLook();
             }
             Gear.Teleport(p, box.World(new Vector3(0f, 0.05f, 0f)), 0f);
