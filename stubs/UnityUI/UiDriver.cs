@@ -18,34 +18,58 @@ namespace UnityEngine.UI
             if (go != null && !(go.transform is RectTransform)) go.AddComponent<RectTransform>();
         }
 
-        // every active, visible text: root canvases by sorting order, each walked depth first
-        static IEnumerable<TMP_Text> Texts()
+        // every active, visible graphic: root canvases by sorting order, each walked depth first (the drawing order);
+        // a ray passes a canvas group that doesn't block rays, the eye one that is faded out
+        static IEnumerable<T> Visible<T>(bool rays) where T : Graphic
         {
             var roots = Object.FindObjectsOfType<Canvas>().Where(c => c.isRootCanvas).OrderBy(c => c.sortingOrder).ToList();
             foreach (Canvas c in roots)
-                foreach (TMP_Text t in Walk(c.transform))
-                    yield return t;
+                foreach (T g in Walk<T>(c.transform, rays))
+                    yield return g;
         }
 
-        static IEnumerable<TMP_Text> Walk(Transform at)
+        static IEnumerable<T> Walk<T>(Transform at, bool rays) where T : Graphic
         {
             GameObject go = at.gameObject;
             if (!go.activeInHierarchy || Engine.Doomed(go)) yield break;   // a destroyed object is gone before the frame is drawn
             Canvas canvas = go.GetComponent<Canvas>();
             if (canvas != null && !canvas.enabled) yield break;
             CanvasGroup group = go.GetComponent<CanvasGroup>();
-            if (group != null && group.enabled && group.alpha <= 0f) yield break;
-            foreach (TMP_Text t in go.GetComponents<TMP_Text>())
-                if (t.enabled && !Engine.Doomed(t) && t.color.a > 0f && t.Shown.Trim().Length > 0) yield return t;
+            if (group != null && group.enabled && (rays ? !group.blocksRaycasts : group.alpha <= 0f)) yield break;
+            foreach (T g in go.GetComponents<T>())
+                if (g.enabled && !Engine.Doomed(g)) yield return g;
             for (int i = 0; i < at.childCount; i++)
-                foreach (TMP_Text t in Walk(at.GetChild(i)))
-                    yield return t;
+                foreach (T g in Walk<T>(at.GetChild(i), rays))
+                    yield return g;
         }
+
+        static IEnumerable<TMP_Text> Texts() => Visible<TMP_Text>(false).Where(t => t.color.a > 0f && t.Shown.Trim().Length > 0);
 
         public static List<string> Screen() => Texts().Select(t => t.Shown).ToList();
 
         // runs of spaces and line breaks count as one space
         static string Plain(string s) => Regex.Replace(s, "\\s+", " ").Trim();
+
+        static Vector2 Centre(RectTransform rt) => rt != null ? rt.ToScreen(rt.rect.center) : Vector2.zero;
+
+        static bool Takes(GameObject go) => ExecuteEvents.GetEventHandler<IPointerClickHandler>(go) != null || ExecuteEvents.GetEventHandler<IPointerDownHandler>(go) != null;
+
+        // what a click on the text reaches: its own parents' handler, else the top-most raycast target under its centre
+        static GameObject Target(TMP_Text t)
+        {
+            if (Takes(t.gameObject)) return t.gameObject;
+            Vector2 at = Centre(t.rectTransform);
+            Graphic top = Visible<Graphic>(true).LastOrDefault(g => g.raycastTarget && Holds(g.rectTransform, at));
+            return top != null && Takes(top.gameObject) ? top.gameObject : null;
+        }
+
+        static bool Holds(RectTransform rt, Vector2 screen)
+        {
+            if (rt == null) return false;
+            Rect r = rt.rect;
+            Vector2 p = rt.FromScreen(screen);
+            return p.x >= r.xMin && p.x <= r.xMax && p.y >= r.yMin && p.y <= r.yMax;
+        }
 
         // the top-most drawn (last in order) match that something takes a click for wins, as Unity's raycaster picks the top graphic
         public static bool Click(string text)
@@ -53,18 +77,19 @@ namespace UnityEngine.UI
             string want = Plain(text ?? "");
             var found = Texts().Where(t => string.Equals(Plain(t.Shown), want, StringComparison.OrdinalIgnoreCase)).ToList();
             if (found.Count == 0) return false;
-            TMP_Text pick = found.LastOrDefault(t => ExecuteEvents.GetEventHandler<IPointerClickHandler>(t.gameObject) != null
-                || ExecuteEvents.GetEventHandler<IPointerDownHandler>(t.gameObject) != null) ?? found[found.Count - 1];
-            Press(pick.gameObject);
+            for (int i = found.Count - 1; i >= 0; i--)
+            {
+                GameObject hit = Target(found[i]);
+                if (hit != null) { Press(hit, Centre(found[i].rectTransform)); return true; }
+            }
+            Press(found[found.Count - 1].gameObject, Centre(found[found.Count - 1].rectTransform));
             return true;
         }
 
         // what the input module does for a left click on the object: enter, down (moving the selection), click
-        static void Press(GameObject hit)
+        static void Press(GameObject hit, Vector2 at)
         {
             EventSystem es = EventSystem.current;
-            var rt = hit.transform as RectTransform;
-            Vector2 at = rt != null ? rt.ToScreen(rt.rect.center) : Vector2.zero;
             EngineLoop.MousePos = at;
             var e = new PointerEventData(es) { button = PointerEventData.InputButton.Left, clickCount = 1, position = at };
 

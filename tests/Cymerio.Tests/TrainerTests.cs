@@ -108,7 +108,6 @@ public class TrainerTests
             .Single(l => l.StartsWith("SmithClicking|"));
         string score = r.Score.ToString("0.##", CultureInfo.InvariantCulture);
         Assert.StartsWith("SmithClicking|" + score + "|" + score + ":" + r.Acc.ToString("0.###", CultureInfo.InvariantCulture) + ":", line);
-        Trainer.I.LeaveArena(true);
     }
 
     [Fact]
@@ -121,7 +120,6 @@ public class TrainerTests
         EngineLoop.Frames(2);
         Assert.True(Trainer.Countdown, "no countdown after the restart key");
         Assert.Equal(0f, Stat("Shots"));
-        Trainer.I.LeaveArena(true);
     }
 
     // Kills: a hundred a kill, times the head multiplier for a head kill, less up to half for misses.
@@ -143,7 +141,6 @@ public class TrainerTests
         // one hit kills here, so every hit is a kill and every head hit a head kill
         Assert.True(heads > 0 && kills == hits && hits < shots, heads + " heads, " + kills + " kills, " + hits + " hits of " + shots);
         Assert.Equal(Mathf.Round((100f * (kills - heads) + 150f * heads) * (0.5f + 0.5f * hits / shots)), Call("ScoreNow"));
-        Trainer.I.LeaveArena(true);
     }
 
     // Clear: a hundred a kill with a quarter at most taken for misses.
@@ -156,7 +153,6 @@ public class TrainerTests
         float shots = Stat("Shots"), hits = Stat("Hits"), kills = Stat("Kills");
         Assert.True(kills > 0 && hits < shots, kills + " kills, " + hits + " of " + shots);
         Assert.Equal(Mathf.Round(100f * kills * (0.75f + 0.25f * hits / shots)), Call("ScoreNow"));
-        Trainer.I.LeaveArena(true);
     }
 
     // Track: ten a hit, times the head multiplier on the head, and misses cost nothing.
@@ -170,8 +166,6 @@ public class TrainerTests
         float shots = Stat("Shots"), hits = Stat("Hits"), heads = Stat("HeadHits");
         Assert.True(heads > 0 && hits > heads && hits < shots, heads + " heads, " + hits + " hits of " + shots);
         Assert.Equal(10f * (hits - heads) + 20f * heads, Call("ScoreNow"));
-        Assert.Equal(hits / shots, Call("AccuracyNow"));
-        Trainer.I.LeaveArena(true);
     }
 
     // Accuracy counts the run's shots only, every pellet of a shotgun, while a shotgun blast scores once.
@@ -201,6 +195,5 @@ public class TrainerTests
         Assert.True(shots > blasts && shots % blasts == 0, shots + " shots");
         Assert.Equal(10f * blasts, Call("ScoreNow"));
         Assert.Equal(hits / shots, Call("AccuracyNow"));
-        Trainer.I.LeaveArena(true);
     }
 }

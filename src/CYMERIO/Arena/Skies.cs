@@ -7,12 +7,8 @@ namespace Cymerio
     /// <summary>The arena's sky, a flat colour behind everything; what the map had is put back on leaving.</summary>
     internal static class Skies
     {
-        private static readonly string[] names = { "clear day", "dusk", "overcast", "night", "blackout" };
-        private static readonly Color[] colors =
-        {
-            new Color(0.55f, 0.72f, 0.92f), new Color(0.85f, 0.55f, 0.42f), new Color(0.6f, 0.62f, 0.65f),
-            new Color(0.05f, 0.07f, 0.14f), Color.black,
-        };
+        private static readonly string[] names = { "clear day", "blackout" };
+        private static readonly Color[] colors = { new Color(0.55f, 0.72f, 0.92f), Color.black };
 
         private static bool saved;
         private static Camera cam;

@@ -22,8 +22,8 @@ namespace UnityEngine
 
     public sealed class WaitForSeconds : YieldInstruction
     {
-        internal float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
+        internal float m_Seconds;   // Unity's name: the mod finds it by name
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
@@ -102,7 +102,7 @@ namespace UnityEngine
                 {
                     case WaitForSeconds w:
                         c.kind = 1;
-                        c.until = Time.timeAsDouble + w.seconds;
+                        c.until = Time.timeAsDouble + w.m_Seconds;
                         return;
                     case WaitForEndOfFrame _:
                         c.kind = 2;
