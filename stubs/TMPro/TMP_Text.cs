@@ -189,7 +189,7 @@ namespace TMPro
             => Measure(text, width - margin.x - margin.z) + new Vector2(margin.x + margin.z, margin.y + margin.w);
 
         // the box the text takes inside its rect, placed by the alignment
-        Rect Block()
+        internal Rect Block()
         {
             Rect r = rectTransform != null ? rectTransform.rect : new Rect(0f, 0f, 0f, 0f);
             r = new Rect(r.xMin + margin.x, r.yMin + margin.w, r.width - margin.x - margin.z, r.height - margin.y - margin.w);

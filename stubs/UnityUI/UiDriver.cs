@@ -50,15 +50,16 @@ namespace UnityEngine.UI
         // runs of spaces and line breaks count as one space
         static string Plain(string s) => Regex.Replace(s, "\\s+", " ").Trim();
 
-        static Vector2 Centre(RectTransform rt) => rt != null ? rt.ToScreen(rt.rect.center) : Vector2.zero;
+        // where the text's glyphs are drawn, their middle on the screen
+        static Vector2 Centre(TMP_Text t) => t.rectTransform != null ? t.rectTransform.ToScreen(t.Block().center) : Vector2.zero;
 
         static bool Takes(GameObject go) => ExecuteEvents.GetEventHandler<IPointerClickHandler>(go) != null || ExecuteEvents.GetEventHandler<IPointerDownHandler>(go) != null;
 
-        // what a click on the text reaches: its own parents' handler, else the top-most raycast target under its centre
+        // what a click on the text reaches: its own parents' handler, else the top-most raycast target under its drawn middle
         static GameObject Target(TMP_Text t)
         {
             if (Takes(t.gameObject)) return t.gameObject;
-            Vector2 at = Centre(t.rectTransform);
+            Vector2 at = Centre(t);
             Graphic top = Visible<Graphic>(true).LastOrDefault(g => g.raycastTarget && Holds(g.rectTransform, at));
             return top != null && Takes(top.gameObject) ? top.gameObject : null;
         }
@@ -80,9 +81,9 @@ namespace UnityEngine.UI
             for (int i = found.Count - 1; i >= 0; i--)
             {
                 GameObject hit = Target(found[i]);
-                if (hit != null) { Press(hit, Centre(found[i].rectTransform)); return true; }
+                if (hit != null) { Press(hit, Centre(found[i])); return true; }
             }
-            Press(found[found.Count - 1].gameObject, Centre(found[found.Count - 1].rectTransform));
+            Press(found[found.Count - 1].gameObject, Centre(found[found.Count - 1]));
             return true;
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (Unity engine): Collider, BoxCollider, SphereCollider, CapsuleCollider, MeshCollider (by its mesh's bounds), CharacterController, CollisionFlags.
+// Stand-in for UnityEngine (Unity engine): Collider, BoxCollider, SphereCollider, CapsuleCollider, MeshCollider (by its mesh's triangles), CharacterController, CollisionFlags.
 using System;
 using System.Collections.Generic;
 
@@ -84,18 +84,25 @@ namespace UnityEngine
         }
     }
 
-    // a mesh collider stands as the box of its mesh's bounds
+    // a mesh collider, convex or not, stands as its mesh's triangles, placed anew when the mesh or the place changes
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
         public bool convex;
+        private Tris tris;
+        private (Mesh, int, Vector3, Quaternion, Vector3) placed;
 
         internal override bool ShapeAt(Vector3 pos, Quaternion rot, out Solid s)
         {
             s = default;
             if (sharedMesh == null) return false;
-            Bounds b = sharedMesh.bounds;
-            s = Solid.Cube(Place(b.center, pos, rot), rot, Vector3.Scale(b.extents, transform.lossyScale));
+            var now = (sharedMesh, sharedMesh.version, pos, rot, transform.lossyScale);
+            if (tris == null || !now.Equals(placed))
+            {
+                tris = new Tris(sharedMesh.Verts, sharedMesh.Subs, Matrix4x4.TRS(pos, rot, transform.lossyScale));
+                placed = now;
+            }
+            s = Solid.Mesh(tris);
             return true;
         }
     }

@@ -12,6 +12,10 @@ namespace UnityEngine
         private Vector2[] uvs = new Vector2[0];
         private readonly List<int[]> subs = new List<int[]> { new int[0] };
         private Bounds box;
+        // bumped by every change of shape, so that mesh colliders know to place their triangles anew
+        internal int version;
+        internal Vector3[] Verts => verts;
+        internal List<int[]> Subs => subs;
 
         public IndexFormat indexFormat { get; set; }
         public bool isReadable => true;
@@ -23,6 +27,7 @@ namespace UnityEngine
             set
             {
                 verts = (Vector3[])value.Clone();
+                version++;
                 RecalculateBounds();
             }
         }
@@ -34,6 +39,7 @@ namespace UnityEngine
             get => subs.Count;
             set
             {
+                version++;
                 while (subs.Count < value) subs.Add(new int[0]);
                 if (value >= 1 && subs.Count > value) subs.RemoveRange(value, subs.Count - value);
             }
@@ -52,6 +58,7 @@ namespace UnityEngine
             {
                 subs.Clear();
                 subs.Add(Checked(value));
+                version++;
             }
         }
 
@@ -59,6 +66,7 @@ namespace UnityEngine
         {
             if (submesh >= subs.Count) subMeshCount = submesh + 1;
             subs[submesh] = Checked(triangles);
+            version++;
         }
 
         public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
@@ -135,6 +143,7 @@ namespace UnityEngine
             }
             else subs.AddRange(parts);
             if (subs.Count == 0) subs.Add(new int[0]);
+            version++;
             RecalculateNormals();
             RecalculateBounds();
         }

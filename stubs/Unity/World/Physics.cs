@@ -51,12 +51,12 @@ namespace UnityEngine
             foreach (Collider c in Live(mask, q))
             {
                 if (!c.Shape(out Solid s) || !s.Aabb().Intersects(reach)) continue;
-                if (r == 0f)
+                if (r == 0f && s.M == null)
                 {
                     s.Closest(o, out float inside);
                     if (inside <= 0f) continue;
                 }
-                if (!s.Cast(o, dir, r, out float t, out Vector3 n) || t > max) continue;
+                if (!s.Cast(o, dir, r, max, out float t, out Vector3 n) || t > max) continue;
                 Vector3 at = o + dir * t;
                 hits.Add(new RaycastHit { m_Collider = c, distance = t, normal = n, point = t == 0f && r > 0f ? Vector3.zero : at - n * r });
             }
@@ -129,7 +129,7 @@ namespace UnityEngine
                 for (int i = 0; i <= steps; i++)
                 {
                     Vector3 o = Vector3.Lerp(p1, p2, i / (float)steps);
-                    if (!s.Cast(o, dir, r, out float t, out Vector3 n) || t > max) continue;
+                    if (!s.Cast(o, dir, r, max, out float t, out Vector3 n) || t > max) continue;
                     // for a moving controller a touch that the motion leaves is no hit
                     if (skip != null && t == 0f && Vector3.Dot(dir, n) >= -1e-5f) continue;
                     if (best.TryGetValue(c, out RaycastHit had) && had.distance <= t) continue;
@@ -152,7 +152,7 @@ namespace UnityEngine
             var found = new List<Collider>();
             Bounds reach = Reach(point0, point1, radius);
             foreach (Collider c in Live(layerMask, queryTriggerInteraction))
-                if (c.Shape(out Solid s) && s.Aabb().Intersects(reach) && s.SegmentDistance(point0, point1, out _) <= radius) found.Add(c);
+                if (c.Shape(out Solid s) && s.Aabb().Intersects(reach) && s.SegmentDistance(point0, point1, out _, radius) <= radius) found.Add(c);
             return Fill(found, results);
         }
 
@@ -165,14 +165,16 @@ namespace UnityEngine
             distance = 0f;
             if (colliderA == null || colliderB == null || !colliderA.ShapeAt(positionA, rotationA, out Solid a)
                 || !colliderB.ShapeAt(positionB, rotationB, out Solid b)) return false;
-            if (a.Box && !b.Box)
+            bool aPill = !a.Box && a.M == null, bPill = !b.Box && b.M == null;
+            if (!aPill && bPill)
             {
                 // the other way round, then turned back
                 if (!a.PushOut(b.A, b.B, b.Rad, out Vector3 d, out distance)) return false;
                 direction = -d;
                 return true;
             }
-            // two boxes: the first stands as the largest ball inside it
+            // no capsule on either side: a box stands as the largest ball inside it, a mesh as nothing
+            if (a.M != null) return false;
             if (a.Box) a = Solid.Pill(a.C, a.C, Math.Min(a.H.x, Math.Min(a.H.y, a.H.z)));
             return b.PushOut(a.A, a.B, a.Rad, out direction, out distance);
         }
