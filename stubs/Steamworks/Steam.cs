@@ -140,7 +140,11 @@ namespace Steamworks
 
         public static bool HasFriend(CSteamID steamIDFriend, EFriendFlags iFriendFlags) => false;
 
-        public static string GetPlayerNickname(CSteamID steamIDPlayer) => null;
+        // Host side (tests): the nicknames the local user gave other players.
+        public static readonly Dictionary<ulong, string> Nicknames = new Dictionary<ulong, string>();
+
+        public static string GetPlayerNickname(CSteamID steamIDPlayer) =>
+            Nicknames.TryGetValue(steamIDPlayer.m_SteamID, out string nick) ? nick : null;
 
         // No avatars: 0 is "not loaded".
         public static int GetLargeFriendAvatar(CSteamID steamIDFriend) => 0;
