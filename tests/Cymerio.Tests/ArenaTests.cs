@@ -74,24 +74,12 @@ public class ArenaTests : IDisposable
     public void VisualsRepaintTheStandingRoom()
     {
         StartScenario();
-        EngineLoop.Press(KeyCode.F7);
-        EngineLoop.Frames(2);
-        Assert.True(UiDriver.Click("visuals"));
-        EngineLoop.Frames(2);
-        Assert.True(UiDriver.Click("sky"));
-        EngineLoop.Frames(2);
-        Assert.True(UiDriver.Click("blackout"));
-        EngineLoop.Frames(2);
+        TestHost.Menu("visuals", "sky", "blackout");
         Assert.Equal(Color.black, Me.playerCamera.backgroundColor);
 
         string was = Room.Floor.name;
         Cfg.Floor.Texture.Value = "Grid Dark";
-        Assert.True(UiDriver.Click("visuals"));
-        EngineLoop.Frames(2);
-        Assert.True(UiDriver.Click("floor"));
-        EngineLoop.Frames(2);
-        Assert.True(UiDriver.Click(">"));
-        EngineLoop.Frames(2);
+        TestHost.Click("visuals", "floor", ">");
         Assert.Equal("Grid Light", Cfg.Floor.Texture.Value);
         Assert.Equal("AT_Grid Light", Room.Floor.name);
     }
@@ -100,10 +88,8 @@ public class ArenaTests : IDisposable
     public void LeavingGoesToTheBox()
     {
         StartScenario();
-        EngineLoop.Press(KeyCode.F7);
-        EngineLoop.Frames(2);
-        Assert.True(UiDriver.Click("leave"));
-        EngineLoop.Frames(3);
+        TestHost.Menu("leave");
+        EngineLoop.Frame();
         Assert.False(Trainer.Active);
         Assert.True(HomeBox.InBox, "not in the box: " + Me.transform.position);
     }

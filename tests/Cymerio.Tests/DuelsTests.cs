@@ -27,12 +27,7 @@ public class DuelsTests
     static void OpenMultiplayer()
     {
         TestHost.Home();
-        EngineLoop.Press(KeyCode.F7);
-        EngineLoop.Frames(2);
-        Assert.True(UiDriver.Click("play"));
-        EngineLoop.Frames(2);
-        Assert.True(UiDriver.Click("multiplayer"));
-        EngineLoop.Frames(2);
+        TestHost.Menu("play", "multiplayer");
     }
 
     // A host alone starts the vamp playground from its page and waits for the countdown.
@@ -40,8 +35,7 @@ public class DuelsTests
     {
         if (DuelSession.Active) Duel.LeaveSelf();
         OpenMultiplayer();
-        Assert.True(UiDriver.Click("vamp playground"));
-        EngineLoop.Frames(2);
+        TestHost.Click("vamp playground");
         Assert.True(UiDriver.Click("start"));
         for (int i = 0; i < 1200 && !DuelSession.Active; i++) EngineLoop.Frame();
         Assert.True(DuelSession.Active, "the match did not start");
@@ -69,8 +63,7 @@ public class DuelsTests
     {
         OpenMultiplayer();
         Cfg.SmashMap.Value = "apex";
-        Assert.True(UiDriver.Click("smash"));
-        EngineLoop.Frames(2);
+        TestHost.Click("smash");
         Assert.True(Shows("apex (small)"));
         // the map picker's own ">": the first button after the shown map (the page has more pickers)
         Transform shown = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().First(t => t.text == "apex (small)").transform;
@@ -110,10 +103,7 @@ public class DuelsTests
         me.RemoveHealth(999f);                             // the game's own damage, hooked by the mod
         Assert.Equal(1, Duel.LineOf(Net.Me).Deaths);
         Assert.True(me.sync___get_value_health() > 0f);     // the session took the kill over: back to full
-        EngineLoop.Press(KeyCode.F7);                      // the menu opens on the match's page
-        EngineLoop.Frames(2);
-        Assert.True(UiDriver.Click("end"));
-        EngineLoop.Frames(2);
+        TestHost.Menu("end");                              // the menu opens on the match's page
         Assert.False(DuelSession.Active);
         Assert.True(HomeBox.InBox);
     }

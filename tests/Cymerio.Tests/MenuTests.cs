@@ -26,15 +26,6 @@ public class MenuTests
         Assert.True(Shell.IsOpen);
     }
 
-    static void Click(params string[] path)
-    {
-        foreach (string p in path)
-        {
-            Assert.True(UiDriver.Click(p), "nothing to click: " + p);
-            EngineLoop.Frames(2);
-        }
-    }
-
     [Fact]
     public void MenuKeyShowsTheTabs()
     {
@@ -46,11 +37,11 @@ public class MenuTests
     public void EachSettingsPageOpens()
     {
         Open();
-        Click("settings", "general");
+        TestHost.Click("settings", "general");
         Assert.True(Shows("menu key"));
         foreach (var page in new[] { ("aim trainer", "stats hud"), ("route trainer", "timer"), ("multiplayer", "weapon keys") })
         {
-            Click("settings", page.Item1);
+            TestHost.Click("settings", page.Item1);
             Assert.True(UiDriver.Screen().Any(t => t.Contains(page.Item2, StringComparison.OrdinalIgnoreCase)), page.Item1);
         }
     }
@@ -61,7 +52,7 @@ public class MenuTests
     {
         Open();
         RouteTrainer.TimerHud.Value = true;
-        Click("settings", "route trainer", "timer");
+        TestHost.Click("settings", "route trainer", "timer");
         Assert.False(RouteTrainer.TimerHud.Value);
         EngineLoop.Quit();
         string file = Path.Combine(TestHost.ConfigDir, "brarafen.straftat.cymerio.cfg");
@@ -75,7 +66,7 @@ public class MenuTests
     public void MenuKeyCanBeRebound()
     {
         Open();
-        Click("settings", "general", "menu key");
+        TestHost.Click("settings", "general", "menu key");
         Assert.True(Shows("press a key"));
         EngineLoop.Press(KeyCode.F6);
         EngineLoop.Frames(2);
@@ -92,7 +83,7 @@ public class MenuTests
     public void SearchFindsAScenarioByAWord()
     {
         Open();
-        Click("settings", "search");
+        TestHost.Click("settings", "search");
         // typed one key a frame; the nonsense goes on the end of the word
         foreach (var (word, answer) in new[] { ("strafes", "silenzzio ground strafes"), ("qqxq", "nothing matches that") })
         {
@@ -117,12 +108,12 @@ public class MenuTests
         Open();
         var picks = new[] { (Cfg.HitSound, "wood knock"), (Cfg.HeadSound, "hollow block"), (Cfg.KillSound, "soft tom") };
         foreach (var (entry, _) in picks) entry.Value = "default";
-        Click("audio", ">");
+        TestHost.Click("audio", ">");
         var moved = picks.Where(p => p.Item1.Value != "default").ToList();
         Assert.Single(moved);
         Assert.Equal(moved[0].Item2, moved[0].Item1.Value);
         Assert.True(Shows(moved[0].Item2));
-        Click("<");
+        TestHost.Click("<");
         Assert.All(picks, p => Assert.Equal("default", p.Item1.Value));
     }
 }

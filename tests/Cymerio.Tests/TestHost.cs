@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using BepInEx.Bootstrap;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -34,6 +35,24 @@ internal static class TestHost
         }
         finally { Console.SetOut(was); }
         StartLog = log.ToString();
+    }
+
+    // the menu key, then each text clicked in turn
+    public static void Menu(params string[] path)
+    {
+        EngineLoop.Press(CoreConfig.MenuKey.Value.MainKey);
+        EngineLoop.Frames(2);
+        Click(path);
+    }
+
+    // each text clicked in turn, a couple of frames apart, as a player does
+    public static void Click(params string[] path)
+    {
+        foreach (string p in path)
+        {
+            Assert.True(UiDriver.Click(p), "nothing to click: " + p);
+            EngineLoop.Frames(2);
+        }
     }
 
     // what the plug-in logged while it loaded and ran its first frames

@@ -84,13 +84,7 @@ public class TrainerTests
     {
         TestHost.Home();
         Cfg.Countdown.Value = 3;
-        EngineLoop.Press(KeyCode.F7);
-        EngineLoop.Frames(2);
-        foreach (string label in new[] { "play", "aim trainer", "smith ground strafes", "play" })
-        {
-            Assert.True(UiDriver.Click(label), label);
-            EngineLoop.Frames(2);
-        }
+        TestHost.Menu("play", "aim trainer", "smith ground strafes", "play");
         for (int i = 0; i < 1800 && !Trainer.Active; i++) EngineLoop.Frame();
         Assert.Equal(ScenarioId.SmithClicking, Trainer.I.Current);
         Assert.Contains(Bots, b => !b.Dead);
