@@ -33,6 +33,25 @@ public class MenuTests
         foreach (string tab in new[] { "play", "visuals", "audio", "settings" }) Assert.True(Shows(tab), tab);
     }
 
+    // Dragging the window's top bar moves it, and where it was let go is kept in Menu/Window.
+    [Fact]
+    public void WindowDragIsSavedAndReopensThere()
+    {
+        Open();
+        WindowDrag bar = UnityEngine.Object.FindObjectOfType<WindowDrag>();
+        Vector2 was = bar.Window.anchoredPosition;
+        var e = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { delta = new Vector2(40f, -20f) };
+        bar.OnPointerDown(e);
+        bar.OnBeginDrag(e);
+        bar.OnDrag(e);
+        bar.OnEndDrag(e);
+        Assert.Equal(was + new Vector2(40f, -20f), bar.Window.anchoredPosition);
+        Assert.NotEqual("0,0", CoreConfig.MenuSpot.Value);
+        Shell.I.Close(true);
+        Open();
+        Assert.Equal(was + new Vector2(40f, -20f), UnityEngine.Object.FindObjectOfType<WindowDrag>().Window.anchoredPosition);
+    }
+
     [Fact]
     public void EachSettingsPageOpens()
     {
