@@ -69,11 +69,7 @@ namespace Cymerio.AimTrainer
         public static void Body(bool soft) { if (!GameSound(0)) Play(Made(0), soft ? 0.5f : 1f); }
 
         // A kill the game never sees: the pick, or the game's own kill clip.
-        public static void KillUnseen()
-        {
-            if (GameSound(2)) PlayGameClip(GameClip(2));
-            else Play(Made(2), 1f);
-        }
+        public static void KillUnseen() => Preview(2);
 
         public static void PlayGameClip(AudioClip clip) => Play(clip, 1f);
 

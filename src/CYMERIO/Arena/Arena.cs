@@ -375,8 +375,7 @@ namespace Cymerio
             m.SetTriangles(sides.ToArray(), 1);
             m.RecalculateNormals();
             m.RecalculateBounds();
-            MeshRenderer r = Shaped("ST_Column", m, true);
-            return r;
+            return Shaped("ST_Column", m, true);
         }
 
         /// <summary>The triangle a, b, c pushed out along extrude, drawn with one material.</summary>
