@@ -182,6 +182,10 @@ public class DuelsTests
         Assert.Equal(1, Duel.LineOf(Net.Me).Kills);
         Call("Frag", Net.Me, 0UL, false);                  // a fall gives the round to the other player
         Assert.Equal(1, Duel.LineOf(Other).Kills);
+        EngineLoop.Wait(Duel.CountdownLeft + 2f);        // the next round's stage holds the player up
+        Assert.True(Physics.Raycast(GameStandIn.Local.transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 2f));
+        Assert.True(Get<Arena>("arena").Owns(hit.collider));
+        Assert.Equal(1, Duel.LineOf(Net.Me).Deaths);
         Call("Frag", Other, Net.Me, false);
         Assert.True(Duel.Over);
         Duel.LeaveSelf();

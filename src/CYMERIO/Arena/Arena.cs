@@ -130,7 +130,7 @@ namespace Cymerio
         /// <summary>Clears the last build; what others hung on the root stays.</summary>
         public void Begin()
         {
-            if (Root == null) MakeRoot();
+            if (Root == null) MakeRoot(); else Root.SetActive(true);
             foreach (GameObject go in built) if (go != null) UnityEngine.Object.Destroy(go);
             foreach (Collider c in owned) if (c != null) c.enabled = false;
             built.Clear();
