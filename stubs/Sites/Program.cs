@@ -1,7 +1,7 @@
 // Stand-in for the mod's web sites: scores.example, scoreboard.example, ban-status.example, routes.example and
 // trainer-board.example. One HttpListener on 127.0.0.1; the Unity stand-in's UnityWebRequest sends every request here
 // (UNITY_WEB_BASE) with the site it was meant for in the X-Original-Host header. Port: first argument, else SITES_PORT,
-// else 5080. Data (ban list, benchmark floors, route pool): SITES_DATA, else sites.txt beside the program.
+// else 5080. Data (ban list, benchmark floors, route pool, known players): SITES_DATA, else sites.txt beside the program.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -79,7 +79,8 @@ namespace Sites
         readonly Dictionary<string, Ticket> tickets = new Dictionary<string, Ticket>();
         readonly HashSet<string> routeTickets = new HashSet<string>();
 
-        // ban|steam|reason, floor|category|scenario|nine floors, M|... and R|... the route pool as the mod reads it
+        // ban|steam|reason, floor|category|scenario|nine floors, M|... and R|... the route pool as the mod reads it,
+        // player|steam|name|seconds trained a player the site already knows
         public Store(string[] lines)
         {
             foreach (var line in lines)
@@ -92,6 +93,7 @@ namespace Sites
                     floors.Add((p[1], p[2], p[3].Split(',').Select(f => double.Parse(f, CultureInfo.InvariantCulture)).ToArray()));
                 }
                 else if (p[0] == "M" || p[0] == "R") pool.Add(line);
+                else if (p[0] == "player" && p.Length >= 4) players[ulong.Parse(p[1])] = new Player { Name = p[2], Trained = long.Parse(p[3]) };
             }
         }
 

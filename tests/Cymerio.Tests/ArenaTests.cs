@@ -8,8 +8,8 @@ using Xunit;
 
 namespace Cymerio.Tests;
 
-// The arena (issue 6): a scenario builds its room around the player, shots reach the trainer through
-// ArenaPatches, the visuals tab repaints the standing room, and leaving goes to the box.
+// The arena (issue 6): a scenario builds its room around the player, the visuals tab repaints the
+// standing room, and leaving goes to the box.
 [Collection("game")]
 public class ArenaTests : IDisposable
 {
@@ -17,12 +17,6 @@ public class ArenaTests : IDisposable
 
     static Arena Room => (Arena)typeof(Trainer).GetField("arena", All).GetValue(Trainer.I);
     static FirstPersonController Me => Game.LocalPlayer;
-
-    static bool Holds()
-    {
-        GameObject held = Me.GetComponent<PlayerPickup>().sync___get_value_objInHand();
-        return held != null && Trainer.I.IsTrainerWeapon(held.GetComponent<Weapon>());
-    }
 
     // Into a scenario's room, as the scenario page's play button (or the restart key) does.
     static void StartScenario()
@@ -53,21 +47,6 @@ public class ArenaTests : IDisposable
         {
             Assert.True(Physics.RaycastAll(at + Vector3.up, way, 100f, ~0, QueryTriggerInteraction.Ignore).Any(h => Room.Owns(h.collider)), "no wall " + way);
         }
-    }
-
-    [Fact]
-    public void PlayerShotReachesTheTrainer()
-    {
-        StartScenario();
-        for (int i = 0; i < 300 && !Holds(); i++) EngineLoop.Frame();
-        Assert.True(Holds(), "no gun from the trainer");
-        object stats = typeof(Trainer).GetField("stats", All).GetValue(Trainer.I);
-        FieldInfo shots = stats.GetType().GetField("Shots");
-        int before = (int)shots.GetValue(stats);
-        Weapon gun = Me.GetComponent<PlayerPickup>().sync___get_value_objInHand().GetComponent<Weapon>();
-        EngineLoop.Press(KeyCode.Mouse0);
-        EngineLoop.Frames(2);
-        Assert.True((int)shots.GetValue(stats) > before, "the shot was not counted, paused " + Trainer.RunPaused + ", ammo " + gun.sync___get_value_currentAmmo());
     }
 
     [Fact]

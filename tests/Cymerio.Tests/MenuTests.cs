@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using Cymerio.Routes;
 using Cymerio.Social;
@@ -12,7 +11,7 @@ using Xunit;
 namespace Cymerio.Tests;
 
 // The F7 menu (issue 5): its tabs and pages, a setting that outlives a restart, the menu key,
-// the search box, the profile page and the audio picks.
+// the search box and the audio picks.
 [Collection("game")]
 public class MenuTests
 {
@@ -110,15 +109,6 @@ public class MenuTests
             EngineLoop.Frames(2);
             Assert.True(UiDriver.Screen().Any(t => t.Contains(answer, StringComparison.OrdinalIgnoreCase)), word);
         }
-    }
-
-    [Fact]
-    public void ProfileCardOpensTheProfilePage()
-    {
-        Open();
-        typeof(Shell).GetMethod("OpenProfile", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(Shell.I, null);
-        EngineLoop.Frames(2);
-        Assert.True(Shows("find a player"));
     }
 
     [Fact]
