@@ -35,7 +35,13 @@ internal static class Program
                 case "key": EngineLoop.Press(Key(arg)); EngineLoop.Frame(); break;
                 case "hold": EngineLoop.Hold(Key(arg)); break;
                 case "release": EngineLoop.Release(Key(arg)); break;
-                case "click": if (!UiDriver.Click(arg)) Console.WriteLine("nothing to click: " + arg); break;
+                case "click": if (!UiDriver.Click(Nth(ref arg), N)) Console.WriteLine("nothing to click: " + line.Substring(sp + 1)); break;
+                case "drag":
+                    string[] d = arg.Split(' ');
+                    string what = string.Join(" ", d, 0, d.Length - 2);
+                    if (!UiDriver.Drag(Nth(ref what), N, float.Parse(d[^2], CultureInfo.InvariantCulture), float.Parse(d[^1], CultureInfo.InvariantCulture)))
+                        Console.WriteLine("nothing to drag: " + what);
+                    break;
                 case "type": if (!UiDriver.Type(arg)) Console.WriteLine("no input field has the focus"); break;
                 case "screen": foreach (string text in UiDriver.Screen()) Console.WriteLine(text); break;
                 case "look":
@@ -51,6 +57,16 @@ internal static class Program
             Console.WriteLine("bad command: " + line);
         }
         return true;
+    }
+
+    // a trailing "#N" picks the Nth match; N is 0 without one
+    private static int N;
+    private static string Nth(ref string text)
+    {
+        int at = text.LastIndexOf(" #", StringComparison.Ordinal);
+        N = at >= 0 && int.TryParse(text.Substring(at + 2), NumberStyles.None, CultureInfo.InvariantCulture, out int n) && n > 0 ? n : 0;
+        if (N > 0) text = text.Substring(0, at);
+        return text;
     }
 
     private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);

@@ -1,4 +1,4 @@
-// Stand-in for TMPro (TextMesh Pro): TMP_InputField (focus, caret, typing through UiDriver.Type), TMP_Dropdown.
+// Stand-in for TMPro (TextMesh Pro): TMP_InputField (focus, caret, typing through UiDriver.Type, Escape and Backspace), TMP_Dropdown.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
@@ -95,10 +95,17 @@ namespace TMPro
             onEndEdit.Invoke(m_Text);
         }
 
+        // the keys of the frame: Escape ends editing, Backspace deletes the selection or the character before the caret
         protected virtual void LateUpdate()
         {
             ActivateNow();
-            if (allowInput && (EventSystem.current == null || EventSystem.current.currentSelectedGameObject != gameObject)) DeactivateInputField();
+            if (allowInput && (EventSystem.current == null || EventSystem.current.currentSelectedGameObject != gameObject || Input.GetKeyDown(KeyCode.Escape))) DeactivateInputField();
+            if (!allowInput || !Input.GetKeyDown(KeyCode.Backspace) || Mathf.Max(anchor, focus) == 0) return;
+            int from = anchor != focus ? Mathf.Min(anchor, focus) : focus - 1;
+            m_Text = m_Text.Remove(from, Mathf.Max(anchor, focus) - from);
+            anchor = focus = from;
+            Label();
+            onValueChanged.Invoke(m_Text);
         }
 
         // one typed character: validated, kept within the limit, replacing the selection

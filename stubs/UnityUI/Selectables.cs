@@ -72,7 +72,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Slider : Selectable
+    public class Slider : Selectable, IDragHandler
     {
         public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
 
@@ -92,6 +92,14 @@ namespace UnityEngine.UI
                 m_Value = v;
                 onValueChanged.Invoke(v);
             }
+        }
+
+        // the value follows the pointer across the handle's area, left to right (the one direction the mod uses)
+        public virtual void OnDrag(PointerEventData eventData)
+        {
+            var area = handleRect != null ? handleRect.parent as RectTransform : null;
+            float wide = area != null ? area.ToScreen(new Vector2(area.rect.width, 0f)).x - area.ToScreen(Vector2.zero).x : 0f;
+            if (wide > 0f) value += eventData.delta.x / wide * (maxValue - minValue);
         }
     }
 

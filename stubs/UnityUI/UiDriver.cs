@@ -54,14 +54,17 @@ namespace UnityEngine.UI
         static Vector2 Centre(TMP_Text t) => t.rectTransform != null ? t.rectTransform.ToScreen(t.Block().center) : Vector2.zero;
 
         static bool Takes(GameObject go) => ExecuteEvents.GetEventHandler<IPointerClickHandler>(go) != null || ExecuteEvents.GetEventHandler<IPointerDownHandler>(go) != null;
+        static bool Drags(GameObject go) => ExecuteEvents.GetEventHandler<IDragHandler>(go) != null;
 
-        // what a click on the text reaches: its own parents' handler, else the top-most raycast target under its drawn middle
-        static GameObject Target(TMP_Text t)
+        // what a press on the text reaches: its own parents' handler, else the top-most raycast target under its drawn middle;
+        // a drag, failing both, the first draggable drawn after the text (a row's slider after its name)
+        static Graphic Target(TMP_Text t, bool drag)
         {
-            if (Takes(t.gameObject)) return t.gameObject;
+            if (drag ? Drags(t.gameObject) : Takes(t.gameObject)) return t;
             Vector2 at = Centre(t);
             Graphic top = Visible<Graphic>(true).LastOrDefault(g => g.raycastTarget && Holds(g.rectTransform, at));
-            return top != null && Takes(top.gameObject) ? top.gameObject : null;
+            if (top != null && (drag ? Drags(top.gameObject) : Takes(top.gameObject))) return top;
+            return drag ? Visible<Graphic>(true).SkipWhile(g => g != t).FirstOrDefault(g => g.raycastTarget && Drags(g.gameObject)) : null;
         }
 
         static bool Holds(RectTransform rt, Vector2 screen)
@@ -72,27 +75,60 @@ namespace UnityEngine.UI
             return p.x >= r.xMin && p.x <= r.xMax && p.y >= r.yMin && p.y <= r.yMax;
         }
 
-        // the top-most drawn (last in order) match that something takes a click for wins, as Unity's raycaster picks the top graphic
-        public static bool Click(string text)
+        // the Nth match (from 1) in drawing order, or with n 0 the top-most drawn (last in order) match that something
+        // takes the press for, as Unity's raycaster picks the top graphic
+        static Graphic Find(string text, int n, bool drag)
         {
             string want = Plain(text ?? "");
             var found = Texts().Where(t => string.Equals(Plain(t.Shown), want, StringComparison.OrdinalIgnoreCase)).ToList();
-            if (found.Count == 0) return false;
+            if (n > 0) return n <= found.Count ? Target(found[n - 1], drag) ?? found[n - 1] : null;
             for (int i = found.Count - 1; i >= 0; i--)
-            {
-                GameObject hit = Target(found[i]);
-                if (hit != null) { Press(hit, Centre(found[i])); return true; }
-            }
-            Press(found[found.Count - 1].gameObject, Centre(found[found.Count - 1]));
+                if (Target(found[i], drag) is Graphic hit) return hit;
+            return found.LastOrDefault();
+        }
+
+        static Vector2 Middle(Graphic g) => g is TMP_Text t ? Centre(t) : g.rectTransform.ToScreen(g.rectTransform.rect.center);
+
+        // the button is held a tenth of a second, as a player's click: down in one frame, up and click frames later
+        public static bool Click(string text, int n = 0)
+        {
+            Graphic hit = Find(text, n, false);
+            if (hit == null) return false;
+            GameObject press = Down(hit.gameObject, Middle(hit), out PointerEventData e);
+            EngineLoop.Wait(0.1f);
+            if (press != null && press.activeInHierarchy && press == ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit.gameObject))
+                ExecuteEvents.Execute(press, e, ExecuteEvents.pointerClickHandler);
             return true;
         }
 
-        // what the input module does for a left click on the object: enter, down (moving the selection), click
-        static void Press(GameObject hit, Vector2 at)
+        // down, begin drag, the move spread over a few frames, end drag; nothing here takes the pointer up
+        public static bool Drag(string text, int n, float dx, float dy)
+        {
+            Graphic hit = Find(text, n, true);
+            if (hit == null) return false;
+            Down(hit.gameObject, Middle(hit), out PointerEventData e);
+            GameObject drag = ExecuteEvents.GetEventHandler<IDragHandler>(hit.gameObject);
+            EngineLoop.Frame();
+            ExecuteEvents.Execute(drag, e, ExecuteEvents.beginDragHandler);
+            e.delta = new Vector2(dx, dy) / 4f;
+            for (int i = 0; i < 4; i++)
+            {
+                e.position += e.delta;
+                EngineLoop.MousePos = e.position;
+                ExecuteEvents.Execute(drag, e, ExecuteEvents.dragHandler);
+                EngineLoop.Frame();
+            }
+            ExecuteEvents.Execute(drag, e, ExecuteEvents.endDragHandler);
+            return true;
+        }
+
+        // what the input module does when the left button goes down on the object: enter, down (moving the selection);
+        // the object that took the down is the one the click goes to
+        static GameObject Down(GameObject hit, Vector2 at, out PointerEventData e)
         {
             EventSystem es = EventSystem.current;
             EngineLoop.MousePos = at;
-            var e = new PointerEventData(es) { button = PointerEventData.InputButton.Left, clickCount = 1, position = at };
+            e = new PointerEventData(es) { button = PointerEventData.InputButton.Left, clickCount = 1, position = at };
 
             var chain = new List<GameObject>();
             for (Transform t = hit.transform; t != null; t = t.parent) chain.Add(t.gameObject);
@@ -105,8 +141,7 @@ namespace UnityEngine.UI
 
             if (es != null && ExecuteEvents.GetEventHandler<ISelectHandler>(hit) != es.currentSelectedGameObject) es.SetSelectedGameObject(null, e);
             GameObject click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
-            GameObject press = ExecuteEvents.ExecuteHierarchy(hit, e, ExecuteEvents.pointerDownHandler) ?? click;
-            if (press != null && press == click) ExecuteEvents.Execute(press, e, ExecuteEvents.pointerClickHandler);
+            return ExecuteEvents.ExecuteHierarchy(hit, e, ExecuteEvents.pointerDownHandler) ?? click;
         }
 
         // the selected field; one that is waiting to take the focus gets the frame it waits for
