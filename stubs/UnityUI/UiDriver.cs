@@ -57,13 +57,13 @@ namespace UnityEngine.UI
         static bool Drags(GameObject go) => ExecuteEvents.GetEventHandler<IDragHandler>(go) != null;
 
         // what a press on the text reaches: its own parents' handler, else the top-most raycast target under its drawn middle;
-        // a drag, failing both, the first draggable drawn after the text (a row's slider after its name)
+        // a drag: the top-most draggable under its middle, else the first draggable drawn after it (a row's slider after its name)
         static Graphic Target(TMP_Text t, bool drag)
         {
             if (drag ? Drags(t.gameObject) : Takes(t.gameObject)) return t;
             Vector2 at = Centre(t);
-            Graphic top = Visible<Graphic>(true).LastOrDefault(g => g.raycastTarget && Holds(g.rectTransform, at));
-            if (top != null && (drag ? Drags(top.gameObject) : Takes(top.gameObject))) return top;
+            Graphic top = Visible<Graphic>(true).LastOrDefault(g => g.raycastTarget && Holds(g.rectTransform, at) && (!drag || Drags(g.gameObject)));
+            if (top != null && (drag || Takes(top.gameObject))) return top;
             return drag ? Visible<Graphic>(true).SkipWhile(g => g != t).FirstOrDefault(g => g.raycastTarget && Drags(g.gameObject)) : null;
         }
 

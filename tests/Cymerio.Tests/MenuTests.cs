@@ -40,11 +40,7 @@ public class MenuTests
         Open();
         WindowDrag bar = UnityEngine.Object.FindObjectOfType<WindowDrag>();
         Vector2 was = bar.Window.anchoredPosition;
-        var e = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { delta = new Vector2(40f, -20f) };
-        bar.OnPointerDown(e);
-        bar.OnBeginDrag(e);
-        bar.OnDrag(e);
-        bar.OnEndDrag(e);
+        Assert.True(UiDriver.Drag("cymerio 2.0.7", 0, 40f, -20f));   // the version text sits on the top bar
         Assert.Equal(was + new Vector2(40f, -20f), bar.Window.anchoredPosition);
         Assert.NotEqual("0,0", CoreConfig.MenuSpot.Value);
         Shell.I.Close(true);
@@ -110,6 +106,34 @@ public class MenuTests
             EngineLoop.Frames(2);
             Assert.True(UiDriver.Screen().Any(t => t.Contains(answer, StringComparison.OrdinalIgnoreCase)), word);
         }
+    }
+
+    // A hit picked with the mouse takes the focus off the search box, so one Escape closes the menu.
+    [Fact]
+    public void EscapeClosesTheMenuAfterASearchHit()
+    {
+        Open();
+        TestHost.Click("settings", "search");
+        Assert.True(UiDriver.Type("strafes"));
+        TestHost.Click("silenzzio ground strafes");
+        EngineLoop.Press(KeyCode.Escape);
+        EngineLoop.Frames(2);
+        Assert.False(Shell.IsOpen);
+    }
+
+    // Backspace empties the player search; an empty field clears the search and its answer below the field.
+    [Fact]
+    public void EmptiedPlayerSearchAnswersNothing()
+    {
+        Open();
+        TestHost.Click("player", "name");
+        Assert.True(UiDriver.Type("ab"));
+        EngineLoop.Wait(1f);
+        Assert.Equal("ab", Profiles.SearchFor);
+        for (int i = 0; i < 2; i++) { EngineLoop.Press(KeyCode.Backspace); EngineLoop.Frames(2); }
+        EngineLoop.Wait(1f);
+        Assert.Equal("", Profiles.SearchFor);
+        Assert.Equal("find a player", UiDriver.Screen().Last());
     }
 
     [Fact]
