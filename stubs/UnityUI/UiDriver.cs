@@ -96,18 +96,18 @@ namespace UnityEngine.UI
             if (hit == null) return false;
             GameObject press = Down(hit.gameObject, Middle(hit), out PointerEventData e);
             EngineLoop.Wait(0.1f);
-            if (press != null && press.activeInHierarchy && press == ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit.gameObject))
+            if (press != null && press == ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit.gameObject))
                 ExecuteEvents.Execute(press, e, ExecuteEvents.pointerClickHandler);
             return true;
         }
 
-        // down, begin drag, the move spread over a few frames, end drag; nothing here takes the pointer up
+        // down, begin drag, the move spread over 4 frames, end drag (nothing here takes the pointer up); false when nothing found takes a drag
         public static bool Drag(string text, int n, float dx, float dy)
         {
             Graphic hit = Find(text, n, true);
-            if (hit == null) return false;
+            GameObject drag = hit != null ? ExecuteEvents.GetEventHandler<IDragHandler>(hit.gameObject) : null;
+            if (drag == null) return false;
             Down(hit.gameObject, Middle(hit), out PointerEventData e);
-            GameObject drag = ExecuteEvents.GetEventHandler<IDragHandler>(hit.gameObject);
             EngineLoop.Frame();
             ExecuteEvents.Execute(drag, e, ExecuteEvents.beginDragHandler);
             e.delta = new Vector2(dx, dy) / 4f;
