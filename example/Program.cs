@@ -35,7 +35,7 @@ internal static class Program
                 case "key": EngineLoop.Press(Key(arg)); EngineLoop.Frame(); break;
                 case "hold": EngineLoop.Hold(Key(arg)); break;
                 case "release": EngineLoop.Release(Key(arg)); break;
-                case "click": if (!UiDriver.Click(Nth(ref arg), N)) Console.WriteLine("nothing to click: " + line.Substring(sp + 1)); break;
+                case "click": if (!UiDriver.Click(Nth(ref arg), N)) Console.WriteLine("nothing to click: " + line.Substring(cmd.Length).Trim()); break;
                 case "drag":
                     string[] d = arg.Split(' ');
                     string what = string.Join(" ", d, 0, d.Length - 2);
