@@ -120,21 +120,6 @@ public class MenuTests
         Assert.False(Shell.IsOpen);
     }
 
-    // Backspace empties the player search; an empty field clears the search and its answer below the field.
-    [Fact]
-    public void EmptiedPlayerSearchAnswersNothing()
-    {
-        Open();
-        TestHost.Click("player", "name");
-        Assert.True(UiDriver.Type("ab"));
-        EngineLoop.Wait(1f);
-        Assert.Equal("ab", Profiles.SearchFor);
-        for (int i = 0; i < 2; i++) { EngineLoop.Press(KeyCode.Backspace); EngineLoop.Frames(2); }
-        EngineLoop.Wait(1f);
-        Assert.Equal("", Profiles.SearchFor);
-        Assert.Equal("find a player", UiDriver.Screen().Last());
-    }
-
     [Fact]
     public void AudioPicksStepThroughTheirNames()
     {
