@@ -14,7 +14,7 @@ public class Weapon : NetworkBehaviour
     public float minSpread, maxSpread, movementFactor = 1f, duration = 0.1f;
     public bool needsAmmo = true, requireBothHands, revolverShake, akAnim, invertFire, isClicked, isReloading, reloadWeapon = true, ScopeAimWeapon = true;
     public bool inRightHand, inLeftHand;
-    public int currentAmmo = 12, chargedBullets;
+    public int currentAmmo = 12, chargedBullets = 12;
     public Transform muzzleFlashPoint, shootPoint;
     public LayerMask playerLayer = ~0;
     public GameObject rootObject;
@@ -45,9 +45,9 @@ public class Weapon : NetworkBehaviour
         if (Input.GetKeyDown(KeyCode.R) && !isReloading && currentAmmo < chargerSize) StartCoroutine(Reload());
         isClicked = fire != null && fire.IsPressed();
         if (!isClicked || fireTimer > 0f || isReloading) return;
-        if (needsAmmo && currentAmmo <= 0) { StartCoroutine(Reload()); return; }
+        if (needsAmmo && (currentAmmo <= 0 || chargedBullets <= 0)) { StartCoroutine(Reload()); return; }
         fireTimer = timeBetweenFire;
-        if (needsAmmo) sync___set_value_currentAmmo(currentAmmo - 1, true);
+        if (needsAmmo) { sync___set_value_currentAmmo(currentAmmo - 1, true); chargedBullets--; }
         Fire(p.playerCamera.transform.position, p.playerCamera.transform.forward);
         ApplyRecoil(1f);
     }
@@ -121,6 +121,7 @@ public class Weapon : NetworkBehaviour
         isReloading = true;
         yield return new WaitForSeconds(reloadTime);
         sync___set_value_currentAmmo(chargerSize, true);
+        chargedBullets = chargerSize;
         isReloading = false;
     }
 
