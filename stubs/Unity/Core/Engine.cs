@@ -253,6 +253,18 @@ namespace UnityEngine
             Coroutines.Resume(false);
             foreach (MonoBehaviour mb in list) if (mb.started && mb.isActiveAndEnabled) Call(mb, Msg.LateUpdate);
             Application.BeforeRender();
+            // each enabled camera that draws to the screen hands its picture through its behaviours' OnRenderImage
+            foreach (GameObject go in LiveObjects())
+                if (go.components.Any(c => c is Camera cam && cam.isActiveAndEnabled && cam.targetTexture == null))
+                    foreach (MonoBehaviour mb in go.components.OfType<MonoBehaviour>().ToArray())
+                        if (mb.isActiveAndEnabled && Find(mb.GetType(), "OnRenderImage", 2) is MethodInfo mi)
+                        {
+                            var src = RenderTexture.GetTemporary(Screen.width, Screen.height, 24, RenderTextureFormat.ARGB32);
+                            var dst = RenderTexture.GetTemporary(Screen.width, Screen.height, 24, RenderTextureFormat.ARGB32);
+                            Invoke(mb, mi, new object[] { src, dst });
+                            RenderTexture.ReleaseTemporary(src);
+                            RenderTexture.ReleaseTemporary(dst);
+                        }
             Coroutines.Resume(true);
             DestroyDue();
         }
