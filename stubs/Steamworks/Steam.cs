@@ -1,5 +1,5 @@
 // Stand-in for Steamworks.NET (Steamworks): SteamUser, SteamFriends, SteamMatchmaking, SteamUtils, CSteamID, HAuthTicket,
-// AppId_t, EResult, EFriendFlags, Callback<T> and the *_t callback structs the mod reads. One local user, no friends, no avatars.
+// AppId_t, EResult, EFriendFlags, Callback<T> and the *_t callback structs the mod reads. One local user, the friends STEAM_FRIENDS names, a plain face for every id.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -138,7 +138,10 @@ namespace Steamworks
         public static string GetFriendPersonaName(CSteamID steamIDFriend) =>
             steamIDFriend.m_SteamID == SteamUser.LocalId ? GetPersonaName() : "[unknown]";
 
-        public static bool HasFriend(CSteamID steamIDFriend, EFriendFlags iFriendFlags) => false;
+        // The setting STEAM_FRIENDS: the local user's friends, Steam ids comma-separated (default none).
+        public static bool HasFriend(CSteamID steamIDFriend, EFriendFlags iFriendFlags) =>
+            Array.IndexOf((Environment.GetEnvironmentVariable("STEAM_FRIENDS") ?? "").Replace(" ", "").Split(','),
+                steamIDFriend.m_SteamID.ToString(CultureInfo.InvariantCulture)) >= 0;
 
         // Host side (tests): the nicknames the local user gave other players.
         public static readonly Dictionary<ulong, string> Nicknames = new Dictionary<ulong, string>();
@@ -146,9 +149,18 @@ namespace Steamworks
         public static string GetPlayerNickname(CSteamID steamIDPlayer) =>
             Nicknames.TryGetValue(steamIDPlayer.m_SteamID, out string nick) ? nick : null;
 
-        // No avatars: 0 is "not loaded".
-        public static int GetLargeFriendAvatar(CSteamID steamIDFriend) => 0;
-        public static int GetMediumFriendAvatar(CSteamID steamIDFriend) => 0;
+        // Every id has a face at each size: the handle is its place in this list, plus one.
+        internal static readonly List<(ulong id, uint size)> Faces = new List<(ulong, uint)>();
+
+        static int Face(CSteamID who, uint size)
+        {
+            int i = Faces.IndexOf((who.m_SteamID, size));
+            if (i < 0) { Faces.Add((who.m_SteamID, size)); i = Faces.Count - 1; }
+            return i + 1;
+        }
+
+        public static int GetLargeFriendAvatar(CSteamID steamIDFriend) => Face(steamIDFriend, 184);
+        public static int GetMediumFriendAvatar(CSteamID steamIDFriend) => Face(steamIDFriend, 64);
 
         public static bool RequestUserInformation(CSteamID steamIDUser, bool bRequireNameOnly) => false;
     }
@@ -169,13 +181,24 @@ namespace Steamworks
         // STRAFTAT's app id.
         public static AppId_t GetAppID() => new AppId_t(2386720);
 
-        // There are no images: every handle is unknown.
+        // The images are the faces SteamFriends handed out; any other handle is unknown.
         public static bool GetImageSize(int iImage, out uint pnWidth, out uint pnHeight)
         {
-            pnWidth = pnHeight = 0;
-            return false;
+            bool known = iImage > 0 && iImage <= SteamFriends.Faces.Count;
+            pnWidth = pnHeight = known ? SteamFriends.Faces[iImage - 1].size : 0;
+            return known;
         }
 
-        public static bool GetImageRGBA(int iImage, byte[] pubDest, int nDestBufferSize) => false;
+        // A face is one opaque colour taken from the id's low three bytes.
+        public static bool GetImageRGBA(int iImage, byte[] pubDest, int nDestBufferSize)
+        {
+            if (!GetImageSize(iImage, out uint w, out uint h) || nDestBufferSize < w * h * 4) return false;
+            ulong id = SteamFriends.Faces[iImage - 1].id;
+            for (int i = 0; i < w * h * 4; i += 4)
+            {
+                pubDest[i] = (byte)id; pubDest[i + 1] = (byte)(id >> 8); pubDest[i + 2] = (byte)(id >> 16); pubDest[i + 3] = 255;
+            }
+            return true;
+        }
     }
 }

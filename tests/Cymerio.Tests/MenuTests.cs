@@ -112,13 +112,20 @@ public class MenuTests
         }
     }
 
+    static bool ShowsPicture(string name) => UnityEngine.Object.FindObjectsOfType<RawImage>().Any(r => r.name == name && r.isActiveAndEnabled && r.texture != null);
+
+    // The card wears the player's Steam face, and opens the profile page, whose head wears it too.
     [Fact]
-    public void ProfileCardOpensTheProfilePage()
+    public void ProfileCardShowsTheFaceAndOpensTheProfilePage()
     {
         Open();
+        EngineLoop.Wait(1.5f);
+        Assert.True(ShowsPicture("avatar"), "no face on the card");
         typeof(Shell).GetMethod("OpenProfile", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(Shell.I, null);
         EngineLoop.Frames(2);
         Assert.True(Shows("find a player"));
+        EngineLoop.Wait(1.5f);
+        Assert.True(ShowsPicture("face"), "no face on the profile");
     }
 
     [Fact]
