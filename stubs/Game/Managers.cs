@@ -115,9 +115,17 @@ public class SteamLobby : MonoBehaviour
         InstanceFinder.TransportManager.Transport.StartConnection(false);
         ClientInstance me = ClientInstance.Instance;
         InstanceFinder.ServerManager.Spawn(me.gameObject, InstanceFinder.ServerManager.Host);
-        LobbyController.Instance.LocalPlayerController = me;
+        StartCoroutine(SpawnHostPlayer(me));
         LobbyController.Instance.UpdatePlayerList();
         if (isInExplorationMap) SceneMotor.Instance.EnterScene(explorationMap, InstanceFinder.ServerManager.Host);
+    }
+
+    // The host's player controller comes a couple of frames after the lobby is made.
+    private System.Collections.IEnumerator SpawnHostPlayer(ClientInstance me)
+    {
+        yield return null;
+        yield return null;
+        LobbyController.Instance.LocalPlayerController = me;
     }
 
     // Explore mode: a lobby of one, then the map.
@@ -136,6 +144,7 @@ public class SteamLobby : MonoBehaviour
         ClientInstance me = ClientInstance.Instance;
         if (me != null && me.PlayerSpawner.player != null) InstanceFinder.ServerManager.Despawn(me.PlayerSpawner.player.gameObject);
         inSteamLobby = isInExplorationMap = false;
+        LobbyController.Instance.LocalPlayerController = null;
         CurrentLobbyID = 0;
         InstanceFinder.ServerManager.Started = false;
         InstanceFinder.ClientManager.Started = false;

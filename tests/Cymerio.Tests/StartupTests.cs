@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -44,6 +45,24 @@ public class StartupTests
         TestHost.Home();
         var options = SteamLobby.Instance.MaxPlayersDropdown.options.Select(o => o.text);
         Assert.Equal(Enumerable.Range(2, 7).Select(n => n + " Players"), options);
+    }
+
+    // The host's player comes a couple of frames after its lobby: the map waits for it, then the player stands on its spawn point.
+    [Fact]
+    public void EnteringAMapWaitsForTheHostsPlayer()
+    {
+        TestHost.Home();
+        TextWriter said = new StringWriter(), was = Console.Out;
+        Console.SetOut(said);
+        try
+        {
+            Assert.True(Game.EnterExplore());
+            for (int i = 0; i < 600 && Game.LocalPlayer == null; i++) EngineLoop.Frame();
+        }
+        finally { Console.SetOut(was); }
+        Assert.Contains("Waited for your player before loading", said.ToString());
+        Assert.Equal(GameObject.FindGameObjectWithTag("Spawnpoints").transform.GetChild(0).position, Game.LocalPlayer.transform.position);
+        TestHost.Home();
     }
 
     [Fact]
