@@ -106,6 +106,8 @@ public static class GameStandIn
             new Map { mapName = "Adobe_00", isUnlocked = true }, new Map { mapName = "Adobe_00 night", isUnlocked = false, isAltMap = true },
             new Map { mapName = "Rooftops_00", isUnlocked = true },
         };
+        // the maps' pictures in Resources: the art is missing, each is a blank placeholder
+        foreach (Map m in maps.allMaps) Resources.Entries["MapSprites/" + m.mapName] = new Texture2D(16, 9, TextureFormat.RGBA32, false) { name = m.mapName };
         var cosmetics = root.AddComponent<CosmeticsManager>();
         cosmetics.mats = new[] { Named(new Material(Shader.Find("Standard")), "default suit"), Named(new Material(Shader.Find("Standard")), "red suit"), Named(new Material(Shader.Find("Standard")), "blue suit") };
         cosmetics.hats = new[] { Prefab("cap"), Prefab("crown"), Prefab("tophat") };
