@@ -83,8 +83,6 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        public T DefaultValue => (T)Default;
-
         public T Value
         {
             get => value;
@@ -284,7 +282,6 @@ namespace BepInEx.Configuration
 
         private bool ModifiersHeld() => Modifiers.All(k => UnityInput.Current.GetKey(k));
 
-        public bool IsDown() => MainKey != KeyCode.None && UnityInput.Current.GetKeyDown(MainKey) && ModifiersHeld();
         public bool IsPressed() => MainKey != KeyCode.None && UnityInput.Current.GetKey(MainKey) && ModifiersHeld();
     }
 }

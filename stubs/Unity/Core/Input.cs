@@ -50,7 +50,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode k) => now.Contains(k);
         public static bool GetKeyDown(KeyCode k) => now.Contains(k) && !before.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => !now.Contains(k) && before.Contains(k);
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
     }
 

@@ -26,14 +26,6 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, at, Math.Min(data.Length, this.data.Length - at));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int at = offsetSamples * channels;
-            if (at < 0 || at >= this.data.Length) return false;
-            Array.Copy(this.data, at, data, 0, Math.Min(data.Length, this.data.Length - at));
-            return true;
-        }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear }
