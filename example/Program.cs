@@ -4,6 +4,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using BepInEx.Bootstrap;
+using Steamworks;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -38,20 +39,33 @@ internal static class Program
                 case "click": if (!UiDriver.Click(arg)) Console.WriteLine("nothing to click: " + arg); break;
                 case "type": if (!UiDriver.Type(arg)) Console.WriteLine("no input field has the focus"); break;
                 case "screen": foreach (string text in UiDriver.Screen()) Console.WriteLine(text); break;
+                case "join":
+                    string[] j = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+                    Say(GameStandIn.Join(ulong.Parse(j[0], CultureInfo.InvariantCulture), j.Length > 1 ? j[1] : j[0]));
+                    break;
+                case "part": Say(GameStandIn.Part(ulong.Parse(arg, CultureInfo.InvariantCulture))); break;
+                case "from":
+                    string[] f = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+                    SteamNetworkingMessages.From(ulong.Parse(f[0], CultureInfo.InvariantCulture), f[1]);
+                    break;
+                case "sent": foreach (string text in SteamNetworkingMessages.Sent()) Console.WriteLine(text); break;
                 case "look":
                     string[] a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     if (GameStandIn.Local == null) Console.WriteLine("no player yet");
+                    else if (a.Length == 1) Say(GameStandIn.LookAt(ulong.Parse(a[0], CultureInfo.InvariantCulture)));
                     else GameStandIn.Look(float.Parse(a[0], CultureInfo.InvariantCulture), float.Parse(a[1], CultureInfo.InvariantCulture));
                     break;
                 default: Console.WriteLine("unknown command: " + line); break;
             }
         }
-        catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+        catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is OverflowException)
         {
             Console.WriteLine("bad command: " + line);
         }
         return true;
     }
+
+    private static void Say(string refusal) { if (refusal != null) Console.WriteLine(refusal); }
 
     private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 }

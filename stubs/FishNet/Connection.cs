@@ -7,7 +7,7 @@ namespace FishNet.Connection
 
         internal NetworkConnection(int clientId) { ClientId = clientId; }
 
-        // The stand-in's only client is the host's own (id 0).
+        // The host's own client is id 0; the others are players on other machines.
         public bool IsHost => ClientId == 0;
         internal bool IsLocalClient => ClientId == 0;
     }

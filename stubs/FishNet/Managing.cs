@@ -1,5 +1,5 @@
 // Stand-in for FishNet (FishNet, FishNet.Managing.*): InstanceFinder, ServerManager, ClientManager, TimeManager,
-// TransportManager, SceneManager with SceneLoadData; one host, its own only client.
+// TransportManager, SceneManager with SceneLoadData; one host, its own client and those of players who join (GameStandIn.Join).
 using System;
 using System.Collections.Generic;
 using FishNet.Connection;
@@ -36,6 +36,10 @@ namespace FishNet.Managing.Server
 
         // The host's own client, the only one a stand-in server has.
         internal readonly NetworkConnection Host = new NetworkConnection(0);
+        private int lastClient;
+
+        // A client that joins from another machine gets the next id.
+        internal NetworkConnection Connect() => new NetworkConnection(++lastClient);
 
         public void Spawn(GameObject go, NetworkConnection ownerConnection = null)
         {

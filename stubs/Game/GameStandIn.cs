@@ -1,10 +1,13 @@
 // Stand-in for STRAFTAT (the game itself): what the game sets up on its own: the "MainMenu" scene with its managers,
-// the weapon and character prefabs, the maps' scenes with their spawn points and item spawners, the local player.
+// the weapon and character prefabs, the maps' scenes with their spawn points and item spawners, the local player,
+// and the players who join the local host's lobby from other machines (Join, Part).
+using System.Collections;
 using System.Collections.Generic;
 using FishNet;
 using FishNet.Component.Transforming;
 using FishNet.Connection;
 using FishNet.Object;
+using Steamworks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -42,7 +45,9 @@ public static class GameStandIn
 
     public const int HitboxLayer = 11, BodyLayer = 8;
 
-    private static GameObject prefabs, canvas;
+    private static GameObject prefabs, canvas, character;
+    private static Transform[] spawns;          // the map's spawn points while the host is in a map
+    private static int nextSpawn;
 
     public static FirstPersonController Local => ClientInstance.Instance != null ? ClientInstance.Instance.PlayerSpawner.player : null;
 
@@ -54,6 +59,19 @@ public static class GameStandIn
         p.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
         p.rotationX = Mathf.Clamp(pitch, -90f, 90f);
         p.playerCameraHolder.transform.localRotation = Quaternion.Euler(p.rotationX, 0f, 0f);
+    }
+
+    // Turns the local player to face the chest of that player's body (`look STEAMID`). The refusal, or null.
+    public static string LookAt(ulong steamId)
+    {
+        foreach (ClientInstance c in ClientInstance.playerInstances.Values)
+        {
+            if (c.PlayerSteamID != steamId || c.PlayerSpawner.player == null || Local == null) continue;
+            Vector3 d = c.PlayerSpawner.player.transform.position + Vector3.up - Local.playerCamera.transform.position;
+            Look(Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg);
+            return null;
+        }
+        return "no body of that player";
     }
 
     internal static T Ui<T>(string name, Transform parent) where T : Component
@@ -125,17 +143,91 @@ public static class GameStandIn
         net.AddComponent<RoundManager>();
 
         Ui<SteamLobby>("Steam lobby", canvas.transform);
-        Ui<LobbyController>("Lobby", canvas.transform);
+        var lobby = Ui<LobbyController>("Lobby", canvas.transform);
+        lobby.previews = new AboubiPreviewLobby[4];
+        for (int i = 0; i < 4; i++)
+        {
+            lobby.previews[i] = new GameObject("Preview " + i).AddComponent<AboubiPreviewLobby>();
+            lobby.previews[i].transform.SetParent(lobby.transform, false);
+            lobby.previews[i].transform.position = new Vector3(2f * i - 3f, 0f, 5f);
+            lobby.previews[i].previewObject = new GameObject("Aboubi");
+            lobby.previews[i].previewObject.transform.SetParent(lobby.previews[i].transform, false);
+            lobby.previews[i].previewObject.SetActive(false);
+        }
 
         var client = new GameObject("Client");
         Object.DontDestroyOnLoad(client);
         client.AddComponent<NetworkObject>();
-        client.AddComponent<PlayerManager>().SetPrefab(CharacterPrefab());
+        character = CharacterPrefab();
+        client.AddComponent<PlayerManager>().SetPrefab(character);
         client.AddComponent<ClientInstance>();
         ScoreManager.Instance.PlayerIdToTeamId[0] = 0;
         ScoreManager.Instance.TeamIdToPlayerIds[0] = new List<int> { 0 };
 
         UnityEngine.SceneManagement.SceneManager.LoadNow("MainMenu");
+    }
+
+    // Another player joins the local host's open lobby: Steam lets them in, FishNet gives them a connection and
+    // their client, the game adds them; in a map their body is spawned. The refusal, or null.
+    public static string Join(ulong steamId, string name)
+    {
+        SteamLobby lobby = SteamLobby.Instance;
+        if (!lobby.inSteamLobby || !InstanceFinder.IsServer) return "no lobby is open";
+        if (!SteamMatchmaking.Join(steamId, name, lobby.maxPlayers)) return "Steam refused: the lobby is full or they are in it";
+        var go = new GameObject("Client " + name);
+        Object.DontDestroyOnLoad(go);
+        go.AddComponent<NetworkObject>();
+        go.AddComponent<PlayerManager>().SetPrefab(character);
+        var c = go.AddComponent<ClientInstance>();
+        int id = 0;
+        while (ClientInstance.playerInstances.ContainsKey(id)) id++;
+        c.PlayerId = id;
+        c.PlayerSteamID = steamId;
+        c.PlayerName = name;
+        InstanceFinder.ServerManager.Spawn(go, InstanceFinder.ServerManager.Connect());
+        ScoreManager.Instance.PlayerIdToTeamId[id] = id;
+        ScoreManager.Instance.TeamIdToPlayerIds[id] = new List<int> { id };
+        c.Joined(lobby.maxPlayers);
+        LobbyController.Instance.UpdatePlayerList();
+        if (spawns != null) SpawnBody(c);
+        return null;
+    }
+
+    // That player leaves: their body and client go, Steam's lobby loses them, the list is updated. The refusal, or null.
+    public static string Part(ulong steamId)
+    {
+        ClientInstance c = null;
+        foreach (ClientInstance ci in ClientInstance.playerInstances.Values)
+            if (ci != ClientInstance.Instance && ci.PlayerSteamID == steamId) c = ci;
+        if (c == null) return "not in the lobby";
+        if (c.PlayerSpawner.player != null) InstanceFinder.ServerManager.Despawn(c.PlayerSpawner.player.gameObject);
+        ClientInstance.playerInstances.Remove(c.PlayerId);
+        ScoreManager.Instance.PlayerIdToTeamId.Remove(c.PlayerId);
+        ScoreManager.Instance.TeamIdToPlayerIds.Remove(c.PlayerId);
+        AboubiPreviewLobby[] seats = LobbyController.Instance.previews;
+        if (c.PlayerId < seats.Length && seats[c.PlayerId] != null) seats[c.PlayerId].previewObject.SetActive(false);
+        InstanceFinder.ServerManager.Despawn(c.gameObject);
+        SteamMatchmaking.Members.Remove(steamId);
+        LobbyController.Instance.UpdatePlayerList();
+        return null;
+    }
+
+    // A player's body at the map's next spawn point.
+    private static void SpawnBody(ClientInstance c)
+    {
+        Transform at = spawns[nextSpawn++ % spawns.Length];
+        c.PlayerSpawner.SpawnPlayer(c.PlayerId, ScoreManager.Instance.GetTeamId(c.PlayerId), at.position, at.rotation);
+    }
+
+    // In explore a dead player is brought back a few seconds later, at a spawn point.
+    internal static void BringBack(ClientInstance c) { c.StartCoroutine(Back(c, c.PlayerSpawner.player)); }
+
+    private static IEnumerator Back(ClientInstance c, FirstPersonController body)
+    {
+        yield return new WaitForSeconds(3f);
+        if (body == null || c.PlayerSpawner.player != body || spawns == null) yield break;
+        InstanceFinder.ServerManager.Despawn(body.gameObject);
+        SpawnBody(c);
     }
 
     private static Material Named(Material m, string name) { m.name = name; return m; }
@@ -263,9 +355,10 @@ public static class GameStandIn
         return go;
     }
 
-    // Fills a scene that is loading: a map gets its ground, spawn points and spawners, and the host's player.
+    // Fills a scene that is loading: a map gets its ground, spawn points and spawners, the host's player and the joined ones'.
     private static void Build(Scene scene)
     {
+        spawns = null;
         if (!Maps.TryGetValue(scene.name, out var map)) return;
         var ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
         ground.name = "Ground";
@@ -278,8 +371,11 @@ public static class GameStandIn
         var camera = new GameObject("Main Camera");
         camera.AddComponent<KillCam>();
 
-        Points("Spawnpoints4Player", map.four);
+        Transform four = Points("Spawnpoints4Player", map.four);
         Transform two = Points("Spawnpoints", map.two);
+        spawns = new Transform[two.childCount + four.childCount];
+        for (int i = 0; i < spawns.Length; i++) spawns[i] = i < two.childCount ? two.GetChild(i) : four.GetChild(i - two.childCount);
+        nextSpawn = 1;
         foreach (var (item, at) in map.items)
         {
             var sp = new GameObject("ItemSpawner " + item).AddComponent<ItemSpawner>();
@@ -290,6 +386,8 @@ public static class GameStandIn
         if (!InstanceFinder.IsServer || ClientInstance.Instance == null) return;
         Transform spawn = two.GetChild(0);
         ClientInstance.Instance.PlayerSpawner.SpawnPlayer(0, 0, spawn.position, spawn.rotation);
+        foreach (ClientInstance c in ClientInstance.playerInstances.Values)
+            if (c != ClientInstance.Instance) SpawnBody(c);
     }
 
     private static Transform Points(string tag, Vector3[] at)

@@ -22,10 +22,16 @@ public class LobbyController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { UpdatePlayerList(); }
 
-    // One row per player in the lobby.
+    // One row per player in the lobby; the rows of those who left go.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlayerList()
     {
+        foreach (int id in new List<int>(PlayerIdToListItem.Keys))
+        {
+            if (ClientInstance.playerInstances.ContainsKey(id)) continue;
+            Destroy(PlayerIdToListItem[id].PlayerListItem.gameObject);
+            PlayerIdToListItem.Remove(id);
+        }
         foreach (ClientInstance c in ClientInstance.playerInstances.Values)
         {
             if (PlayerIdToListItem.ContainsKey(c.PlayerId)) continue;

@@ -135,6 +135,7 @@ public class SteamLobby : MonoBehaviour
     {
         ClientInstance me = ClientInstance.Instance;
         if (me != null && me.PlayerSpawner.player != null) InstanceFinder.ServerManager.Despawn(me.PlayerSpawner.player.gameObject);
+        foreach (ulong other in SteamMatchmaking.Members.ToArray()) GameStandIn.Part(other);
         inSteamLobby = isInExplorationMap = false;
         CurrentLobbyID = 0;
         InstanceFinder.ServerManager.Started = false;
@@ -237,6 +238,7 @@ public class ClientInstance : NetworkBehaviour
     private void Awake()
     {
         PlayerSpawner = GetComponent<PlayerManager>();
+        if (Instance != null) return;                  // another player's client: GameStandIn.Join sets it up
         PlayerSteamID = SteamUser.GetSteamID().m_SteamID;
         PlayerName = SteamFriends.GetPersonaName();
         Instance = this;
@@ -248,6 +250,15 @@ public class ClientInstance : NetworkBehaviour
     {
         playerInstances[id] = this;
         name = playerName;
+    }
+
+    // What the game runs when a player joins: the new player, the lobby size, their lobby preview.
+    internal void Joined(int maxPlayers)
+    {
+        RpcLogic___AddNewPlayer_1268423153(PlayerId, PlayerName);
+        RpcLogic___UpdateOnClients_1418345731(maxPlayers);
+        RpcLogic___RunIntoLobby_3316948804(PlayerId);
+        RpcLogic___DressAboubiObservers_4023813932(PlayerId, 0);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -192,13 +192,14 @@ public class PlayerHealth : NetworkBehaviour
         }
     }
 
-    // The death for everyone: the body's graphics go.
+    // The death for everyone: the body's graphics go; in explore a player comes back.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RpcLogic___ExplodeForAll_2813745212(Vector3 position)
     {
         if (graphics != null) graphics.SetActive(false);
         PauseManager pm = PauseManager.Instance;
         if (pm != null) pm.WriteLog(name + " died");
+        if (SteamLobby.Instance.isInExplorationMap && playerValues.playerClient != null) GameStandIn.BringBack(playerValues.playerClient);
     }
 
     public float sync___get_value_health() => health;

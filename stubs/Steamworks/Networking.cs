@@ -58,6 +58,21 @@ namespace Steamworks
         public static readonly List<Message> Inbox = new List<Message>();
 
         private static readonly HashSet<ulong> sessions = new HashSet<ulong>();
+        private static int lastChannel, shown;
+
+        // TEXT arrives from that player on the channel the program reads (the example's `from`).
+        public static void From(ulong peer, string text) =>
+            Inbox.Add(new Message { Peer = peer, Channel = lastChannel, Data = System.Text.Encoding.UTF8.GetBytes(text) });
+
+        // What the local user sent since the last call, one a line (the example's `sent`).
+        public static List<string> Sent()
+        {
+            var lines = new List<string>();
+            for (int i = Math.Min(shown, Outbox.Count); i < Outbox.Count; i++)
+                lines.Add("to " + Outbox[i].Peer + ": " + System.Text.Encoding.UTF8.GetString(Outbox[i].Data));
+            shown = Outbox.Count;
+            return lines;
+        }
         private static readonly HashSet<ulong> asked = new HashSet<ulong>();
 
         public static EResult SendMessageToUser(ref SteamNetworkingIdentity identityRemote, IntPtr pubData, uint cubData, int nSendFlags, int nRemoteChannel)
@@ -81,6 +96,7 @@ namespace Steamworks
         public static int ReceiveMessagesOnChannel(int nLocalChannel, IntPtr[] ppOutMessages, int nMaxMessages)
         {
             int n = 0;
+            lastChannel = nLocalChannel;
             for (int i = 0; i < Inbox.Count && n < nMaxMessages; i++)
             {
                 Message m = Inbox[i];

@@ -1,5 +1,6 @@
 // Stand-in for Steamworks.NET (Steamworks): SteamUser, SteamFriends, SteamMatchmaking, SteamUtils, CSteamID, HAuthTicket,
-// AppId_t, EResult, EFriendFlags, Callback<T> and the *_t callback structs the mod reads. One local user, no friends, no avatars.
+// AppId_t, EResult, EFriendFlags, Callback<T> and the *_t callback structs the mod reads. One local user, no friends, no avatars;
+// the lobby's other members are those the host lets join (GameStandIn.Join).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -136,7 +137,8 @@ namespace Steamworks
 
         // Steam knows only the local user here: anyone else is "[unknown]", as Steam says of strangers.
         public static string GetFriendPersonaName(CSteamID steamIDFriend) =>
-            steamIDFriend.m_SteamID == SteamUser.LocalId ? GetPersonaName() : "[unknown]";
+            steamIDFriend.m_SteamID == SteamUser.LocalId ? GetPersonaName()
+            : SteamMatchmaking.Names.TryGetValue(steamIDFriend.m_SteamID, out string name) ? name : "[unknown]";
 
         public static bool HasFriend(CSteamID steamIDFriend, EFriendFlags iFriendFlags) => false;
 
@@ -155,13 +157,27 @@ namespace Steamworks
 
     public static class SteamMatchmaking
     {
-        // The only member of any lobby here is the local user, who owns it.
+        // The local user owns the lobby; the others are those who joined it (GameStandIn.Join), with the persona
+        // names Steam then knows them by.
+        internal static readonly List<ulong> Members = new List<ulong>();
+        internal static readonly Dictionary<ulong, string> Names = new Dictionary<ulong, string>();
+
+        // Steam lets a player in while the lobby holds fewer than its limit.
+        internal static bool Join(ulong steamId, string name, int limit)
+        {
+            if (steamId == 0 || steamId == SteamUser.LocalId || Members.Contains(steamId) || Members.Count + 1 >= limit) return false;
+            Members.Add(steamId);
+            Names[steamId] = name;
+            return true;
+        }
+
         public static CSteamID GetLobbyOwner(CSteamID steamIDLobby) => steamIDLobby.m_SteamID == 0 ? new CSteamID(0) : SteamUser.GetSteamID();
 
-        public static int GetNumLobbyMembers(CSteamID steamIDLobby) => steamIDLobby.m_SteamID == 0 ? 0 : 1;
+        public static int GetNumLobbyMembers(CSteamID steamIDLobby) => steamIDLobby.m_SteamID == 0 ? 0 : 1 + Members.Count;
 
         public static CSteamID GetLobbyMemberByIndex(CSteamID steamIDLobby, int iMember) =>
-            iMember == 0 && steamIDLobby.m_SteamID != 0 ? SteamUser.GetSteamID() : new CSteamID(0);
+            steamIDLobby.m_SteamID == 0 || iMember < 0 || iMember > Members.Count ? new CSteamID(0)
+            : iMember == 0 ? SteamUser.GetSteamID() : new CSteamID(Members[iMember - 1]);
     }
 
     public static class SteamUtils
