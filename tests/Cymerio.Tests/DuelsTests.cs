@@ -1,16 +1,16 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Cymerio.AimTrainer;
 using Cymerio.Duels;
+using Steamworks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 namespace Cymerio.Tests;
 
-// Duels end to end (issue 8): the multiplayer pages, a match started by a host alone, its board and
+// Duels end to end (issue 8): the multiplayer pages, a match started by a host alone or with joined players, its board and
 // its end; then the rules the modes rest on, driven through the session's own methods.
 [Collection("game")]
 public class DuelsTests
@@ -20,7 +20,6 @@ public class DuelsTests
 
     static DuelSession Duel => DuelSession.I;
     static object Call(string name, params object[] args) => typeof(DuelSession).GetMethod(name, All).Invoke(Duel, args);
-    static T Get<T>(string name) => (T)typeof(DuelSession).GetField(name, All).GetValue(Duel);
     static void Set(string name, object v) => typeof(DuelSession).GetField(name, All).SetValue(Duel, v);
     static bool Shows(string text) => UiDriver.Screen().Any(t => t.Contains(text, StringComparison.OrdinalIgnoreCase));
 
@@ -30,24 +29,47 @@ public class DuelsTests
         TestHost.Menu("play", "multiplayer");
     }
 
-    // A host alone starts the vamp playground from its page and waits for the countdown.
-    static void StartVamp()
+    // A host alone starts the vamp playground from its page (in a lobby of that size) and waits for the countdown.
+    static void StartVamp(int players = 2)
     {
         if (DuelSession.Active) Duel.LeaveSelf();
-        OpenMultiplayer();
-        TestHost.Click("vamp playground");
+        TestHost.Home();
+        if (players > 2) TestHost.Click("2 Players", players + " Players");
+        TestHost.Menu("play", "multiplayer", "vamp playground");
+        StartFromPage();
+    }
+
+    static void StartFromPage()
+    {
         Assert.True(UiDriver.Click("start"));
         for (int i = 0; i < 1200 && !DuelSession.Active; i++) EngineLoop.Frame();
         Assert.True(DuelSession.Active, "the match did not start");
     }
 
-    // A second member on the board, as the host keeps one for a player on another machine.
-    static void AddOther(ModeDef mode)
+    // A player joins the host's open lobby; with their `hey` (the mod's protocol and version) they have cymerio.
+    static void Join(ulong id, bool hey = true)
     {
-        Duel.Mode = mode;
-        Get<List<ulong>>("roster").Add(Other);
-        foreach (ulong id in Duel.Roster) Duel.Board[id] = new DuelSession.Line { Lives = mode.Lives };
+        Assert.Null(GameStandIn.Join(id, "other " + id % 100));
+        if (hey) SteamNetworkingMessages.From(id, "CYMERIO1|hey|8|2.0.7");
+        EngineLoop.Frames(3);
+    }
+
+    // The host opens its lobby and map (the vamp playground, ended), the others join and say `hey`, and the
+    // mode starts from its own page with them.
+    static void StartWith(string page, params ulong[] others)
+    {
+        StartVamp(others.Length + 1);
+        Duel.LeaveSelf();
+        foreach (ulong id in others) Join(id);
+        TestHost.Menu("play", "multiplayer", page);
+        StartFromPage();
         Set("graceUntil", -1f);
+    }
+
+    static void LeaveAll()
+    {
+        Duel.LeaveSelf();
+        foreach (ClientInstance c in ClientInstance.playerInstances.Values.ToList()) if (c != ClientInstance.Instance) GameStandIn.Part(c.PlayerSteamID);
     }
 
     [Fact]
@@ -142,11 +164,44 @@ public class DuelsTests
         Assert.Equal(20, kills);
     }
 
+    // A joined player's body shot with the stage's gun: the game's damage kills it and the board counts it.
+    [Fact]
+    public void ShootingAJoinedPlayersBodyScoresTheKill()
+    {
+        StartWith("vamp playground", Other);
+        EngineLoop.Wait(Duel.CountdownLeft + 0.5f);
+        EngineLoop.Hold(KeyCode.Mouse0);
+        for (int i = 0; i < 600 && Duel.LineOf(Net.Me).Kills == 0; i++) { Assert.Null(GameStandIn.LookAt(Other)); EngineLoop.Frame(); }
+        EngineLoop.Release(KeyCode.Mouse0);
+        Assert.Equal(1, Duel.LineOf(Net.Me).Kills);
+        Assert.Equal(1, Duel.LineOf(Other).Deaths);
+        LeaveAll();
+    }
+
+    // A joined player who has not said `hey` has no cymerio: no 1v1; once they say it, vamp 1v1 starts with them.
+    [Fact]
+    public void Vamp1v1StartsWithAJoinedPlayerWhoSaidHey()
+    {
+        StartVamp();
+        Duel.LeaveSelf();
+        Join(Other, hey: false);
+        TestHost.Menu("play", "multiplayer", "vamp 1v1");
+        Assert.True(UiDriver.Click("start"));
+        EngineLoop.Frames(30);
+        Assert.False(DuelSession.Active);
+        SteamNetworkingMessages.From(Other, "CYMERIO1|hey|8|2.0.7");
+        EngineLoop.Frames(3);
+        TestHost.Menu("play", "multiplayer", "vamp 1v1");
+        StartFromPage();
+        Assert.Same(Vamp1v1Maps.Def, Duel.Mode);
+        Assert.Contains(Other, Duel.Roster);
+        LeaveAll();
+    }
+
     [Fact]
     public void FragLimitEndsTheMatch()
     {
-        StartVamp();
-        AddOther(VampMap.Def);
+        StartWith("vamp playground", Other);
         Set("killLimit", 2);
         Call("Frag", Other, Net.Me, false);
         Assert.False(Duel.Over);
@@ -154,28 +209,26 @@ public class DuelsTests
         Assert.True(Duel.Over);
         Assert.Equal(2, Duel.LineOf(Net.Me).Kills);
         Assert.Equal(2, Duel.LineOf(Other).Deaths);
-        Duel.LeaveSelf();
+        LeaveAll();
     }
 
     [Fact]
     public void TimeLimitGivesTheLeaderTheMatch()
     {
-        StartVamp();
-        AddOther(VampMap.Def);
+        StartWith("vamp playground", Other);
         Set("killLimit", 0);
         Call("Frag", Other, Net.Me, false);
         Set("timeLimit", 1f);
         EngineLoop.Wait(Duel.CountdownLeft + 1.5f);
         Assert.True(Duel.Over);
         Assert.Equal(Net.Me, (ulong)Call("Leader"));
-        Duel.LeaveSelf();
+        LeaveAll();
     }
 
     [Fact]
     public void RoundModeMovesToTheNextRoundThenEnds()
     {
-        StartVamp();
-        AddOther(Vamp1v1Maps.Def);
+        StartWith("vamp 1v1", Other);
         Set("killLimit", 2);
         Call("Frag", Other, Net.Me, false);
         Assert.False(Duel.Over);
@@ -184,14 +237,13 @@ public class DuelsTests
         Assert.Equal(1, Duel.LineOf(Other).Kills);
         Call("Frag", Other, Net.Me, false);
         Assert.True(Duel.Over);
-        Duel.LeaveSelf();
+        LeaveAll();
     }
 
     [Fact]
     public void SmashHitsRaisePercentAndLivesRunOut()
     {
-        StartVamp();
-        AddOther(SmashMaps.Def);
+        StartWith("smash", Other);
         Assert.Equal(5, Duel.LineOf(Other).Lives);
         // our smith hit on the other player: 12 percent a hit
         Call("OnSmashHit", Net.Me, new[] { Other.ToString(), ((int)GunKind.Smith).ToString(), "1", "1", "0", "0" });
@@ -208,14 +260,13 @@ public class DuelsTests
         Assert.Equal(2, Duel.LineOf(Other).State);
         Assert.Equal(1, Duel.LineOf(Net.Me).Kills);      // only the first knock out followed our hits
         Assert.True(Duel.Over);
-        Duel.LeaveSelf();
+        LeaveAll();
     }
 
     [Fact]
     public void SmashKnockbackGrowsWithPercentUpToTheCap()
     {
-        StartVamp();
-        AddOther(SmashMaps.Def);
+        StartWith("smash", Other);
         var me = GameStandIn.Local;
         Duel.LineOf(Net.Me).Pct = 990f;
         me.moveDirection = Vector3.zero;
@@ -223,17 +274,14 @@ public class DuelsTests
         EngineLoop.Frame();                               // the push comes back to us as a message
         Assert.Equal(999f, Duel.LineOf(Net.Me).Pct, 1);   // percent stops at 999
         Assert.InRange(me.moveDirection.y, 60f * 0.55f - 1f, 60f * 0.55f); // the knock is capped at 60, less a frame's fall
-        Duel.LeaveSelf();
+        LeaveAll();
     }
 
     [Fact]
     public void GunGameKillsAndAssistsClimbTheLadder()
     {
-        StartVamp();
-        AddOther(GunGameMaps.Def);
         const ulong Third = Other + 1;
-        Get<List<ulong>>("roster").Add(Third);
-        Duel.Board[Third] = new DuelSession.Line();
+        StartWith("gun game", Other, Third);
         Call("GgFrag", Other, Net.Me, false);
         Assert.Equal(1, Duel.LevelOf(Net.Me));
         Call("NoteDealt", Third, Other, 2f);
@@ -246,6 +294,6 @@ public class DuelsTests
         Duel.LineOf(Net.Me).Level = GunGame.Last;
         Call("GgFrag", Other, Net.Me, false);              // at the last gun only the impetus wins
         Assert.False(Duel.Over);
-        Duel.LeaveSelf();
+        LeaveAll();
     }
 }
