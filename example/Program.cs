@@ -49,6 +49,10 @@ internal static class Program
                     string[] j = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                     Say(GameStandIn.Join(ulong.Parse(j[0], CultureInfo.InvariantCulture), j.Length > 1 ? j[1] : j[0]));
                     break;
+                case "visit":
+                    string[] v = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+                    Say(GameStandIn.Visit(ulong.Parse(v[0], CultureInfo.InvariantCulture), v.Length > 1 ? v[1] : v[0]));
+                    break;
                 case "part": Say(GameStandIn.Part(ulong.Parse(arg, CultureInfo.InvariantCulture))); break;
                 case "from":
                     string[] f = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);

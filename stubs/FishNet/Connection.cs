@@ -7,8 +7,11 @@ namespace FishNet.Connection
 
         internal NetworkConnection(int clientId) { ClientId = clientId; }
 
+        // The local client's id: 0 when the local user hosts, the next when it visits another player's game (GameStandIn.Visit).
+        internal static int Local;
+
         // The host's own client is id 0; the others are players on other machines.
-        public bool IsHost => ClientId == 0;
-        internal bool IsLocalClient => ClientId == 0;
+        public bool IsHost => ClientId == 0 && IsLocalClient;
+        internal bool IsLocalClient => ClientId == Local;
     }
 }

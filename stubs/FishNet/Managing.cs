@@ -1,5 +1,6 @@
 // Stand-in for FishNet (FishNet, FishNet.Managing.*): InstanceFinder, ServerManager, ClientManager, TimeManager,
-// TransportManager, SceneManager with SceneLoadData; one host, its own client and those of players who join (GameStandIn.Join).
+// TransportManager, SceneManager with SceneLoadData; one host, its own client and those of players who join (GameStandIn.Join),
+// or a client only, visiting another player's game (GameStandIn.Visit).
 using System;
 using System.Collections.Generic;
 using FishNet.Connection;

@@ -1,6 +1,7 @@
 // Stand-in for STRAFTAT (the game itself): what the game sets up on its own: the "MainMenu" scene with its managers,
 // the weapon and character prefabs, the maps' scenes with their spawn points and item spawners, the local player,
-// and the players who join the local host's lobby from other machines (Join, Part).
+// the players who join the local host's lobby from other machines (Join, Part), and the local user's visit to
+// another player's game (Visit).
 using System.Collections;
 using System.Collections.Generic;
 using FishNet;
@@ -214,6 +215,67 @@ public static class GameStandIn
         return null;
     }
 
+    // The local user joins the lobby of that player, who owns it and hosts the game in their explore map: Steam lets
+    // the local user in, FishNet opens a client only, the game adds the host's client as player 0 and the local one
+    // next, and the client loads the host's map (the bodies: Build). The refusal, or null.
+    public static string Visit(ulong steamId, string name)
+    {
+        SteamLobby lobby = SteamLobby.Instance;
+        if (lobby.inSteamLobby || UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != "MainMenu") return "only from the main menu, out of any lobby";
+        if (!SteamMatchmaking.Join(steamId, name, lobby.maxPlayers)) return "Steam refused: that is the local user";
+        SteamMatchmaking.Owner = steamId;
+        lobby.CurrentLobbyID = 109775240000000000UL + steamId % 1000000;
+        lobby.inSteamLobby = lobby.isInExplorationMap = true;
+        InstanceFinder.TransportManager.Transport.StartConnection(false);
+        var go = new GameObject("Client " + name);
+        Object.DontDestroyOnLoad(go);
+        go.AddComponent<NetworkObject>();
+        go.AddComponent<PlayerManager>().SetPrefab(character);
+        var host = go.AddComponent<ClientInstance>();
+        host.PlayerSteamID = steamId;
+        host.PlayerName = name;
+        InstanceFinder.ServerManager.Spawn(go, InstanceFinder.ServerManager.Host);
+        ClientInstance me = ClientInstance.Instance;
+        ClientInstance.playerInstances.Remove(me.PlayerId);
+        me.PlayerId = NetworkConnection.Local = 1;
+        var mine = new NetworkConnection(1);
+        InstanceFinder.ServerManager.Spawn(me.gameObject, mine);
+        me.NetworkObject.Owner = mine;
+        ScoreManager.Instance.PlayerIdToTeamId[1] = 1;
+        ScoreManager.Instance.TeamIdToPlayerIds[1] = new List<int> { 1 };
+        host.Joined(lobby.maxPlayers);
+        me.Joined(lobby.maxPlayers);
+        LobbyController.Instance.LocalPlayerController = me;
+        LobbyController.Instance.UpdatePlayerList();
+        UnityEngine.SceneManagement.SceneManager.LoadScene(MapsManager.Instance.allMaps[0].mapName);
+        return null;
+    }
+
+    // Out of the visited lobby (SteamLobby.LeaveLobby, after the host's client is gone): the local client is player 0
+    // on connection 0 again, as the local user hosting its own.
+    internal static void LeftVisit()
+    {
+        if (SteamMatchmaking.Owner == 0) return;
+        SteamMatchmaking.Owner = 0;
+        ClientInstance me = ClientInstance.Instance;
+        ClientInstance.playerInstances.Remove(me.PlayerId);
+        ScoreManager.Instance.PlayerIdToTeamId.Remove(me.PlayerId);
+        ScoreManager.Instance.TeamIdToPlayerIds.Remove(me.PlayerId);
+        me.PlayerId = NetworkConnection.Local = 0;
+        me.NetworkObject.Owner = InstanceFinder.ServerManager.Host;
+        ClientInstance.playerInstances[0] = me;
+        ScoreManager.Instance.PlayerIdToTeamId[0] = 0;
+        ScoreManager.Instance.TeamIdToPlayerIds[0] = new List<int> { 0 };
+    }
+
+    // A visitor's map: the host's body at its spawn point, the others' (the local one's among them) at the next.
+    private static void VisitBodies(Transform spawn)
+    {
+        foreach (ClientInstance c in ClientInstance.playerInstances.Values)
+            if (c.PlayerId == 0) c.PlayerSpawner.SpawnPlayer(0, 0, spawn.position, spawn.rotation);
+            else SpawnBody(c);
+    }
+
     // A player's body at the map's next spawn point.
     private static void SpawnBody(ClientInstance c)
     {
@@ -385,6 +447,7 @@ public static class GameStandIn
             sp.itemToSpawn = SpawnerManager.NameToWeaponDict[item];
         }
 
+        if (SteamMatchmaking.Owner != 0) VisitBodies(two.GetChild(0));
         if (!InstanceFinder.IsServer || ClientInstance.Instance == null) return;
         Transform spawn = two.GetChild(0);
         ClientInstance.Instance.PlayerSpawner.SpawnPlayer(0, 0, spawn.position, spawn.rotation);

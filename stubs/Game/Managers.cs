@@ -149,6 +149,7 @@ public class SteamLobby : MonoBehaviour
         CurrentLobbyID = 0;
         InstanceFinder.ServerManager.Started = false;
         InstanceFinder.ClientManager.Started = false;
+        GameStandIn.LeftVisit();
         UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
     }
 }

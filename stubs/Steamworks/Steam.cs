@@ -1,6 +1,7 @@
 // Stand-in for Steamworks.NET (Steamworks): SteamUser, SteamFriends, SteamMatchmaking, SteamUtils, CSteamID, HAuthTicket,
 // AppId_t, EResult, EFriendFlags, Callback<T> and the *_t callback structs the mod reads. One local user, the friends STEAM_FRIENDS names,
-// a plain face for every id; the lobby's other members are those the host lets join (GameStandIn.Join).
+// a plain face for every id; the lobby's other members are those the host lets join (GameStandIn.Join), or the owner
+// of the lobby the local user visits (GameStandIn.Visit).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -183,7 +184,10 @@ namespace Steamworks
             return true;
         }
 
-        public static CSteamID GetLobbyOwner(CSteamID steamIDLobby) => steamIDLobby.m_SteamID == 0 ? new CSteamID(0) : SteamUser.GetSteamID();
+        // The player whose lobby the local user visits (GameStandIn.Visit); 0 when the local user owns it.
+        internal static ulong Owner;
+
+        public static CSteamID GetLobbyOwner(CSteamID steamIDLobby) => steamIDLobby.m_SteamID == 0 ? new CSteamID(0) : Owner != 0 ? new CSteamID(Owner) : SteamUser.GetSteamID();
 
         public static int GetNumLobbyMembers(CSteamID steamIDLobby) => steamIDLobby.m_SteamID == 0 ? 0 : 1 + Members.Count;
 

@@ -199,6 +199,45 @@ public class DuelsTests
         LeaveAll();
     }
 
+    // The guest's side: the local user visits a host's game, says `hey`; the host's mod sends it to the box, starts vamp
+    // playground with it (the `start` its StartNow sends), sends its board and ends the match; the guest follows each.
+    [Fact]
+    public void AVisitorPlaysTheHostsMatch()
+    {
+        const ulong Host = Other + 10;
+        TestHost.Home();
+        EngineLoop.Wait(60f);   // a map loaded within a minute of the mod's own explore counts as its own visit (Game.HookVisit)
+        Assert.Null(GameStandIn.Visit(Host, "the host"));
+        EngineLoop.Wait(3f);
+        Assert.Equal(Host, Game.HostSteamId);
+        Assert.Contains(SteamNetworkingMessages.Sent(), s => s.StartsWith("to " + Host + ": CYMERIO1|hey|8|"));
+        Arena.GroundStyle(Game.PlayerOf(Host), out int material, out string wall);
+        Vector3 site = Arena.FindSpace(ModeDef.Get(DuelMode.Vamp).Space);
+        SteamNetworkingMessages.From(Host, "CYMERIO1|box");
+        EngineLoop.Frames(3);
+        Assert.True(HomeBox.InBox);
+        SteamNetworkingMessages.From(Host, FormattableString.Invariant(
+            $"CYMERIO1|start|{site.x}|{site.y}|{site.z}|{material}|{wall}|{Host},{Net.Me}|{(int)DuelMode.Vamp}|0||2,1,0,0,1,2,2,0|0|0||0||0"));
+        EngineLoop.Frames(3);
+        Assert.True(DuelSession.Active);
+        Assert.False(Duel.IsHost);
+        Assert.Equal(ModeDef.Get(DuelMode.Vamp).Stages[0], Duel.Stage);
+        Assert.True(Duel.InArenaSpace(GameStandIn.Local.transform.position));
+        Assert.Contains("3", UiDriver.Screen());           // the HUD counts down
+        string row = ":0:0:0:0/0/0/0_0/0/0/0_0/0/0/0_0/0/0/0:0:0";
+        SteamNetworkingMessages.From(Host, $"CYMERIO1|board|{Host}:3:1:10:5{row},{Net.Me}:1:3:8:2{row}");
+        EngineLoop.Hold(KeyCode.Tab);
+        EngineLoop.Frames(3);
+        Assert.True(Shows("the host") && Shows("3.00") && Shows("0.33"));   // each row's k/d
+        EngineLoop.Release(KeyCode.Tab);
+        SteamNetworkingMessages.From(Host, "CYMERIO1|end");
+        EngineLoop.Frames(3);
+        Assert.False(DuelSession.Active);
+        Assert.True(HomeBox.InBox);
+        TestHost.Home();
+        Assert.True(Game.InMainMenu);
+    }
+
     [Fact]
     public void FragLimitEndsTheMatch()
     {
