@@ -259,6 +259,7 @@ public static class GameStandIn
         SteamMatchmaking.Owner = 0;
         ClientInstance me = ClientInstance.Instance;
         ClientInstance.playerInstances.Remove(me.PlayerId);
+        LobbyController.Instance.previews[me.PlayerId].previewObject.SetActive(false);
         ScoreManager.Instance.PlayerIdToTeamId.Remove(me.PlayerId);
         ScoreManager.Instance.TeamIdToPlayerIds.Remove(me.PlayerId);
         me.PlayerId = NetworkConnection.Local = 0;
