@@ -145,6 +145,8 @@ public static class GameStandIn
         net.AddComponent<RoundManager>();
 
         Ui<SteamLobby>("Steam lobby", canvas.transform);
+        Ui<TabScreen>("Tab", canvas.transform);
+        Ui<MatchStandIn>("Match", canvas.transform);
         var lobby = Ui<LobbyController>("Lobby", canvas.transform);
         lobby.previews = new AboubiPreviewLobby[4];
         for (int i = 0; i < 4; i++)
@@ -385,7 +387,7 @@ public static class GameStandIn
             sp.itemToSpawn = SpawnerManager.NameToWeaponDict[item];
         }
 
-        if (!InstanceFinder.IsServer || ClientInstance.Instance == null) return;
+        if (!InstanceFinder.IsServer || ClientInstance.Instance == null || MatchStandIn.Spawn(scene.name, four)) return;
         Transform spawn = two.GetChild(0);
         ClientInstance.Instance.PlayerSpawner.SpawnPlayer(0, 0, spawn.position, spawn.rotation);
         foreach (ClientInstance c in ClientInstance.playerInstances.Values)
