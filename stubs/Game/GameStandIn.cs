@@ -387,8 +387,9 @@ public static class GameStandIn
             sp.itemToSpawn = SpawnerManager.NameToWeaponDict[item];
         }
 
-        if (!InstanceFinder.IsServer || ClientInstance.Instance == null || MatchStandIn.Spawn(scene.name, four)) return;
+        if (!InstanceFinder.IsServer || ClientInstance.Instance == null) return;
         Transform spawn = two.GetChild(0);
+        if (MatchStandIn.Spawn(scene.name, four)) return;
         ClientInstance.Instance.PlayerSpawner.SpawnPlayer(0, 0, spawn.position, spawn.rotation);
         foreach (ClientInstance c in ClientInstance.playerInstances.Values)
             if (c != ClientInstance.Instance) SpawnBody(c);
