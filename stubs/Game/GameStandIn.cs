@@ -146,6 +146,8 @@ public static class GameStandIn
         net.AddComponent<RoundManager>();
 
         Ui<SteamLobby>("Steam lobby", canvas.transform);
+        Ui<TabScreen>("Tab", canvas.transform);
+        Ui<MatchStandIn>("Match", canvas.transform);
         var lobby = Ui<LobbyController>("Lobby", canvas.transform);
         lobby.previews = new AboubiPreviewLobby[4];
         for (int i = 0; i < 4; i++)
@@ -451,6 +453,7 @@ public static class GameStandIn
         if (SteamMatchmaking.Owner != 0) VisitBodies(two.GetChild(0));
         if (!InstanceFinder.IsServer || ClientInstance.Instance == null) return;
         Transform spawn = two.GetChild(0);
+        if (MatchStandIn.Spawn(scene.name, four)) return;
         ClientInstance.Instance.PlayerSpawner.SpawnPlayer(0, 0, spawn.position, spawn.rotation);
         foreach (ClientInstance c in ClientInstance.playerInstances.Values)
             if (c != ClientInstance.Instance) SpawnBody(c);
