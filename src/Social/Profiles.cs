@@ -380,7 +380,7 @@ namespace Cymerio.Social
     {
       q = (q ?? "").Trim();
       if (q == SearchFor && pending == null) return;
-      pending = q;
+      pending = SearchFor = q;
       pendingAt = Time.unscaledTime + 0.35f;
       if (q.Length == 0) { pending = null; SearchFor = ""; Hits = new List<Hit>(); SearchFailed = false; Version++; }
     }
@@ -405,7 +405,6 @@ namespace Cymerio.Social
         if (req.result == UnityWebRequest.Result.Success) body = req.downloadHandler.text;
       }
       Searching = false;
-      SearchFor = q;
       SearchFailed = body == null;
       var found = new List<Hit>();
       if (body != null)
