@@ -34,7 +34,7 @@ namespace FishNet.Managing.Server
         internal bool Started;
         private int nextId;
 
-        // The host's own client, the only one a stand-in server has.
+        // The host's own client; those of players who join come from Connect.
         internal readonly NetworkConnection Host = new NetworkConnection(0);
         private int lastClient;
 

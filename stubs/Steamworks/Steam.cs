@@ -135,7 +135,7 @@ namespace Steamworks
             return string.IsNullOrEmpty(s) ? "player" : s;
         }
 
-        // Steam knows only the local user here: anyone else is "[unknown]", as Steam says of strangers.
+        // Steam knows the local user and those who joined the lobby: anyone else is "[unknown]", as Steam says of strangers.
         public static string GetFriendPersonaName(CSteamID steamIDFriend) =>
             steamIDFriend.m_SteamID == SteamUser.LocalId ? GetPersonaName()
             : SteamMatchmaking.Names.TryGetValue(steamIDFriend.m_SteamID, out string name) ? name : "[unknown]";

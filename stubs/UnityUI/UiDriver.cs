@@ -1,4 +1,4 @@
-// Stand-in for the player's eyes and mouse on Unity's UI: lists the visible texts, clicks an element by its text, types into the focused field.
+// Stand-in for the player's eyes and mouse on Unity's UI: lists the visible texts, clicks or drags an element by its text, types into the focused field.
 using System;
 using System.Collections.Generic;
 using System.Linq;
