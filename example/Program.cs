@@ -33,7 +33,7 @@ internal static class Program
                 case "quit": return false;
                 case "frames": EngineLoop.Frames(int.Parse(arg, CultureInfo.InvariantCulture)); break;
                 case "wait": EngineLoop.Wait(float.Parse(arg, CultureInfo.InvariantCulture)); break;
-                case "key": EngineLoop.Press(Key(arg)); EngineLoop.Frame(); break;
+                case "key": EngineLoop.Press(Key(arg)); EngineLoop.Frames(2); break;   // down for a frame, up for the next
                 case "hold": EngineLoop.Hold(Key(arg)); break;
                 case "release": EngineLoop.Release(Key(arg)); break;
                 case "click": if (!UiDriver.Click(Nth(ref arg), N)) Console.WriteLine("nothing to click: " + line.Substring(cmd.Length).Trim()); break;
