@@ -24,7 +24,9 @@ namespace Cymerio.Social
     // rebuilt when an answer or a face comes in
     public override string Live()
     {
-      return Profiles.Version + "|" + Friends.HasFace(steam);
+      int haveFaces = 0;
+      if (Own) foreach (Profiles.Hit h in Profiles.Hits) if (Friends.HasFace(ulong.Parse(h.steam, CultureInfo.InvariantCulture))) haveFaces++;
+      return Profiles.Version + "|" + Friends.HasFace(steam) + "|" + haveFaces;
     }
 
     private string Title(Profiles.Player p)
