@@ -88,7 +88,8 @@ public class Weapon : NetworkBehaviour
         {
             if (rootObject != null && hit.transform.IsChildOf(rootObject.transform)) continue;
             PlayerHealth enemy = hit.collider.GetComponentInParent<PlayerHealth>();
-            if (enemy != null) GiveDamage(damage, enemy, hit.collider.name);
+            string part = hit.collider.name;
+            if (enemy != null) GiveDamage(part == "Head_Col" || part == "Neck_1_Col" ? damage * headMultiplier : damage, enemy, part);
             else TriggerEnvironment(hit.collider.gameObject, hit.point);
             return;
         }
@@ -98,9 +99,9 @@ public class Weapon : NetworkBehaviour
     public void GiveDamage(float damageToGive, PlayerHealth enemyHealth, string bodyPart)
     {
         bool head = bodyPart == "Head_Col" || bodyPart == "Neck_1_Col";
-        LocalSound(enemyHealth.health - damageToGive * (head ? headMultiplier : 1f) <= 0f ? 2 : head ? 0 : 1);
+        LocalSound(enemyHealth.health - damageToGive <= 0f ? 2 : head ? 0 : 1);
         if (rootObject != null) enemyHealth.sync___set_value_killer(rootObject.transform, true);
-        enemyHealth.RemoveHealth(damageToGive * (head ? headMultiplier : 1f));
+        enemyHealth.RemoveHealth(damageToGive);
     }
 
     // Something that is not a player was hit.

@@ -165,15 +165,22 @@ public class DuelsTests
         Assert.Equal(20, kills);
     }
 
-    // A joined player's body shot with the stage's gun: the game's damage kills it and the board counts it.
+    // A joined player's body shot with the stage's gun down to 2 hp, then once in the head: the game's damage kills it and the board counts it.
     [Fact]
     public void ShootingAJoinedPlayersBodyScoresTheKill()
     {
         StartWith("vamp playground", Other);
         EngineLoop.Wait(Duel.CountdownLeft + 0.5f);
+        var body = Game.PlayerOf(Other).GetComponent<PlayerHealth>();
         EngineLoop.Hold(KeyCode.Mouse0);
-        for (int i = 0; i < 600 && Duel.LineOf(Net.Me).Kills == 0; i++) { Assert.Null(GameStandIn.LookAt(Other)); EngineLoop.Frame(); }
+        for (int i = 0; i < 600 && body.health > 2f; i++) { Assert.Null(GameStandIn.LookAt(Other)); EngineLoop.Frame(); }
         EngineLoop.Release(KeyCode.Mouse0);
+        Assert.Equal(0, Duel.LineOf(Net.Me).Kills);
+        EngineLoop.Wait(0.5f);
+        Vector3 d = body.transform.position + Vector3.up * 1.8f - GameStandIn.Local.playerCamera.transform.position;
+        GameStandIn.Look(Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg);
+        EngineLoop.Press(KeyCode.Mouse0);
+        EngineLoop.Frames(3);
         Assert.Equal(1, Duel.LineOf(Net.Me).Kills);
         Assert.Equal(1, Duel.LineOf(Other).Deaths);
         LeaveAll();
