@@ -53,6 +53,10 @@ internal static class Program
                     string[] v = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                     Say(GameStandIn.Visit(ulong.Parse(v[0], CultureInfo.InvariantCulture), v.Length > 1 ? v[1] : v[0]));
                     break;
+                case "give":
+                    string refused = GameStandIn.Give(arg, out int id);
+                    Console.WriteLine(refused ?? "gun " + id.ToString(CultureInfo.InvariantCulture));
+                    break;
                 case "part": Say(GameStandIn.Part(ulong.Parse(arg, CultureInfo.InvariantCulture))); break;
                 case "from":
                     string[] f = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);

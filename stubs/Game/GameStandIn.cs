@@ -1,7 +1,7 @@
 // Stand-in for STRAFTAT (the game itself): what the game sets up on its own: the "MainMenu" scene with its managers,
 // the weapon and character prefabs, the maps' scenes with their spawn points and item spawners, the local player,
 // the players who join the local host's lobby from other machines (Join, Part), and the local user's visit to
-// another player's game (Visit).
+// another player's game (Visit) and the host's gun for it (Give).
 using System.Collections;
 using System.Collections.Generic;
 using FishNet;
@@ -250,6 +250,23 @@ public static class GameStandIn
         LobbyController.Instance.LocalPlayerController = me;
         LobbyController.Instance.UpdatePlayerList();
         UnityEngine.SceneManagement.SceneManager.LoadScene(MapsManager.Instance.allMaps[0].mapName);
+        return null;
+    }
+
+    // While visiting, the host spawns that weapon for the local client (`give WEAPON`): FishNet brings the host's object
+    // over, with its object id, beside the local body; the host's mod then sends `gun|ID`. The refusal, or null.
+    public static string Give(string weapon, out int objectId)
+    {
+        objectId = -1;
+        if (SteamMatchmaking.Owner == 0 || Local == null) return "only while visiting, in the host's map";
+        GameObject prefab = null;
+        foreach (GameObject w in SpawnerManager.NameToWeaponDict.Values)
+            if (string.Equals(w.name, weapon, System.StringComparison.OrdinalIgnoreCase)
+                || string.Equals(w.GetComponent<ItemBehaviour>().weaponName, weapon, System.StringComparison.OrdinalIgnoreCase)) prefab = w;
+        if (prefab == null) return "no weapon of that name";
+        GameObject go = Object.Instantiate(prefab, Local.transform.position + Vector3.up, Quaternion.identity);
+        InstanceFinder.ServerManager.Spawn(go, ClientInstance.Instance.Owner);
+        objectId = go.GetComponent<NetworkObject>().ObjectId;
         return null;
     }
 

@@ -207,7 +207,7 @@ public class DuelsTests
     }
 
     // The guest's side: the local user visits a host's game, says `hey`; the host's mod sends it to the box, starts vamp
-    // playground with it (the `start` its StartNow sends), sends its board and ends the match; the guest follows each.
+    // playground with it (the `start` its StartNow sends), gives it its gun (in hand, it fires), sends its board and ends the match; the guest follows each.
     [Fact]
     public void AVisitorPlaysTheHostsMatch()
     {
@@ -231,6 +231,14 @@ public class DuelsTests
         Assert.Equal(ModeDef.Get(DuelMode.Vamp).Stages[0], Duel.Stage);
         Assert.True(Duel.InArenaSpace(GameStandIn.Local.transform.position));
         Assert.Contains("3", UiDriver.Screen());           // the HUD counts down
+        Assert.Null(GameStandIn.Give(Duel.Stage.Weapon, out int gun));   // the host's gun for the guest, as FishNet brings it
+        SteamNetworkingMessages.From(Host, "CYMERIO1|gun|" + gun);
+        EngineLoop.Wait(Duel.CountdownLeft + 0.5f);
+        Assert.Equal(gun, GameStandIn.Local.GetComponent<PlayerPickup>().objInHand.GetComponent<FishNet.Object.NetworkObject>().ObjectId);
+        SteamNetworkingMessages.Sent();
+        EngineLoop.Press(KeyCode.Mouse0);
+        EngineLoop.Wait(1f);
+        Assert.Contains(SteamNetworkingMessages.Sent(), s => s.StartsWith("to " + Host + ": CYMERIO1|acc|1|"));   // the shot's count, sent to the host
         string row = ":0:0:0:0/0/0/0_0/0/0/0_0/0/0/0_0/0/0/0:0:0";
         SteamNetworkingMessages.From(Host, $"CYMERIO1|board|{Host}:3:1:10:5{row},{Net.Me}:1:3:8:2{row}");
         EngineLoop.Hold(KeyCode.Tab);
