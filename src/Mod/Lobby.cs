@@ -214,7 +214,7 @@ namespace Cymerio
                 if (main == null || pointsOne == null) return false;
 
                 var mats = main.materials;
-                var ids = sm.TeamIdToPlayerIds.Keys.ToArray();
+                var ids = sm.TeamIdToPlayerIds.Keys.Where(k => sm.TeamIdToPlayerIds[k].Any(p => ClientInstance.playerInstances.ContainsKey(p))).ToArray();
                 for (int i = 0; i < ids.Length && i < slots; i++)
                 {
                     roundScores.TryGetValue(ids[i], out int pts);
