@@ -56,7 +56,10 @@ namespace Cymerio
             {
                 if (gameMethods != null) return gameMethods;
                 gameMethods = new List<MethodInfo>();
-                foreach (Type t in typeof(Weapon).Assembly.GetTypes())
+                Type[] types;
+                try { types = typeof(Weapon).Assembly.GetTypes(); }
+                catch (ReflectionTypeLoadException e) { types = e.Types; }
+                foreach (Type t in types)
                     try { gameMethods.AddRange(t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)); } catch { }
                 return gameMethods;
             }
