@@ -629,7 +629,10 @@ namespace Cymerio.Routes {
             GameObject fromSpawner;
             if (Held(p, Base(Weapon), out fromSpawner)) {
                 if (!gotItems.Contains(fromSpawner)) gotItems.Add(fromSpawner);
-                gotItems.RemoveAll(g => g == null || !InHands(p, g));
+                gotItems.RemoveAll(g => {
+                    if (g != null && !InHands(p, g)) held.Remove(g.GetInstanceID());
+                    return g == null || !InHands(p, g);
+                });
                 if (gotItems.Count >= Need(Weapon)) {
                     pickGo = fromSpawner;
                     pickT = t;
