@@ -95,6 +95,7 @@ namespace Cymerio.AimTrainer
             catch (Exception e)
             {
                 Plugin.Log.LogWarning("Could not read stats: " + e.Message);
+                try { File.Copy(file, file + ".bak", true); } catch { file = null; }
             }
             if (resign) Save();
         }
