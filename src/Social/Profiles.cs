@@ -95,7 +95,7 @@ namespace Cymerio.Social
       if (p == null || stale)
       {
         Player np = new Player();
-        if (stale) { np.Name = p.Name; np.State = p.State; np.Trained = p.Trained; foreach (var e in p.Best) np.Best[e.Key] = e.Value; } // keep the old until this one says
+        if (stale) { np.Name = p.Name; np.State = p.State; np.Trained = p.Trained; np.Banned = p.Banned; np.Handle = p.Handle; np.Routes.AddRange(p.Routes); foreach (var e in p.Best) np.Best[e.Key] = e.Value; } // keep the old until this one says
         players[steam] = np;
         np.At = Time.unscaledTime;
         p = np;
