@@ -33,7 +33,7 @@ namespace Cymerio.Routes
                         best[RouteBoards.Key(p[0], p[1], sp, p[3])] = ms;
                 }
             }
-            catch (Exception e) { Plugin.Log.LogWarning("Routes: couldn't read your times (" + e.Message + ")"); }
+            catch (Exception e) { Plugin.Log.LogWarning("Routes: couldn't read your times (" + e.Message + ")"); try { File.Copy(PathOf(), PathOf() + ".bak", true); } catch { } }
         }
 
         public static int Best(string pool, string map, int spawn, string weapon)
@@ -89,7 +89,7 @@ namespace Cymerio.Routes
                             picks.Add(new RoutePool.Route { Pool = p[0], Map = p[1], Spawn = sp, Weapon = p[3] });
                     }
             }
-            catch (Exception e) { Plugin.Log.LogWarning("Routes: couldn't read your picks (" + e.Message + ")"); }
+            catch (Exception e) { Plugin.Log.LogWarning("Routes: couldn't read your picks (" + e.Message + ")"); try { File.Copy(PathOf(), PathOf() + ".bak", true); } catch { } }
             return picks;
         }
 
