@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Cymerio.Tests;
 
-// The arena (issue 6): a scenario builds its room around the player, the visuals tab repaints the
+// The arena: a scenario builds its room around the player, the visuals tab repaints the
 // standing room, and leaving goes to the box.
 [Collection("game")]
 public class ArenaTests : IDisposable

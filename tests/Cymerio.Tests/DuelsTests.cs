@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Cymerio.Tests;
 
-// Duels end to end (issue 8): the multiplayer pages, a match started by a host alone or with joined players, its board and
+// Duels end to end: the multiplayer pages, a match started by a host alone or with joined players, its board and
 // its end; then the rules the modes rest on, driven through the session's own methods.
 [Collection("game")]
 public class DuelsTests

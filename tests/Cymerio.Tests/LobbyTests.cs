@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Cymerio.Tests;
 
-// The game's own match with six players (issue 17) through the mod's lobby patches: the bodies past the fourth seat spawned
+// The game's own match with six players through the mod's lobby patches: the bodies past the fourth seat spawned
 // apart, the tab screen's six rows with the team scores hidden, a round's end on the points HUD, the victory screen in two columns.
 [Collection("game")]
 public class LobbyTests

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Cymerio.Tests;
 
-// The F7 menu (issue 5): its tabs and pages, a setting that outlives a restart, the menu key,
+// The F7 menu: its tabs and pages, a setting that outlives a restart, the menu key,
 // the search box and the audio picks.
 [Collection("game")]
 public class MenuTests

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Cymerio.Tests;
 
-// The aim trainer (issue 7): a scenario played through to its result page and the stats file, the
+// The aim trainer: a scenario played through to its result page and the stats file, the
 // restart key, and the scoring rules (kills, clear, track, accuracy) as Trainer scores real shots.
 [Collection("game")]
 public class TrainerTests
