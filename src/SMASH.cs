@@ -171,11 +171,11 @@ namespace Cymerio.Duels
             Shapes.Slab(a, -16f, -16f, 16f, 16f, 0f, 3f);
             a.Box(new Vector3(-3f, 0f, -3f), new Vector3(3f, 1.2f, 3f));
             Shapes.Quad(a, new Vector3(18f, 2f, 18f), new Vector3(26f, 3.5f, 26f));
-            foreach (float szz in new float[] { 1f, -1f })
+            foreach (float sx in new float[] { 1f, -1f })
             {
-                foreach (float sxx in new float[] { 1f, -1f })
+                foreach (float sz in new float[] { 1f, -1f })
                 {
-                    a.Ramp(new Vector3(13.5f * szz, 0f, 13.5f * sxx), new Vector3(19.5f * szz, 3.5f, 19.5f * sxx), 3f, 0.6f);
+                    a.Ramp(new Vector3(13.5f * sx, 0f, 13.5f * sz), new Vector3(19.5f * sx, 3.5f, 19.5f * sz), 3f, 0.6f);
                 }
             }
             Shapes.Slab(a, -4f, 19.5f, 4f, 24.5f, 1.2f, 1.2f);
@@ -349,8 +349,8 @@ namespace Cymerio.Duels
             a.Begin();
             for (int i = 0; i < 16; i++)
             {
-                float a0 = i * 22.5f * 0.017453292f;
-                float a1 = (i + 1) * 22.5f * 0.017453292f;
+                float a0 = i * 22.5f * Mathf.Deg2Rad;
+                float a1 = (i + 1) * 22.5f * Mathf.Deg2Rad;
                 Vector3 p0 = new Vector3(Mathf.Sin(a0), 0f, Mathf.Cos(a0)) * 38f;
                 Vector3 p1 = new Vector3(Mathf.Sin(a1), 0f, Mathf.Cos(a1)) * 38f;
                 Vector3 u = (p1 - p0).normalized;
@@ -358,12 +358,12 @@ namespace Cymerio.Duels
             }
             for (int w = 0; w < 4; w++)
             {
-                float wa = w * 90f * 0.017453292f;
+                float wa = w * 90f * Mathf.Deg2Rad;
                 Vector3 u = new Vector3(Mathf.Sin(wa), 0f, Mathf.Cos(wa));
                 a.Ramp(u * 35f, u * 9f + Vector3.up * 4f, 4f, 0.6f);
                 for (int j = 0; j < 2; j++)
                 {
-                    float ba = (w * 90f + 22.5f + j * 45f) * 0.017453292f;
+                    float ba = (w * 90f + 22.5f + j * 45f) * Mathf.Deg2Rad;
                     Vector3 bc = new Vector3(Mathf.Sin(ba), 0f, Mathf.Cos(ba)) * 35.6f;
                     Vector3 tg = new Vector3(Mathf.Cos(ba), 0f, -Mathf.Sin(ba));
                     a.Ramp(bc - tg * 1.6f + Vector3.up * 1.3f, bc + tg * 1.6f + Vector3.up * 1.3f, 0.8f, 1.3f);
@@ -398,7 +398,7 @@ namespace Cymerio.Duels
             Vector3[] s = new Vector3[degs.Length];
             for (int i = 0; i < degs.Length; i++)
             {
-                float u = degs[i] * 0.017453292f;
+                float u = degs[i] * Mathf.Deg2Rad;
                 s[i] = new Vector3(Mathf.Sin(u), 0f, Mathf.Cos(u)) * 38.3f;
             }
             return s;
@@ -417,8 +417,8 @@ namespace Cymerio.Duels
             }
             for (int i = 0; i < 4; i++)
             {
-                float deg = (22.5f + i * 90f) * 0.017453292f;
-                Vector3 u = new Vector3(Mathf.Sin(deg), 0f, Mathf.Cos(deg));
+                float rad = (22.5f + i * 90f) * Mathf.Deg2Rad;
+                Vector3 u = new Vector3(Mathf.Sin(rad), 0f, Mathf.Cos(rad));
                 p.Add(new Pad { Center = u * 13f + Vector3.down * 8f, Half = new Vector2(0.8f, 0.8f), Launch = -u * 5f + Vector3.up * 26f });
             }
             return p.ToArray();
@@ -675,7 +675,7 @@ namespace Cymerio.Duels
 
         private static Vector3 Polar(float r, float deg, float y)
         {
-            float u = deg * 0.017453292f;
+            float u = deg * Mathf.Deg2Rad;
             return new Vector3(r * Mathf.Sin(u), y, r * Mathf.Cos(u));
         }
 

@@ -93,7 +93,7 @@ internal static class FoundryMap
         MapDraw.S = sink;
         try
         {
-            MapDraw.B(0, -30f, -1f, -HalfZ, HalfX, 0f, HalfZ, Floor);
+            MapDraw.B(0, -HalfX, -1f, -HalfZ, HalfX, 0f, HalfZ, Floor);
             MapDraw.Boundary(HalfX, HalfZ, WallH, Ceiling, Wall);
             Furnace();
             for (int k = 0; k <= 2; k += 2) { RoofHalf(k); Catwalk(k); Bridge(k); OfficeRoom(k); Machines(k); }
@@ -123,10 +123,10 @@ internal static class FoundryMap
         for (int k = 0; k <= 2; k += 2)
         {
             MapDraw.B(k, 4.0f, 0.8f, -1f, 4.05f, 2.2f, 1f, Molten);
-            MapDraw.B(k, 4.0f, 0f, -0.9f, WallH, 0.2f, -0.6f, Hazard);
-            MapDraw.B(k, 4.0f, 0f, 0.6f, WallH, 0.2f, 0.9f, Hazard);
-            MapDraw.B(k, 4.0f, 0f, -0.6f, WallH, 0.08f, 0.6f, Molten);
-            MapDraw.B(k, WallH, 0f, -1.2f, 14.2f, 1.6f, 1.2f, Rust);
+            MapDraw.B(k, 4.0f, 0f, -0.9f, 12f, 0.2f, -0.6f, Hazard);
+            MapDraw.B(k, 4.0f, 0f, 0.6f, 12f, 0.2f, 0.9f, Hazard);
+            MapDraw.B(k, 4.0f, 0f, -0.6f, 12f, 0.08f, 0.6f, Molten);
+            MapDraw.B(k, 12f, 0f, -1.2f, 14.2f, 1.6f, 1.2f, Rust);
             MapDraw.B(k, 12.1f, 1.6f, -1.1f, 14.1f, 1.62f, 1.1f, Molten);
             MapDraw.B(k, 2.5f, 6.4f, -2.6f, 3.1f, WallH, -2f, Dark);
         }
@@ -143,8 +143,8 @@ internal static class FoundryMap
         MapDraw.B(k, -30f, Walk - 0.3f, z, -27f, Walk, z + 1.9f, Grating);
         MapDraw.B(k, -28f, Walk - 0.3f, z - 2.5f, -27f, Walk, z, Grating);
         MapDraw.Stairs(k, new Vector3(-20f, 0f, z + 1f), new Vector3(-27f, Walk, z + 1f), 1.4f, Steel);
-        MapDraw.B(k, WallH, Walk - 0.3f, z, 13f, Walk, z + 1.9f, Grating);
-        MapDraw.Stairs(k, new Vector3(5f, 0f, z + 1f), new Vector3(WallH, Walk, z + 1f), 1.4f, Steel);
+        MapDraw.B(k, 12f, Walk - 0.3f, z, 13f, Walk, z + 1.9f, Grating);
+        MapDraw.Stairs(k, new Vector3(5f, 0f, z + 1f), new Vector3(12f, Walk, z + 1f), 1.4f, Steel);
     }
 
     private static void Bridge(int k)
@@ -166,7 +166,7 @@ internal static class FoundryMap
     private static void OfficeRoom(int k)
     {
         var zC = -15.25f;
-        MapDraw.WallX(k, 20f, HalfX, zC, zC + 0.25f, 0f, 4.2f, Office, HalfZ, 26.5f, 1.1f, 2.6f, 27.5f, 28.8f, 0f, 2.4f);
+        MapDraw.WallX(k, 20f, HalfX, zC, zC + 0.25f, 0f, 4.2f, Office, 22f, 26.5f, 1.1f, 2.6f, 27.5f, 28.8f, 0f, 2.4f);
         MapDraw.WallZ(k, -22f, zC, 20f, 20.25f, 0f, 4.2f, Office, -21f, -19.6f, 0f, 2.4f, -18.5f, -16f, 1.1f, 2.6f);
         MapDraw.B(k, 20f, Walk - 0.3f, -22f, HalfX, Walk, zC + 0.25f, Grating);
         MapDraw.RailX(k, 20f, HalfX, zC + 0.3f, Walk, Yellow);
@@ -226,8 +226,8 @@ internal static class FoundryMap
     }
 
     /// <summary>A drum: one octagonal prism.</summary>
-    private static void Drum(int k, float x, float z, float a, float h)
-        => MapDraw.S.Octagon(MapDraw.Turn(new Vector3(x, 0f, z), k), a, 0f, h, Wood);
+    private static void Drum(int k, float x, float z, float apothem, float h)
+        => MapDraw.S.Octagon(MapDraw.Turn(new Vector3(x, 0f, z), k), apothem, 0f, h, Wood);
 
     /// <summary>A press bed: dark base, two yellow columns, a yellow head — low enough to hide behind.</summary>
     private static void Press(int k, float cx, float cz)

@@ -257,21 +257,21 @@ namespace Cymerio.Duels {
                 if (keep.Count == 0) {
                     continue;
                 }
-                Mesh east = new Mesh(), west = new Mesh();
+                Mesh keepMesh = new Mesh(), trimMesh = new Mesh();
                 Mesh combined = new Mesh { name = "ST_MapMerged" };
                 try {
-                    combined.indexFormat = east.indexFormat = west.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-                    east.CombineMeshes(keep.ToArray(), true, true);
-                    west.CombineMeshes(trim.ToArray(), true, true);
-                    combined.CombineMeshes(new[] { new CombineInstance { mesh = east, transform = Matrix4x4.identity },
-                                                   new CombineInstance { mesh = west, transform = Matrix4x4.identity } }, false, false);
+                    combined.indexFormat = keepMesh.indexFormat = trimMesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                    keepMesh.CombineMeshes(keep.ToArray(), true, true);
+                    trimMesh.CombineMeshes(trim.ToArray(), true, true);
+                    combined.CombineMeshes(new[] { new CombineInstance { mesh = keepMesh, transform = Matrix4x4.identity },
+                                                   new CombineInstance { mesh = trimMesh, transform = Matrix4x4.identity } }, false, false);
                 } catch (Exception ex) {
                     Plugin.Log.LogWarning("Map merge failed: " + ex.Message);
                     UnityEngine.Object.Destroy(combined);
                     continue;
                 } finally {
-                    UnityEngine.Object.Destroy(east);
-                    UnityEngine.Object.Destroy(west);
+                    UnityEngine.Object.Destroy(keepMesh);
+                    UnityEngine.Object.Destroy(trimMesh);
                 }
                 a.Own(combined);
                 GameObject o = new GameObject("ST_MapMerged");

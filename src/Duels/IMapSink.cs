@@ -10,6 +10,6 @@ namespace Cymerio.Duels {
     void Slope(Vector3 from, Vector3 to, float width);                        // sloped ramp
     void Sign(Vector3 at, float yaw, string text, float size, Color color, Vector2 box); // wall sign
     void Invisible(Vector3 min, Vector3 max); // an invisible box
-    void Octagon(Vector3 center, float a, float y0, float y1, int mat);                                      // a vertical octagonal column
+    void Octagon(Vector3 center, float apothem, float y0, float y1, int mat);                                      // a vertical octagonal column
   }
 }

@@ -151,7 +151,7 @@ namespace Cymerio.Duels
             MapDraw.WallZ(k, LZ0 + T, LZ1 - T, LX0, LX0 + T, F1, Top, Log,
                 -22f, -20f, 1f, 2.3f);
             MapDraw.WallZ(k, LZ0 + T, LZ1 - T, LX1 - T, LX1, F1, Top, Log,
-                -19.5f, -18.1f, F1, 2.6f, LX0, -22f, 4.4f, 5.7f);
+                -19.5f, -18.1f, F1, 2.6f, -24f, -22f, 4.4f, 5.7f);
 
             // ----- hearth, fire and chimney stack -----
             MapDraw.B(k, LX0 + T, F1, -22.5f, LX0 + 1.4f, 2f, -19.5f, Stone);
@@ -269,9 +269,9 @@ namespace Cymerio.Duels
         // ----- outside -----
         static void PineTree(int k, float x, float z, float h)
         {
-            float a = Mathf.Max(2.4f, h * 0.3f);
-            MapDraw.B(k, x - F1, 0f, z - F1, x + F1, a, z + F1, Bark);
-            MapDraw.B(k, x - 1.6f, a, z - 1.6f, x + 1.6f, h * 0.55f, z + 1.6f, Pine);
+            float trunkH = Mathf.Max(2.4f, h * 0.3f);
+            MapDraw.B(k, x - 0.2f, 0f, z - 0.2f, x + 0.2f, trunkH, z + 0.2f, Bark);
+            MapDraw.B(k, x - 1.6f, trunkH, z - 1.6f, x + 1.6f, h * 0.55f, z + 1.6f, Pine);
             MapDraw.B(k, x - 1.1f, h * 0.55f, z - 1.1f, x + 1.1f, h * 0.8f, z + 1.1f, Pine);
             MapDraw.B(k, x - 0.6f, h * 0.8f, z - 0.6f, x + 0.6f, h, z + 0.6f, Pine);
             MapDraw.B(k, x - 0.6f, h, z - 0.6f, x + 0.6f, h + 0.08f, z + 0.6f, Snow); // snow cap
@@ -309,7 +309,7 @@ namespace Cymerio.Duels
             Snowman(k, 15f, -12f);
 
             // log piles
-            MapDraw.B(k, -9.2f, 0f, LX0, -8f, 1.2f, -20.6f, Log);
+            MapDraw.B(k, -9.2f, 0f, -24f, -8f, 1.2f, -20.6f, Log);
             MapDraw.B(k, 27.3f, 0f, -11f, 28.5f, 1f, -8f, Log);
             Fence(k, -30f, -25f, -13.5f);
             Fence(k, 20f, 27f, -14.5f);
@@ -332,7 +332,7 @@ namespace Cymerio.Duels
             MapDraw.B(k, -22.2f, 2.4f, 1f, -17.8f, 2.6f, 4.3f, Roof);
             MapDraw.B(k, -21.6f, 0f, 2.6f, -18.4f, 1.2f, 3.7f, Log);
             // sled on metal runners
-            MapDraw.B(k, 16f, F1, -7.9f, 18.2f, 1f, -7f, Red);
+            MapDraw.B(k, 16f, 0.2f, -7.9f, 18.2f, 1f, -7f, Red);
             MapDraw.B(k, 16.2f, 1f, -7.8f, 17f, 1.2f, -7.1f, Dark);
             MapDraw.B(k, 15.8f, 0f, -8f, 18.4f, 0.2f, -7.8f, Metal);
             MapDraw.B(k, 15.8f, 0f, -7.1f, 18.4f, 0.2f, -6.9f, Metal);

@@ -48,7 +48,7 @@ namespace Cymerio.Duels
             MapDraw.S = sink;
             try
             {
-                MapDraw.B(Sand, -32f, -1f, -28f, HalfX, 0f, HalfZ, 0); // ground
+                MapDraw.B(0, -HalfX, -1f, -HalfZ, HalfX, 0f, HalfZ, Sand); // ground
                 MapDraw.Boundary(HalfX, HalfZ, WallH, Ceiling, Concrete);
 
                 Helipad();
@@ -92,14 +92,14 @@ namespace Cymerio.Duels
         {
             // a low concrete octagon with an H on it and eight lights round the edge
             MapDraw.S.Octagon(Vector3.zero, 6f, 0f, 0.15f, Concrete);
-            MapDraw.B(Sand, -1.6f, 0.15f, -2f, -1f, 0.16f, 2f, Line);
-            MapDraw.B(Sand, 1f, 0.15f, -2f, 1.6f, 0.16f, 2f, Line);
-            MapDraw.B(Sand, -1f, 0.15f, -0.3f, 1f, 0.16f, 0.3f, Line);
+            MapDraw.B(0, -1.6f, 0.15f, -2f, -1f, 0.16f, 2f, Line);
+            MapDraw.B(0, 1f, 0.15f, -2f, 1.6f, 0.16f, 2f, Line);
+            MapDraw.B(0, -1f, 0.15f, -0.3f, 1f, 0.16f, 0.3f, Line);
             for (int i = 0; i < 8; i++)
             {
                 float a = (22.5f + i * 45f) * Mathf.Deg2Rad;
                 float cx = Mathf.Sin(a) * 5.4f, cz = Mathf.Cos(a) * 5.4f;
-                MapDraw.B(Sand, cx - 0.15f, 0.15f, cz - 0.15f, cx + 0.15f, 0.3f, cz + 0.15f, Light);
+                MapDraw.B(0, cx - 0.15f, 0.15f, cz - 0.15f, cx + 0.15f, 0.3f, cz + 0.15f, Light);
             }
         }
 

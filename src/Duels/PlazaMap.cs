@@ -25,18 +25,18 @@ namespace Cymerio.Duels
             MapDraw.S = sink;
             try
             {
-                MapDraw.B(0, -28f, -1f, -28f, 28f, 0f, 28f, Cobble);
+                MapDraw.B(0, -HalfX, -1f, -HalfZ, HalfX, 0f, HalfZ, Cobble);
                 MapDraw.B(0, -13f, 0f, -13f, 13f, 0.02f, 13f, Paving);
                 MapDraw.Boundary(HalfX, HalfZ, WallH, Ceiling, Ochre);
 
                 Fountain();
-                for (int rp = 0; rp <= 2; rp += 2)
+                for (int k = 0; k <= 2; k += 2)
                 {
-                    Cafe(rp);
-                    MarketHall(rp);
-                    Terrace(rp);
-                    Garden(rp);
-                    Square(rp);
+                    Cafe(k);
+                    MarketHall(k);
+                    Terrace(k);
+                    Garden(k);
+                    Square(k);
                 }
             }
             finally { MapDraw.S = null; }
@@ -54,9 +54,9 @@ namespace Cymerio.Duels
             MapDraw.B(0, -0.25f, 2.5f, -0.25f, 0.25f, 3.4f, 0.25f, Stone);
         }
 
-        private static void Octagon(float a, float y0, float y1, int m)
+        private static void Octagon(float apothem, float y0, float y1, int m)
         {
-            MapDraw.S.Octagon(Vector3.zero, a, y0, y1, m);
+            MapDraw.S.Octagon(Vector3.zero, apothem, y0, y1, m);
         }
 
         // ---- café: raised floor, walls, stairs and upper floor ----
@@ -67,9 +67,9 @@ namespace Cymerio.Duels
 
             // outer walls with doors and windows
             MapDraw.WallX(k, CX0, CX1, CZ1 - T, CZ1, F1, Top, Ochre, new float[]{ -24f,-21.5f, F1, 2.8f, -19f,-16.5f, F1, 2.8f, -14f,-11.5f, 1f, 2.6f, -18.6f,-17.2f, F2, 6.1f, -24f,-22f, 4.5f, 6f, -14f,-12f, 4.5f, 6f });
-            MapDraw.WallX(k, CX0, CX1, CX0, CX0 + T, F1, Top, Ochre, new float[]{ -24f, -22.8f, F1, 2.6f, CZ1, -14f, 4.5f, 6f });
-            MapDraw.WallZ(k, CX0 + T, CZ1 - T, CX0, CX0 + T, F1, Top, Ochre, new float[]{ -22f,-20f, 1f, 2.5f, -19f,-17.8f, F1, 2.6f, -22f,-20f, 4.5f, 6f });
-            MapDraw.WallZ(k, CX0 + T, CZ1 - T, CX1 - T, CX1, F1, Top, Ochre, new float[]{ -22.5f,-21.3f, F1,2.6f, -19.5f,-17.5f,1f,2.5f, -21f,-18.5f, 4.5f, 6f });
+            MapDraw.WallX(k, CX0, CX1, CZ0, CZ0 + T, F1, Top, Ochre, new float[]{ -24f, -22.8f, F1, 2.6f, -16f, -14f, 4.5f, 6f });
+            MapDraw.WallZ(k, CZ0 + T, CZ1 - T, CX0, CX0 + T, F1, Top, Ochre, new float[]{ -22f,-20f, 1f, 2.5f, -19f,-17.8f, F1, 2.6f, -22f,-20f, 4.5f, 6f });
+            MapDraw.WallZ(k, CZ0 + T, CZ1 - T, CX1 - T, CX1, F1, Top, Ochre, new float[]{ -22.5f,-21.3f, F1,2.6f, -19.5f,-17.5f,1f,2.5f, -21f,-18.5f, 4.5f, 6f });
 
             foreach (Vector2 w in new[]{ new Vector2(CX0 + 2f, CX0 + 4f), new Vector2(CX0 + 12f, CX0 + 14f) })
             {
@@ -79,15 +79,15 @@ namespace Cymerio.Duels
             MapDraw.Ramp(k, new Vector3(-20f, 3f, CZ1), new Vector3(-20f, 2.6f, CZ1 + 2f), 9f, 0.08f, Awning);
 
             // ground-floor partition with doorway, stairs to the upper floor
-            MapDraw.WallZ(k, CX0 + T, CZ1 - T, CX1 - 9.65f, CX1 - 9.35f, F1, C1, Plaster, new float[]{ -21f,-19.5f, F1, 2.6f });
+            MapDraw.WallZ(k, CZ0 + T, CZ1 - T, CX1 - 9.65f, CX1 - 9.35f, F1, C1, Plaster, new float[]{ -21f,-19.5f, F1, 2.6f });
             MapDraw.Stairs(k, new Vector3(-11f, F1, CZ0 + 1.3f), new Vector3(-17.2f, F2, CZ0 + 1.3f), 1.4f, Wood);
 
             // upper floor, stairwell railing, balcony and roof
             MapDraw.B(k, CX0 + 0.3f, C1, CZ0 + 2.1f, CX1 - T, F2, CZ1 - T, Floor);
-            MapDraw.B(k, CX0 + 0.3f, C1, CX0 + 0.3f, CX0 + 8.8f, F2, CZ0 + 2.1f, Floor);
+            MapDraw.B(k, CX0 + 0.3f, C1, CZ0 + 0.3f, CX0 + 8.8f, F2, CZ0 + 2.1f, Floor);
             MapDraw.RailX(k, CX0 + 9.1f, CX1 - 0.6f, CZ0 + 2.15f, F2, Iron);
 
-            MapDraw.WallZ(k, CX0 + T, CZ1 - T, CX1 - 9.65f, CX1 - 9.35f, F2, Top, Plaster, new float[]{ -21f,-19.6f, F2, 6.1f, -25.4f,-24f, F2, 6.1f }); // partition, doorways
+            MapDraw.WallZ(k, CZ0 + T, CZ1 - T, CX1 - 9.65f, CX1 - 9.35f, F2, Top, Plaster, new float[]{ -21f,-19.6f, F2, 6.1f, -25.4f,-24f, F2, 6.1f }); // partition, doorways
             MapDraw.B(k, CX1 - 11.1f, C1, CZ1, CX1 - 4.9f, F2, CZ1 + 1.4f, Stone);
             MapDraw.RailX(k, CX1 - 11.1f, CX1 - 4.9f, CZ1 + 1.35f, F2, Iron);
             MapDraw.RailZ(k, CZ1, CZ1 + 1.35f, CX1 - 11.05f, F2, Iron);

@@ -64,8 +64,8 @@ internal static class RooftopsMap
         MapDraw.S = sink;
         try
         {
-        MapDraw.B(Asphalt, -30, -1, -30, 30, 0, 30, 0);            // soil below playable level
-        MapDraw.Boundary(30, 30, WallH, Ceiling, 3);
+        MapDraw.B(0, -HalfX, -1, -HalfZ, HalfX, 0, HalfZ, Asphalt);            // soil below playable level
+        MapDraw.Boundary(HalfX, HalfZ, WallH, Ceiling, Brick);
 
         Street();
         Footbridge();
@@ -84,21 +84,21 @@ internal static class RooftopsMap
     static void Street()
     {
         for (float x = -28; x < 28; x += 4)
-            MapDraw.B(0, x, 0f, -0.08f, x + 2f, 0.01f, 0.08f, 2);   // center dashes
+            MapDraw.B(0, x, 0f, -0.08f, x + 2f, 0.01f, 0.08f, Line);   // center dashes
         foreach (float edge in new[] { -24f, 24f })
             for (float z = -5.2f; z < 5.2f; z += 1.2f)
-                MapDraw.B(0, edge - 1.5f, 0f, z, edge + 1.5f, 0.01f, z + 0.6f, 2);  // crosswalk bits
+                MapDraw.B(0, edge - 1.5f, 0f, z, edge + 1.5f, 0.01f, z + 0.6f, Line);  // crosswalk bits
     }
 
     /// <summary>Steel-grate footbridge spanning the street at x=-1.5..1.5, deck 3.7m, with rails.</summary>
     static void Footbridge()
     {
-        MapDraw.B(0, -1.5f, 3.7f, -14f, 1.5f, 4f, 14f, 8);          // grate deck
-        MapDraw.RailZ(0, -14f, 14f, -1.45f, 4f, 8);
-        MapDraw.RailZ(0, -14f, 14f, 1.45f, 4f, 8);
-        foreach (float x in new[] { -6.5f, 6.5f })                      // support posts under the bridge
-            foreach (float z in new[] { -1.35f, 1.35f })
-                MapDraw.B(0, z - 0.15f, 0f, x - 0.15f, z + 0.15f, 3.7f, x + 0.15f, 8);
+        MapDraw.B(0, -1.5f, 3.7f, -14f, 1.5f, 4f, 14f, Metal);          // grate deck
+        MapDraw.RailZ(0, -14f, 14f, -1.45f, 4f, Metal);
+        MapDraw.RailZ(0, -14f, 14f, 1.45f, 4f, Metal);
+        foreach (float z in new[] { -6.5f, 6.5f })                      // support posts under the bridge
+            foreach (float x in new[] { -1.35f, 1.35f })
+                MapDraw.B(0, x - 0.15f, 0f, z - 0.15f, x + 0.15f, 3.7f, z + 0.15f, Metal);
     }
 
     static void Sidewalks(int k)
@@ -137,12 +137,12 @@ internal static class RooftopsMap
     static void Buildings(int k)
     {
         // South row of buildings
-        Block(k, -27, -26, -16, -14, 10f, 3);     // A: 10m brick
-        Block(k, -14, -26, -4, -16, 7f, 4);       // B: 7m plaster
-        Block(k, -2, -26, 8, -14, 4f, 5);         // C: 4m concrete
-        Block(k, 10, -26, 20, -18, 7f, 3);        // D: 7m brick
+        Block(k, -27, -26, -16, -14, 10f, Brick);     // A: 10m brick
+        Block(k, -14, -26, -4, -16, 7f, Plaster);     // B: 7m plaster
+        Block(k, -2, -26, 8, -14, 4f, Concrete);      // C: 4m concrete
+        Block(k, 10, -26, 20, -18, 7f, Brick);        // D: 7m brick
         // East block (4m plaster)
-        Block(k, 22, -26, 28, -10, 4f, 4);
+        Block(k, 22, -26, 28, -10, 4f, Plaster);
 
         // Water tank on a wooden stand on roof A
         foreach (float x in new[] { -25.2f, -22.8f })    // stand legs 10m -> 12.5m

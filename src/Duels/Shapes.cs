@@ -51,10 +51,10 @@ namespace Cymerio.Duels
             Vector3 across = new Vector3(outward.z, 0f, -outward.x);
             int steps = Mathf.Max(2, Mathf.CeilToInt(Mathf.Abs(rise) / 0.3f));
             float run = length / steps;
-            float rpt = rise / steps;
+            float stepRise = rise / steps;
             for (int s = 0; s < steps; s++)
             {
-                float top = from.y + rpt * (s + 1);
+                float top = from.y + stepRise * (s + 1);
                 Vector3 start = from + outward * (run * s);
                 Vector3 end = from + outward * (run * (s + 1));
                 Vector3 min = Vector3.Min(start - across * (width * 0.5f), end + across * (width * 0.5f));
@@ -78,10 +78,10 @@ namespace Cymerio.Duels
             Vector3 across = new Vector3(outward.z, 0f, -outward.x);
             int steps = Mathf.Max(2, Mathf.CeilToInt(Mathf.Abs(rise) / 0.3f));
             float run = length / steps;
-            float rpt = rise / steps;
+            float stepRise = rise / steps;
             for (int s = 0; s < steps; s++)
             {
-                float top = from.y + rpt * (s + 1);
+                float top = from.y + stepRise * (s + 1);
                 Vector3 start = from + outward * (run * s);
                 Vector3 end = from + outward * (run * (s + 1));
                 Vector3 min = Vector3.Min(start - across * (width * 0.5f), end + across * (width * 0.5f));

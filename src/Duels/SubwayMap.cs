@@ -54,7 +54,7 @@ namespace Cymerio.Duels
             for (float x = -HalfX + 0.5f; x < HalfX; x += 1.1f)
                 MapDraw.B(k, x, Pit, -3.1f, x + 0.25f, -1.12f, -0.9f, Wood);     // sleepers
             MapDraw.B(k, -HalfX, Pit, -2.8f, HalfX, Pit + 0.16f, -2.7f, Rail);   // rails
-            MapDraw.B(k, -HalfX, Pit, -1.3f, HalfX, Pit + 0.16f, Pit, Rail);
+            MapDraw.B(k, -HalfX, Pit, -1.3f, HalfX, Pit + 0.16f, -1.2f, Rail);
         }
 
         // a train car resting on the tracks: bogies under a floor at platform height, a
@@ -142,19 +142,19 @@ namespace Cymerio.Duels
         // to it, a railing along its edge, a kiosk with a glass screen, and lamp panels
         private static void TicketHall(int k)
         {
-            MapDraw.B(k, 24f, 3.7f, -HalfZ, HalfX, 4f, HalfZ, Tile);
+            MapDraw.B(k, 24f, 3.7f, -HalfZ, HalfX, Hall, HalfZ, Tile);
             foreach (float z in new[] { -13f, -4.6f, 4.6f, 13f })
                 MapDraw.B(k, 24.1f, 0f, z - 0.3f, 24.7f, 3.7f, z + 0.3f, Wall); // columns under the hall floor
-            MapDraw.Stairs(k, new Vector3(HalfZ, 0f, -12.75f), new Vector3(24f, 4f, -12.75f), 2.5f, Tile);
-            MapDraw.Stairs(k, new Vector3(HalfZ, 0f, 12.75f), new Vector3(24f, 4f, 12.75f), 2.5f, Tile);
-            MapDraw.RailZ(k, -11.4f, 11.4f, 24.05f, 4f, Steel);
+            MapDraw.Stairs(k, new Vector3(14f, 0f, -12.75f), new Vector3(24f, Hall, -12.75f), 2.5f, Tile);
+            MapDraw.Stairs(k, new Vector3(14f, 0f, 12.75f), new Vector3(24f, Hall, 12.75f), 2.5f, Tile);
+            MapDraw.RailZ(k, -11.4f, 11.4f, 24.05f, Hall, Steel);
             for (float z = -14f; z < 13.5f; z += 2.4f)
-                MapDraw.B(k, 27.8f, 4f, z, 28.2f, 5f, z + 1.1f, Steel);
+                MapDraw.B(k, 27.8f, Hall, z, 28.2f, 5f, z + 1.1f, Steel);
             // a ticket kiosk with a glass screen and a hood
-            MapDraw.B(k, 29.6f, 4f, -2f, 31.6f, 5.1f, 2f, Kiosk);
+            MapDraw.B(k, 29.6f, Hall, -2f, 31.6f, 5.1f, 2f, Kiosk);
             MapDraw.B(k, 29.6f, 5.1f, -2f, 31.6f, 6.4f, 2f, Glass);
             MapDraw.B(k, 29.5f, 6.4f, -2.1f, 31.7f, 6.6f, 2.1f, Kiosk);                 // the hood
-            MapDraw.B(k, 31.2f, 4f, -10f, HalfX, 6f, -8.8f, Vending);
+            MapDraw.B(k, 31.2f, Hall, -10f, HalfX, 6f, -8.8f, Vending);
             for (float z = -12f; z < 12f; z += 6f)                              // lamp panels
                 MapDraw.B(k, 27f, 7.85f, z, 29f, 8f, z + 0.4f, Light);
         }

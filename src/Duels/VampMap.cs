@@ -63,11 +63,11 @@ namespace Cymerio.Duels
             a.Ramp(new Vector3(BridgeX, BridgeH, 0f), new Vector3(BridgeX + 8f, 0f, 0f), 6f, 0.6f);
             a.Ramp(new Vector3(-BridgeX, BridgeH, 0f), new Vector3(-BridgeX - 8f, 0f, 0f), 6f, 0.6f);
             // four open pillars
-            foreach (float sign in new[] { -11f, 11f })
+            foreach (float cx in new[] { -11f, 11f })
             {
                 foreach (float cz in new[] { -10f, 10f })
                 {
-                    a.Box(new Vector3(sign - 1f, 0f, cz - 1f), new Vector3(sign + 1f, 5f, cz + 1f));
+                    a.Box(new Vector3(cx - 1f, 0f, cz - 1f), new Vector3(cx + 1f, 5f, cz + 1f));
                 }
             }
             a.End(outerSides: true);
