@@ -40,7 +40,7 @@ namespace Cymerio.Duels
             v = new BeamView { Go = new GameObject("ST_Beam") };
             if (arena != null && arena.Root != null) v.Go.transform.SetParent(arena.Root.transform, false);
             // Haze under glow under core, three line renderers sharing the arc points.
-            v.Haze = BeamLine(v.Go, "haze", 0.49f, new Color(0f, 0f, 0f, BeamSend), order: 0);
+            v.Haze = BeamLine(v.Go, "haze", 0.49f, new Color(0f, 0f, 0f, 0.1f), order: 0);
             v.Glow = BeamLine(v.Go, "glow", 0.28f, new Color(0f, 0f, 0f, 0.24f), order: 1);
             v.Line = BeamLine(v.Go, "core", BeamFat, new Color(0f, 0f, 0f, 1f), order: 2);
             v.Hum = HumSource(v.Go, id == Net.Me);
@@ -57,7 +57,7 @@ namespace Cymerio.Duels
             {
                 float t = i / (float)(BeamPoints - 1);
                 float taper = t < 0.08f ? Mathf.Lerp(0.45f, 1f, t / 0.08f) : 1f;
-                float far = Mathf.Clamp(Vector3.Distance(eye, beamPts[i]) / 8f, floor, 1f);
+                float far = Mathf.Clamp(Vector3.Distance(eye, beamPts[i]) / BeamFullWidthAt, floor, 1f);
                 widthKeys[i] = new Keyframe(t, taper * far);
             }
             widthCurve.keys = widthKeys;
@@ -141,7 +141,7 @@ namespace Cymerio.Duels
                     PlayerHealth from = HealthOf(pair.Key);
                     if (from != null)
                     {
-                        Vector3 hold = from.transform.position + Vector3.up * LauncherRefill;
+                        Vector3 hold = from.transform.position + Vector3.up * 1.5f;
                         float yaw = Mathf.DeltaAngle(v.Yaw, from.transform.eulerAngles.y);
                         world = hold + Quaternion.Euler(0f, yaw, 0f) * (world - hold);
                     }
@@ -247,14 +247,14 @@ namespace Cymerio.Duels
         {
             Vector3 d = to - from;
             float len = d.magnitude;
-            if (len < BeamShow) return to;
+            if (len < 0.05f) return to;
             Vector3 dir = d / len;
             PlayerHealth own = HealthOf(shooter);
             Transform hisBody = own != null ? own.transform.root : null;
             FirstPersonController me = Game.LocalPlayer;
             Transform myBody = me != null ? me.transform.root : null;
             float stop = len;
-            int n = Physics.SphereCastNonAlloc(from, BeamShow, dir, beamBodies, len, BodyLayer, QueryTriggerInteraction.Collide);
+            int n = Physics.SphereCastNonAlloc(from, 0.05f, dir, beamBodies, len, BodyLayer, QueryTriggerInteraction.Collide);
             for (int i = 0; i < n; i++)
             {
                 Collider c = beamBodies[i].collider;
@@ -299,7 +299,7 @@ namespace Cymerio.Duels
         {
             PlayerHealth ph = HealthOf(id);
             if (ph == null) return Vector3.zero;
-            Vector3 root = ph.transform.position + Vector3.up * LauncherRefill;
+            Vector3 root = ph.transform.position + Vector3.up * 1.5f;
             if (guns.TryGetValue(id, out GameObject gun) && gun != null)
             {
                 Weapon w = gun.GetComponent<Weapon>();
@@ -311,7 +311,7 @@ namespace Cymerio.Duels
             dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : ph.transform.forward;
             Transform hand = HandOf(id, ph);
             if (hand == null) return root + Vector3.down * 0.35f + dir * 0.5f;
-            return hand.position + dir * 1.1f;
+            return hand.position + dir * HandToBarrel;
         }
 
         // The local player's muzzle: the gun's flash or shoot point, else the tip of
@@ -588,9 +588,9 @@ namespace Cymerio.Duels
             bool overlap = h.distance <= 0f;
             Vector3 at = overlap ? s.Pos : h.point;
             Vector3 surfaceNormal = overlap ? -s.Dir : h.normal;
-            Vector3 seed = overlap ? s.Pos - s.Dir * 0.35f : s.Pos + step / full * h.distance + h.normal * 0.15f;
+            Vector3 mid = overlap ? s.Pos - s.Dir * 0.35f : s.Pos + step / full * h.distance + h.normal * 0.15f;
             Ring(at + surfaceNormal * 0.03f, surfaceNormal, 0.9f);
-            RocketJumpFrom(at, seed);
+            RocketJumpFrom(at, mid);
             return true;
         }
 

@@ -36,26 +36,26 @@ namespace Cymerio.Duels
         }
         private void CallFight()
         {
-            Call(Announcer.Line.Fight, 8, "fight", LauncherRefill);
+            Call(Announcer.Line.Fight, RankFight, "fight", 1.5f);
         }
         private void CallEnd(bool won)
         {
-            Call(won ? Announcer.Line.YouTopFrag : Announcer.Line.MatchOver, 9, "end", 6f);
+            Call(won ? Announcer.Line.YouTopFrag : Announcer.Line.MatchOver, RankEnd, "end", 6f);
         }
         private void AddStreak(int n)
         {
             int was = streak;
             streak += n;
             if (was < 15 && streak >= 15)
-                Call(Announcer.Line.Streak15, 5, "streak");
+                Call(Announcer.Line.Streak15, RankStreak, "streak");
             else if (was < 10 && streak >= 10)
-                Call(Announcer.Line.Streak10, 5, "streak");
+                Call(Announcer.Line.Streak10, RankStreak, "streak");
             else if (was < 5 && streak >= 5)
-                Call(Announcer.Line.Streak5, 5, "streak");
+                Call(Announcer.Line.Streak5, RankStreak, "streak");
         }
         private int Chain(int n)
         {
-            chain = Time.time - lastKillAt <= 3f ? chain + n : n;
+            chain = Time.time - lastKillAt <= ChainTime ? chain + n : n;
             lastKillAt = Time.time;
             return chain;
         }
@@ -77,9 +77,9 @@ namespace Cymerio.Duels
                 if (!Mode.Rounds)
                 {
                     if (run >= 3)
-                        Call(Announcer.Line.MultiKill, 6, "multi");
+                        Call(Announcer.Line.MultiKill, RankMulti, "multi");
                     else if (run == 2)
-                        Call(Announcer.Line.DoubleKill, 6, "multi");
+                        Call(Announcer.Line.DoubleKill, RankMulti, "multi");
                 }
                 AddStreak(gained);
             }
@@ -99,9 +99,9 @@ namespace Cymerio.Duels
                 if (leadState != -2 && now != leadState)
                 {
                     if (now == 1)
-                        Call(Announcer.Line.TakenLead, 3, "lead");
+                        Call(Announcer.Line.TakenLead, RankLead, "lead");
                     else if (now == -1 && leadState == 1)
-                        Call(Announcer.Line.LostLead, 3, "lead");
+                        Call(Announcer.Line.LostLead, RankLead, "lead");
                 }
                 leadState = now;
             }
@@ -111,12 +111,12 @@ namespace Cymerio.Duels
                 if (left == 0 && (limitCalled & 2) == 0)
                 {
                     limitCalled |= 3;
-                    Call(Announcer.Line.OneFragLeft, 4, "limit");
+                    Call(Announcer.Line.OneFragLeft, RankLimit, "limit");
                 }
                 else if (left > 0 && left <= 4 && (limitCalled & 1) == 0)
                 {
                     limitCalled |= 1;
-                    Call(Announcer.Line.FiveFragsLeft, 4, "limit");
+                    Call(Announcer.Line.FiveFragsLeft, RankLimit, "limit");
                 }
             }
             else if (killLimit > 0 && !Mode.Rounds)
@@ -125,18 +125,18 @@ namespace Cymerio.Duels
                 if (left == 1 && (limitCalled & 2) == 0)
                 {
                     limitCalled |= 3;
-                    Call(Announcer.Line.OneFragLeft, 4, "limit");
+                    Call(Announcer.Line.OneFragLeft, RankLimit, "limit");
                 }
                 else if (left > 1 && left <= 5 && killLimit > 5 && (limitCalled & 1) == 0)
                 {
                     limitCalled |= 1;
-                    Call(Announcer.Line.FiveFragsLeft, 4, "limit");
+                    Call(Announcer.Line.FiveFragsLeft, RankLimit, "limit");
                 }
             }
-            if (timeLimit > MaxKnock && !minuteCalled && countdownTick < 0)
+            if (timeLimit > 60f && !minuteCalled && countdownTick < 0)
             {
-                float left = timeLimit - (Time.time - startedAt - 3f);
-                if (left <= MaxKnock)
+                float left = timeLimit - (Time.time - startedAt - CountdownTime);
+                if (left <= 60f)
                 {
                     minuteCalled = true;
                     if (left > 50f)
@@ -153,18 +153,18 @@ namespace Cymerio.Duels
                 streak = 0;
                 chain = 0;
                 if (lives == 1)
-                    Call(Announcer.Line.LastLife, 7, "life");
+                    Call(Announcer.Line.LastLife, RankLife, "life");
                 return;
             }
             if (killer != Net.Me || SidesLeft() <= 1)
                 return;
             int run = Chain(1);
             if (run >= 2)
-                Call(Announcer.Line.DoubleKnockout, 6, "multi");
+                Call(Announcer.Line.DoubleKnockout, RankMulti, "multi");
             else if (lives <= 0)
                 Call(Announcer.Line.Eliminated, 5, "multi");
             else
-                Call(Announcer.Line.Knockout, 4, "multi");
+                Call(Announcer.Line.Knockout, RankKo, "multi");
             AddStreak(1);
         }
         private int SidesLeft()
@@ -208,7 +208,7 @@ namespace Cymerio.Duels
                 case 3:
                     return new Color(1f, 0.08f, 0.08f);
                 case 4:
-                    return new Color(BeamSend, 1f, 0.2f);
+                    return new Color(0.1f, 1f, 0.2f);
                 default:
                     return OutlineHandler.EnemyColor;
             }
@@ -246,7 +246,7 @@ namespace Cymerio.Duels
                 return seat % n;
             int[] owner = new int[n];
             var taken = new List<int>();
-            for (int team = 1; team <= 4; team++)
+            for (int team = 1; team <= MaxTeams; team++)
             {
                 var mates = new List<ulong>();
                 foreach (ulong other in roster)
@@ -330,7 +330,7 @@ namespace Cymerio.Duels
             CharacterController cc = p != null ? p.characterController : null;
             bool meStands = cc != null && cc.enabled && !Spectating && !SmashDown;
             Arena.MovingPart lifts = meStands ? Under(p) : null;
-            Vector3 live = lifts != null ? lifts.T.position : Vector3.zero;
+            Vector3 was = lifts != null ? lifts.T.position : Vector3.zero;
             double now = SharedTime();
             foreach (var part in arena.Movers)
                 if (part.T != null)
@@ -340,7 +340,7 @@ namespace Cymerio.Duels
                 return;
             if (lifts != null && lifts.T != null)
             {
-                Vector3 carried = lifts.T.position - live;
+                Vector3 carried = lifts.T.position - was;
                 if (carried.sqrMagnitude > 0.00000001f)
                     cc.Move(carried);
             }
@@ -348,7 +348,7 @@ namespace Cymerio.Duels
         }
         private Arena.MovingPart Under(FirstPersonController p)
         {
-            if (!Physics.Raycast(p.transform.position + Vector3.up * 0.3f, Vector3.down, out RaycastHit below, EnemyShotVolume, ~0,
+            if (!Physics.Raycast(p.transform.position + Vector3.up * 0.3f, Vector3.down, out RaycastHit below, 0.6f, ~0,
                     QueryTriggerInteraction.Ignore))
                 return null;
             foreach (var part in arena.Movers)
@@ -405,8 +405,8 @@ namespace Cymerio.Duels
                 }
                 outBody.transform.position = arena.World(specSpot);
                 kc.firstPosition = outBody.transform.position + Vector3.up * 2f;
-                PlayerHealth target = p.GetComponent<PlayerHealth>();
-                outGraphics = target != null ? target.graphics : null;
+                PlayerHealth ph = p.GetComponent<PlayerHealth>();
+                outGraphics = ph != null ? ph.graphics : null;
                 if (outGraphics != null && outGraphics.activeSelf)
                     outGraphics.SetActive(false);
                 else
@@ -531,11 +531,11 @@ namespace Cymerio.Duels
                 return;
             }
             wish.Normalize();
-            if (steerHeld > 0f && Vector3.Angle(wish, steerWish) > MaxKnock)
+            if (steerHeld > 0f && Vector3.Angle(wish, steerWish) > 60f)
                 steerHeld = 0f;
             steerWish = wish;
             steerHeld += Time.deltaTime;
-            float ramp = Mathf.Pow(Mathf.Clamp01(steerHeld / 1.1f), MaxLead);
+            float ramp = Mathf.Pow(Mathf.Clamp01(steerHeld / SteerBuild), 2.5f);
             Knock.Steer(p, wish, BendRate * ramp * Time.deltaTime, BrakeRate * ramp * Time.deltaTime);
         }
         private static void Ring(Vector3 at, Vector3 normal, float size)
@@ -572,7 +572,7 @@ namespace Cymerio.Duels
                 return;
             if (cc.isGrounded)
                 groundedAt = Time.time;
-            int now = !SmashDown && Time.time - groundedAt < BeamSend ? 1 : 0;
+            int now = !SmashDown && Time.time - groundedAt < 0.1f ? 1 : 0;
             if (now == groundSent && Time.time - groundSentAt < 1f)
                 return;
             groundSent = now;
@@ -656,7 +656,7 @@ namespace Cymerio.Duels
                     wall = i;
                 }
             }
-            RaycastHit zone = wall >= 0 ? sweep[wall] : new RaycastHit();
+            RaycastHit wallHit = wall >= 0 ? sweep[wall] : new RaycastHit();
             found = Physics.SphereCastNonAlloc(r.Pos, RocketSize, dir, sweep, dist, BodyLayer, QueryTriggerInteraction.Collide);
             PlayerHealth body = null;
             RaycastHit frontHit = new RaycastHit();
@@ -681,12 +681,12 @@ namespace Cymerio.Duels
                 r.Pos += step;
                 return false;
             }
-            RaycastHit clip = body != null ? frontHit : zone;
+            RaycastHit clip = body != null ? frontHit : wallHit;
             bool wedged = clip.distance <= 0f;
             Vector3 spot = wedged ? r.Pos : clip.point;
-            Vector3 coil = wedged ? r.Pos - r.Dir * 0.35f : r.Pos + dir * clip.distance + clip.normal * 0.15f;
-            ulong was = Member(body);
-            RocketBlast(spot, coil, r.Dir, was != Net.Me && was != 0 && LineOf(was).State == 0 ? was : 0UL);
+            Vector3 mid = wedged ? r.Pos - r.Dir * 0.35f : r.Pos + dir * clip.distance + clip.normal * 0.15f;
+            ulong direct = Member(body);
+            RocketBlast(spot, mid, r.Dir, direct != Net.Me && direct != 0 && LineOf(direct).State == 0 ? direct : 0UL);
             return true;
         }
         private void RocketBlast(Vector3 at, Vector3 mid, Vector3 dir, ulong direct)
@@ -702,12 +702,12 @@ namespace Cymerio.Duels
                 if (p == null)
                     continue;
                 float d = Vector3.Distance(NearestOnBody(p.transform.position, at), at);
-                if (d > 4f || !Reaches(mid, p.transform.position))
+                if (d > BlastRadius || !Reaches(mid, p.transform.position))
                     continue;
                 Vector3 from = p.transform.position + Vector3.up * 0.9f - at;
                 if (from.sqrMagnitude < 0.01f)
                     from = dir;
-                SendHit(id, AimTrainer.GunKind.Rocket, 1, from.normalized, Mathf.Lerp(BlastNear, BlastEdge, d / 4f));
+                SendHit(id, AimTrainer.GunKind.Rocket, 1, from.normalized, Mathf.Lerp(BlastNear, BlastEdge, d / BlastRadius));
                 if (!SameTeam(Net.Me, id))
                     landed = true;
             }

@@ -25,7 +25,7 @@ namespace Cymerio.Duels
         {
             FirstPersonController me = Game.LocalPlayer;
             if (me == null || SmashDown) return;
-            if (Vector3.Distance(NearestOnBody(me.transform.position, at), at) > 4f) return;
+            if (Vector3.Distance(NearestOnBody(me.transform.position, at), at) > BlastRadius) return;
             if (!Reaches(mid, me.transform.position)) return;
             Vector3 to = me.transform.position + Vector3.up * 0.9f - at;
             if (to.sqrMagnitude < 0.0001f) to = Vector3.up;
@@ -349,7 +349,7 @@ namespace Cymerio.Duels
 
         float MaxHealth
         {
-            get { return Mode.NormalHealth ? normalHealth : 8f; }
+            get { return Mode.NormalHealth ? normalHealth : FullHealth; }
         }
 
         /// <summary>How far up they are on the ladder, for the rest of the table to see.</summary>
@@ -377,7 +377,7 @@ namespace Cymerio.Duels
             Dictionary<ulong, KeyValuePair<float, float>> by;
             if (!ggDealt.TryGetValue(victim, out by)) ggDealt[victim] = by = new Dictionary<ulong, KeyValuePair<float, float>>();
             KeyValuePair<float, float> was;
-            float dealt = by.TryGetValue(attacker, out was) && Time.time - was.Value <= 8f ? was.Key : 0f;
+            float dealt = by.TryGetValue(attacker, out was) && Time.time - was.Value <= AssistWindow ? was.Key : 0f;
             by[attacker] = new KeyValuePair<float, float>(dealt + damage, Time.time);
         }
 
@@ -426,8 +426,8 @@ namespace Cymerio.Duels
             {
                 ulong who = kv.Key;
                 if (who == killer || who == victim) continue;
-                if (Time.time - kv.Value.Value > 8f) continue;
-                if (kv.Value.Key < 1f) continue;
+                if (Time.time - kv.Value.Value > AssistWindow) continue;
+                if (kv.Value.Key < AssistMin) continue;
                 Line lv;
                 if (!Board.TryGetValue(who, out lv) || lv.Level >= GunGame.Last) continue;
                 if (++lv.Assists >= 2)
@@ -498,7 +498,7 @@ namespace Cymerio.Duels
                 {
                     NetworkObject oldNob = old.GetComponent<NetworkObject>();
                     if (oldNob != null) SendEveryone("ggdrop", oldNob.ObjectId);
-                    StartCoroutine(DespawnAfter(old, LauncherRefill));
+                    StartCoroutine(DespawnAfter(old, 1.5f));
                 }
             }
             finally { giving.Remove(id); }
@@ -589,7 +589,7 @@ namespace Cymerio.Duels
             return tied ? 0ul : best;
         }
 
-        void LauncherReset() { lnGun = null; lnLimited = false; lnShots = 3; lnNextBack = 0f; }
+        void LauncherReset() { lnGun = null; lnLimited = false; lnShots = LauncherShots; lnNextBack = 0f; }
 
         void LauncherTick(FirstPersonController p)
         {
@@ -600,17 +600,17 @@ namespace Cymerio.Duels
             {
                 lnGun = go;
                 lnLimited = GunGame.IsLimited(w);
-                lnShots = 3;
+                lnShots = LauncherShots;
                 lnNextBack = 0f;
                 lnLastAmmo = w.sync___get_value_currentAmmo();
                 lnLastTimer = Game.GetFloat(w, "fireTimer");
             }
             if (!lnLimited) return;
 
-            if (lnShots < 3 && Time.time >= lnNextBack)
+            if (lnShots < LauncherShots && Time.time >= lnNextBack)
             {
                 lnShots++;
-                lnNextBack = lnShots < 3 ? Time.time + LauncherRefill : 0f;
+                lnNextBack = lnShots < LauncherShots ? Time.time + LauncherRefill : 0f;
             }
             if (w == null || go != lnGun) return;
 
@@ -618,12 +618,12 @@ namespace Cymerio.Duels
             float timer = Game.GetFloat(w, "fireTimer");
             int fired = 0;
             if (ammo < lnLastAmmo && ammo > 0) fired = lnLastAmmo - ammo;
-            else if (!w.needsAmmo && timer > lnLastTimer + BeamShow) fired = 1;
+            else if (!w.needsAmmo && timer > lnLastTimer + 0.05f) fired = 1;
             lnLastAmmo = ammo;
 
             if (fired > 0)
             {
-                if (lnShots >= 3) lnNextBack = Time.time + LauncherRefill;
+                if (lnShots >= LauncherShots) lnNextBack = Time.time + LauncherRefill;
                 lnShots = Mathf.Max(0, lnShots - fired);
             }
 
@@ -631,7 +631,7 @@ namespace Cymerio.Duels
             /// one comes back, and every other timer value is left as it is.
             if (lnShots <= 0)
             {
-                float floor = Mathf.Max(BeamShow, lnNextBack - Time.time);
+                float floor = Mathf.Max(0.05f, lnNextBack - Time.time);
                 if (timer < floor) Game.SetField(w, "fireTimer", floor);
                 timer = Mathf.Max(timer, floor);
             }
@@ -641,7 +641,7 @@ namespace Cymerio.Duels
         string LauncherLine()
         {
             if (!lnLimited || lnGun == null) return "";
-            return "   shots " + lnShots + "/" + 3;
+            return "   shots " + lnShots + "/" + LauncherShots;
         }
 
         /// <summary>Announces a kill.</summary>

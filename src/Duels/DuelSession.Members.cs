@@ -129,7 +129,7 @@ namespace Cymerio.Duels
         static readonly FieldInfo ProjGraph = AccessTools.Field(typeof(PredictedProjectile), "graph");
         static readonly FieldInfo ProjAudio = AccessTools.Field(typeof(PredictedProjectile), "explosionAudio");
         static readonly FieldInfo ProjPhysics = AccessTools.Field(typeof(PredictedProjectile), "usePhysics");
-        static readonly FieldInfo ProjRate = AccessTools.Field(typeof(PredictedProjectile), "speed");
+        static readonly FieldInfo ProjSpeed = AccessTools.Field(typeof(PredictedProjectile), "speed");
         static readonly FieldInfo ProjFriction = AccessTools.Field(typeof(PredictedProjectile), "friction");
         static readonly FieldInfo ProjUseGravity = AccessTools.Field(typeof(PredictedProjectile), "useGravity");
         static readonly FieldInfo ProjGravStart = AccessTools.Field(typeof(PredictedProjectile), "startGravity");

@@ -212,7 +212,7 @@ namespace Cymerio.Duels
             if (kid != 0 && kid != id)
             {
                 float dealt = Mathf.Clamp(damage, 0f, Mathf.Max(0f, was));
-                if (Mode.Vamp > 0f) killer.sync___set_value_health(Mathf.Min(8f, killer.sync___get_value_health() + dealt * Mode.Vamp), true);
+                if (Mode.Vamp > 0f) killer.sync___set_value_health(Mathf.Min(FullHealth, killer.sync___get_value_health() + dealt * Mode.Vamp), true);
                 lastHit[id] = new KeyValuePair<ulong, float>(kid, UnityEngine.Time.time);
                 NoteDealt(id, kid, dealt);
             }
@@ -310,13 +310,13 @@ namespace Cymerio.Duels
                 vph.sync___set_value_isShot(false, true);
                 if (Mode.GunGame) vph.sync___set_value_isKilled(false, true);
             }
-            immuneUntil[victim] = UnityEngine.Time.time + 2f;
+            immuneUntil[victim] = UnityEngine.Time.time + Immunity;
 
             int spot = FarSpawn(victim);
             int variant = UnityEngine.Random.Range(0, 3);
-            Net.Send(victim, "spawn", spot, killer, 2f, variant);
+            Net.Send(victim, "spawn", spot, killer, Immunity, variant);
             SendEveryone("at", victim, spot, variant);
-            SendEveryone("shield", victim, 2f);
+            SendEveryone("shield", victim, SpawnShield);
             boardDirtyAt = UnityEngine.Time.time;
         }
 
@@ -349,13 +349,13 @@ namespace Cymerio.Duels
             foreach (ulong id in roster)
             {
                 fragAt[id] = UnityEngine.Time.time;
-                SetHealth(id, 8f);
+                SetHealth(id, FullHealth);
                 PlayerHealth ph = HealthOf(id);
                 if (ph != null) ph.sync___set_value_isShot(false, true);
             }
 
             bool regear = Mode.Stages[next].Weapon != Stage.Weapon;
-            graceUntil = UnityEngine.Time.time + 3f + 0.2f;
+            graceUntil = UnityEngine.Time.time + CountdownTime + 0.2f;
 
             SendBoard();
             SendEveryone("stage", next, winner, loser, PickVariants());
@@ -469,7 +469,7 @@ namespace Cymerio.Duels
             return i % 2 + 1;
         }
 
-        public void CycleTeam(ulong id) { teamPicks[id] = TeamPick(id) % 4 + 1; }
+        public void CycleTeam(ulong id) { teamPicks[id] = TeamPick(id) % MaxTeams + 1; }
 
         private string TeamsFor(ModeDef def, List<ulong> ids)
         {
@@ -486,7 +486,7 @@ namespace Cymerio.Duels
             foreach (string part in s.Split(','))
             {
                 string[] kv = part.Split(':');
-                if (kv.Length == 2) teams[ULong(kv[0])] = Mathf.Clamp(Int(kv[1]), 1, 4);
+                if (kv.Length == 2) teams[ULong(kv[0])] = Mathf.Clamp(Int(kv[1]), 1, MaxTeams);
             }
             if (new System.Collections.Generic.HashSet<int>(teams.Values).Count < 2) teams.Clear();
         }
@@ -496,7 +496,7 @@ namespace Cymerio.Duels
             switch (team)
             {
                 case 1: return new Color(0.38f, 0.62f, 1f);
-                case 2: return new Color(1f, 0.82f, BlastEdge);
+                case 2: return new Color(1f, 0.82f, 0.32f);
                 case 3: return new Color(0.95f, 0.38f, 0.35f);
                 case 4: return new Color(0.42f, 0.86f, 0.48f);
                 default: return UI.Txt;
@@ -525,7 +525,7 @@ namespace Cymerio.Duels
             string top = "";
             if (timeLimit > 0f)
             {
-                float elapsed = Mathf.Max(0f, UnityEngine.Time.time - startedAt - 3f);
+                float elapsed = Mathf.Max(0f, UnityEngine.Time.time - startedAt - CountdownTime);
                 int left = Mathf.Max(0, Mathf.CeilToInt(timeLimit - elapsed));
                 top = (left / 60) + ":" + (left % 60).ToString("00", CultureInfo.InvariantCulture);
             }
@@ -537,7 +537,7 @@ namespace Cymerio.Duels
         public string ClockText()
         {
             if (Over || timeLimit <= 0f) return "";
-            float elapsed = Mathf.Max(0f, UnityEngine.Time.time - startedAt - 3f);
+            float elapsed = Mathf.Max(0f, UnityEngine.Time.time - startedAt - CountdownTime);
             int left = Mathf.Max(0, Mathf.CeilToInt(timeLimit - elapsed));
             return (left / 60) + ":" + (left % 60).ToString("00", CultureInfo.InvariantCulture);
         }
@@ -578,7 +578,7 @@ namespace Cymerio.Duels
                 foreach (Vector3 o in alive)
                 {
                     closest = Mathf.Min(closest, Vector3.Distance(o, w));
-                    if (!seen && Sees(o + Vector3.up * 1.6f, w + Vector3.up * BoostLife)) seen = true;
+                    if (!seen && Sees(o + Vector3.up * 1.6f, w + Vector3.up * 1.2f)) seen = true;
                 }
                 score[i] = closest - (seen ? 1000f : 0f);
                 order.Add(i);

@@ -11,25 +11,25 @@ namespace Cymerio.Duels
         private void OnSmashHit(ulong from, string[] f)
         {
             if (!IsHost || !Mode.Smash || Over || Time.time < graceUntil || f.Length < 6) return;
-            ulong shooter = ULong(f[0]);
+            ulong victim = ULong(f[0]);
             AimTrainer.GunKind kind = (AimTrainer.GunKind)Int(f[1]);
             int pellets = Mathf.Clamp(Int(f[2]), 1, 30);
             Vector3 dir = new Vector3(Float(f[3]), Float(f[4]), Float(f[5]));
             Line shooterLine;
             Line target;
-            if (shooter == from || !Board.TryGetValue(from, out shooterLine) || shooterLine.State != 0
-                || SameTeam(from, shooter)
-                || !Board.TryGetValue(shooter, out target) || target.State != 0
-                || immuneUntil.TryGetValue(shooter, out float imm) && Time.time < imm)
+            if (victim == from || !Board.TryGetValue(from, out shooterLine) || shooterLine.State != 0
+                || SameTeam(from, victim)
+                || !Board.TryGetValue(victim, out target) || target.State != 0
+                || immuneUntil.TryGetValue(victim, out float imm) && Time.time < imm)
             {
                 return;
             }
             Knockback kb = KnockOf(kind);
             if (kb.Gain <= 0f || Array.IndexOf(Kit, kind) < 0) return;
-            float spend = Spend(from, 1f, RocketJump, 6f);
+            float spend = Spend(from, 1f, 16f, 6f);
             if (spend < 1f) return;
             float lift = f.Length > 6
-                ? Mathf.Clamp(Float(f[6]), BeamShow, 1f)
+                ? Mathf.Clamp(Float(f[6]), 0.05f, 1f)
                 : 1f;
             if ((kind == AimTrainer.GunKind.Smith || kind == AimTrainer.GunKind.Kusma) && f.Length > 7 && Int(f[7]) == 1)
             {
@@ -37,34 +37,34 @@ namespace Cymerio.Duels
             }
             float add = kb.Gain * pellets * lift;
             target.Pct = Mathf.Min(999f, target.Pct + add);
-            int gset = GunIndex(kind);
-            if (gset >= 0) { shooterLine.GunDealt[gset] += add; lastGun[shooter] = gset; }
+            int gun = GunIndex(kind);
+            if (gun >= 0) { shooterLine.GunDealt[gun] += add; lastGun[victim] = gun; }
             float ko = (kb.Base + kb.Growth * target.Pct)
                 * (kind == AimTrainer.GunKind.Shotgun ? pellets : 1) * lift;
             ko = Mathf.Min(MaxKnock, ko);
-            bool airborne = kind == AimTrainer.GunKind.Kusma && !onGround.Contains(shooter);
+            bool airborne = kind == AimTrainer.GunKind.Kusma && !onGround.Contains(victim);
             if (kind == AimTrainer.GunKind.Kusma)
             {
-                ko *= airborne ? LauncherRefill : 0.5f;
+                ko *= airborne ? 1.5f : 0.5f;
             }
             Vector3 away = new Vector3(dir.x, 0f, dir.z);
             if (away.sqrMagnitude < 0.01f)
             {
-                FirstPersonController sp = Game.PlayerOf(from), tp = Game.PlayerOf(shooter);
+                FirstPersonController sp = Game.PlayerOf(from), tp = Game.PlayerOf(victim);
                 if (sp != null && tp != null) away = tp.transform.position - sp.transform.position;
                 away.y = 0f;
             }
             if (away.sqrMagnitude < 0.0001f) away = Vector3.forward;
             away = away.normalized;
-            Vector3 push = away * ko * 0.9f + Vector3.up * (ko >= MaxLead ? ko * 0.55f : 0f);
-            lastHit[shooter] = new KeyValuePair<ulong, float>(from, Time.time);
+            Vector3 push = away * ko * 0.9f + Vector3.up * (ko >= 2.5f ? ko * 0.55f : 0f);
+            lastHit[victim] = new KeyValuePair<ulong, float>(from, Time.time);
             var inv = CultureInfo.InvariantCulture;
-            Net.Send(from, "kn", shooter, ko.ToString("0.##", inv));
-            float lead = kind == AimTrainer.GunKind.Kusma ? 9f : 0f;
-            Net.Send(shooter, "kb",
+            Net.Send(from, "kn", victim, ko.ToString("0.##", inv));
+            float cap = kind == AimTrainer.GunKind.Kusma ? 9f : 0f;
+            Net.Send(victim, "kb",
                 push.x.ToString("0.###", inv), push.y.ToString("0.###", inv),
                 push.z.ToString("0.###", inv), target.Pct.ToString("0.#", inv),
-                lead.ToString("0.##", inv));
+                cap.ToString("0.##", inv));
             if (boardDirtyAt < 0f || boardDirtyAt > Time.time + 0.15f)
                 boardDirtyAt = Time.time + 0.15f;
         }
@@ -74,8 +74,8 @@ namespace Cymerio.Duels
             FirstPersonController p = Game.LocalPlayer;
             if (p == null) return;
             Vector3 push = new Vector3(Float(f[0]), Float(f[1]), Float(f[2]));
-            float lead = f.Length > 4 ? Float(f[4]) : 0f;
-            if (lead > 0f) Knock.LaunchCapped(p, push, lead);
+            float cap = f.Length > 4 ? Float(f[4]) : 0f;
+            if (cap > 0f) Knock.LaunchCapped(p, push, cap);
             else Knock.Launch(p, push, false);
             if (Board.TryGetValue(Net.Me, out Line me)) me.Pct = Float(f[3]);
             lastKbAt = Time.time;
@@ -93,7 +93,7 @@ namespace Cymerio.Duels
                 Vector3 pos = proj.transform.position;
                 if (ownWeapon) RevealWhenAway(proj, pos);
                 float passed = ProjPassed != null ? (float)ProjPassed.GetValue(proj) : 1f;
-                if (passed < BeamShow) return true;
+                if (passed < 0.05f) return true;
                 GameObject root = ProjRoot != null ? ProjRoot.GetValue(proj) as GameObject : null;
                 GameObject gun = ProjGun != null ? ProjGun.GetValue(proj) as GameObject : null;
                 int mask = ProjMask != null ? ((LayerMask)ProjMask.GetValue(proj)).value : -1;
@@ -204,7 +204,7 @@ namespace Cymerio.Duels
             PredictedProjectile shot = Get<PredictedProjectile>(LauncherProjectile, w, null);
             Rocket rl = new Rocket { Pos = from, Dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : Vector3.forward };
             rl.Drag = Get(ProjPhysics, shot, false);
-            rl.Speed = rl.Drag ? Get(LauncherForce, w, 12f) : Get(ProjRate, shot, 40f);
+            rl.Speed = rl.Drag ? Get(LauncherForce, w, 12f) : Get(ProjSpeed, shot, 40f);
             if (rl.Speed < 1f) rl.Speed = 40f;
             rl.Friction = Get(ProjFriction, shot, 0f);
             rl.Falls = Get(ProjUseGravity, shot, false);
@@ -234,7 +234,7 @@ namespace Cymerio.Duels
         private static Vector3 NearestOnBody(Vector3 feet, Vector3 at)
         {
             Vector3 low = feet + Vector3.up * 0.4f;
-            Vector3 high = feet + Vector3.up * LauncherRefill;
+            Vector3 high = feet + Vector3.up * 1.5f;
             Vector3 axis = low + Vector3.Project(at - low, Vector3.up);
             if (axis.y < low.y) axis = low;
             if (axis.y > high.y) axis = high;
@@ -258,7 +258,7 @@ namespace Cymerio.Duels
                 : FeedName(id, true) + " fell");
             v.State = v.Lives > 0 ? 1 : 2;
             v.Pct = 0f;
-            downUntil[id] = Time.time + 3f;
+            downUntil[id] = Time.time + RespawnDelay;
             lastHit.Remove(id);
             SendEveryone("down", id, killer, v.Lives);
             SendBoard();
@@ -275,14 +275,14 @@ namespace Cymerio.Duels
                 {
                     v.State = 0;
                     v.Pct = 0f;
-                    immuneUntil[id] = Time.time + 2f;
-                    PlayerHealth me = HealthOf(id);
-                    if (me != null) me.sync___set_value_health(SmashHealth, true);
+                    immuneUntil[id] = Time.time + Immunity;
+                    PlayerHealth ph = HealthOf(id);
+                    if (ph != null) ph.sync___set_value_health(SmashHealth, true);
                     int spawn = FarSpawn(id);
-                    int gun = UnityEngine.Random.Range(0, 3);
-                    Net.Send(id, "spawn", spawn, 0, 2f, gun);
-                    SendEveryone("at", id, spawn, gun);
-                    SendEveryone("shield", id, 2f);
+                    int variant = UnityEngine.Random.Range(0, 3);
+                    Net.Send(id, "spawn", spawn, 0, Immunity, variant);
+                    SendEveryone("at", id, spawn, variant);
+                    SendEveryone("shield", id, SpawnShield);
                     SendBoard();
                 }
             }
@@ -394,7 +394,7 @@ namespace Cymerio.Duels
                 if (f.Length < 1 || !remotePoses.TryGetValue(from, out RemotePose rp)) return;
                 float rtt = (float)(Time.realtimeSinceStartupAsDouble - double.Parse(f[0], CultureInfo.InvariantCulture));
                 if (rtt < 0f || rtt > 1f) return;
-                rp.Rtt = rp.Rtt <= 0f ? rtt : rtt < rp.Rtt ? Mathf.Lerp(rp.Rtt, rtt, 0.5f) : Mathf.Lerp(rp.Rtt, rtt, BeamSend);
+                rp.Rtt = rp.Rtt <= 0f ? rtt : rtt < rp.Rtt ? Mathf.Lerp(rp.Rtt, rtt, 0.5f) : Mathf.Lerp(rp.Rtt, rtt, 0.1f);
             });
         }
         private void SendPose(FirstPersonController p)
@@ -410,12 +410,12 @@ namespace Cymerio.Duels
                 foreach (ulong id in SendList()) { if (id != Net.Me) Net.SendFast(id, "pg", pg); }
             }
             if (now < nextPose) return;
-            nextPose = Math.Max(nextPose + 0.015625, now - 0.015625);
+            nextPose = Math.Max(nextPose + PoseInterval, now - PoseInterval);
             Vector3 pos = arena.Local(p.transform.position);
             Vector3 vel = p.characterController != null ? p.characterController.velocity : Vector3.zero;
             float yaw = p.transform.eulerAngles.y;
             float dt = Time.time - lastYawAt;
-            float rate = dt > 0.001f && dt < BeamSend ? Mathf.DeltaAngle(lastYaw, yaw) / dt : 0f;
+            float rate = dt > 0.001f && dt < 0.1f ? Mathf.DeltaAngle(lastYaw, yaw) / dt : 0f;
             lastYaw = yaw;
             lastYawAt = Time.time;
             var inv = CultureInfo.InvariantCulture;
@@ -453,7 +453,7 @@ namespace Cymerio.Duels
                 Vector3 off = oldPos - np;
                 float dist = off.magnitude;
                 // A jump like that is a teleport, not an error to ease off
-                if (dist > 10f) { r.Ease = Vector3.zero; r.EaseYaw = 0f; return; }
+                if (dist > TeleportDist) { r.Ease = Vector3.zero; r.EaseYaw = 0f; return; }
                 r.Ease = off;
                 r.EaseYaw = Mathf.DeltaAngle(ny, oldYaw);
                 r.EaseTime = Mathf.Lerp(EaseTime, EaseTimeBig, Mathf.Clamp01((dist - 0.5f) / 4f));
@@ -473,7 +473,7 @@ namespace Cymerio.Duels
             PoseSnap s = r.Snaps[r.Snaps.Count - 1];
             from = s.Pos;
             // A snapshot that is stale or out of order would send a doll flying the way it was last heard
-            float age = Mathf.Clamp((float)(atTime - s.T), 0f, 0.2f);
+            float age = Mathf.Clamp((float)(atTime - s.T), 0f, MaxAhead);
             // Gravity, once the rate across the gap says there is one: a doll that drops is then
             // predicted to go on dropping, instead of floating over a fall until the next snapshot.
             float g = 0f;
@@ -481,7 +481,7 @@ namespace Cymerio.Duels
             {
                 PoseSnap prev = r.Snaps[r.Snaps.Count - 2];
                 float span = (float)(s.T - prev.T);
-                if (span > 0.005f && span < BeamSend) g = Mathf.Clamp((s.Vel.y - prev.Vel.y) / span, -60f, 0f);
+                if (span > 0.005f && span < 0.1f) g = Mathf.Clamp((s.Vel.y - prev.Vel.y) / span, -60f, 0f);
             }
             Vector3 lead = s.Vel * age + Vector3.up * (0.5f * g * age * age);
             if (lead.sqrMagnitude > 6.25f) lead = lead.normalized * MaxLead;
@@ -510,7 +510,7 @@ namespace Cymerio.Duels
                 if (kv.Key == Net.Me) continue;
                 FirstPersonController other = Game.PlayerOf(kv.Key);
                 if (other == null) continue;
-                if (now - r.LastRecv > 0.5 || !Predict(r, out Vector3 target, out float yaw, out Vector3 from))
+                if (now - r.LastRecv > StaleAfter || !Predict(r, out Vector3 target, out float yaw, out Vector3 from))
                 {
                     r.Shown = arena.Local(other.transform.position);
                     r.ShownYaw = other.transform.eulerAngles.y;

@@ -19,7 +19,7 @@ internal sealed partial class DuelSession : MonoBehaviour {
         rows.Add(id + ":" + l.Kills + ":" + l.Deaths + ":" + l.Shots + ":" + l.Hits + ":" + l.Pct.ToString("0.#", c) + ":" + l.Lives + ":" + l.State + ":" + string.Join("_", gd) + ":" + l.Level + ":" + l.Assists);
       }
     string s = string.Join(",", rows);
-    foreach (ulong c2 in SendList()) if (c2 != Net.Me) Net.Send(c2, "board", s);
+    foreach (ulong id in SendList()) if (id != Net.Me) Net.Send(id, "board", s);
     if (hud != null) hud.BoardChanged();
   }
 
@@ -44,7 +44,7 @@ internal sealed partial class DuelSession : MonoBehaviour {
           if (q.Length >= 4) { l.GunShots[i] = Int(q[0]); l.GunHits[i] = Int(q[1]); l.GunKos[i] = Int(q[2]); l.GunDealt[i] = Float(q[3]); }
         }
       }
-      if (p.Length >= HitboxLayer) { l.Level = Mathf.Clamp(Int(p[9]), 0, GunGame.Last); l.Assists = Int(p[10]); }
+      if (p.Length >= 11) { l.Level = Mathf.Clamp(Int(p[9]), 0, GunGame.Last); l.Assists = Int(p[10]); }
       Board[id] = l;
     }
     // Knockback lands on host the moment it lands here; the old is-host copy
@@ -120,7 +120,7 @@ internal sealed partial class DuelSession : MonoBehaviour {
     Vector3 at = arena.World(local);
     int n = Physics.OverlapCapsuleNonAlloc(at + Vector3.up * 0.55f, at + Vector3.up * 1.6f, 0.4f, clearHits, ~0, QueryTriggerInteraction.Ignore);
     for (int i = 0; i < n; i++) if (arena.Owns(clearHits[i])) return false;
-    return Physics.Raycast(at + Vector3.up * 0.5f, Vector3.down, LauncherRefill, ~0, QueryTriggerInteraction.Ignore);
+    return Physics.Raycast(at + Vector3.up * 0.5f, Vector3.down, 1.5f, ~0, QueryTriggerInteraction.Ignore);
   }
 
   void PlaceOthers() {
@@ -243,7 +243,7 @@ internal sealed partial class DuelSession : MonoBehaviour {
   }
 
   System.Collections.IEnumerator Resend(FirstPersonController p) {
-    foreach (float w in new[] { BeamSend, BrakeRate, 0.5f, 1f }) {
+    foreach (float w in new[] { 0.1f, 0.25f, 0.5f, 1f }) {
       yield return new WaitForSeconds(w);
       if (p == null || arena == null) yield break;
       foreach (FishNet.Component.Transforming.NetworkTransform nt in p.GetComponentsInChildren<FishNet.Component.Transforming.NetworkTransform>(true)) nt.ForceSend();
@@ -289,13 +289,13 @@ internal sealed partial class DuelSession : MonoBehaviour {
       lastRoster.Clear(); lastRoster.AddRange(roster); endedAt = Time.time;
       foreach (ulong id in roster) SetHealth(id, normalHealth);
       foreach (ulong id in specs) SetHealth(id, normalHealth);
-      List<GameObject> its = [];
+      List<GameObject> items = [];
       foreach (KeyValuePair<ulong, GameObject> kv in guns)
-        if (kv.Key != Net.Me || kv.Value != gear.Right) its.Add(kv.Value);
+        if (kv.Key != Net.Me || kv.Value != gear.Right) items.Add(kv.Value);
       foreach (KeyValuePair<ulong, GameObject[]> kv in hostKits)
-        foreach (GameObject w in kv.Value) if (w != null && w != gear.Right) its.Add(w);
-      foreach (GameObject w in ggNext.Values) if (w != null) its.Add(w);
-      StartCoroutine(DespawnLater(its));
+        foreach (GameObject w in kv.Value) if (w != null && w != gear.Right) items.Add(w);
+      foreach (GameObject w in ggNext.Values) if (w != null) items.Add(w);
+      StartCoroutine(DespawnLater(items));
     }
     remotePoses.Clear(); netcodeTold = false;
     SmashLeave();
@@ -307,7 +307,7 @@ internal sealed partial class DuelSession : MonoBehaviour {
   }
 
   static System.Collections.IEnumerator DespawnLater(List<GameObject> objects) {
-    yield return new WaitForSeconds(EnemyShotVolume);
+    yield return new WaitForSeconds(0.6f);
     foreach (GameObject o in objects) Gear.Despawn(o);
   }
 
@@ -372,7 +372,7 @@ internal sealed partial class DuelSession : MonoBehaviour {
       bool busy = (pm != null && (pm.pause || pm.chatting)) || Shell.IsOpen || Game.Typing;
       UnityEngine.InputSystem.InputAction fire = w.invertFire ? p.fire2 : p.fire1;
       PlayerHealth ph = p.GetComponent<PlayerHealth>();
-      firing = !busy && fire != null && fire.ReadValue<float>() > BeamSend && ph != null && ph.sync___get_value_health() > 0f;
+      firing = !busy && fire != null && fire.ReadValue<float>() > 0.1f && ph != null && ph.sync___get_value_health() > 0f;
     }
     if (!firing) { if (beaming) StopBeam(); return; }
     if (!beaming) {
@@ -381,7 +381,7 @@ internal sealed partial class DuelSession : MonoBehaviour {
       if (Time.time < myImmuneUntil) { myImmuneUntil = 0f; Net.Send(host, "unshield"); }
     }
     ulong target = BeamAim(p, cam, out Vector3 end, out Vector3 reach);
-    if (Time.time - beamNextTick > BrakeRate) beamNextTick = Time.time;
+    if (Time.time - beamNextTick > 0.25f) beamNextTick = Time.time;
     while (Time.time >= beamNextTick) {
       beamNextTick += BeamTick;
       shots++;
@@ -451,12 +451,12 @@ internal sealed partial class DuelSession : MonoBehaviour {
 
   void HostDecay() {
     if (!Running || !Mode.Beam || Over || Frozen || Time.time < graceUntil || Time.time < nextDecay) return;
-    nextDecay = Time.time + 0.2f;
+    nextDecay = Time.time + DecayStep;
     foreach (ulong id in roster) {
       PlayerHealth h = HealthOf(id);
       if (h == null) continue;
       float hp = h.sync___get_value_health();
-      if (hp > 4f) h.sync___set_value_health(Mathf.Max(4f, hp - 0.016f), true);
+      if (hp > DecayFloor) h.sync___set_value_health(Mathf.Max(DecayFloor, hp - 0.016f), true);
     }
   }
 
@@ -468,7 +468,7 @@ internal sealed partial class DuelSession : MonoBehaviour {
     float hp = victim.sync___get_value_health();
     if (hp <= 0f || shooter.sync___get_value_health() <= 0f) return;
     float taken = Mathf.Min(dmg, hp);
-    shooter.sync___set_value_health(Mathf.Min(8f, shooter.sync___get_value_health() + taken * Mode.Vamp), true);
+    shooter.sync___set_value_health(Mathf.Min(FullHealth, shooter.sync___get_value_health() + taken * Mode.Vamp), true);
     lastHit[vid] = new KeyValuePair<ulong, float>(from, Time.time);
     if (hp - dmg > 0f) victim.sync___set_value_health(hp - dmg, true);
     else Frag(vid, from, false);

@@ -129,8 +129,8 @@ namespace Cymerio.Duels
             if (Trainer.I != null && Trainer.I.InArena) Trainer.I.LeaveArena(teleportBack: false);
 
             var ids = new List<ulong>();
-            var underdogs = new List<ulong>();
-            Split(def, ids, underdogs);
+            var watchers = new List<ulong>();
+            Split(def, ids, watchers);
             if (ids.Count < 2 && (def.Rounds && !def.Beam || def.Smash))
             {
                 Game.Notify(def.Name + " needs a second player with cymerio");
@@ -162,16 +162,16 @@ namespace Cymerio.Duels
             Arena.GroundStyle(Game.LocalPlayer, out int material, out string wallTag);
             Vector3 site = Arena.FindSpace(def.Space);
 
-            var all = new List<ulong>(ids); all.AddRange(underdogs);
+            var all = new List<ulong>(ids); all.AddRange(watchers);
             Limits(def, out float time, out int kills);
             matchNetcode = false;
             // GunGame's own ladder. "" for everything else, and an old client just
             // reads the fields it knows.
             string ggLadder = def.GunGame ? GunGame.Resolve(GunGame.Picked()) : "";
-            int shrink = def.GunGame && Cfg.GunGameDemotion.Value ? 1 : 0;
+            int demotion = def.GunGame && Cfg.GunGameDemotion.Value ? 1 : 0;
             Net.SendAll(all, "start", site.x, site.y, site.z, material, wallTag,
                         string.Join(",", ids), (int)def.Id, stage,
-                        string.Join(",", underdogs), PickVariants(), time, kills, TeamsFor(def, ids), 0, ggLadder, shrink);
+                        string.Join(",", watchers), PickVariants(), time, kills, TeamsFor(def, ids), 0, ggLadder, demotion);
             StartCoroutine(HostSetup());      // arena, gun, weapon, health
         }
 
@@ -180,11 +180,11 @@ namespace Cymerio.Duels
             if (Ban.Banned || f.Length < 6 || from != Game.HostSteamId) return;
             var ids = new List<ulong>();
             foreach (string s in f[5].Split(',')) { ulong id = ULong(s); if (id != 0) ids.Add(id); }
-            var underdogs = new List<ulong>();
-            if (f.Length > 8) foreach (string s in f[8].Split(',')) { ulong id = ULong(s); if (id != 0) underdogs.Add(id); }
+            var watchers = new List<ulong>();
+            if (f.Length > 8) foreach (string s in f[8].Split(',')) { ulong id = ULong(s); if (id != 0) watchers.Add(id); }
 
             int index = ids.IndexOf(Net.Me);
-            if (index < 0 && !underdogs.Contains(Net.Me)) { HomeBox.Fallback(); return; }
+            if (index < 0 && !watchers.Contains(Net.Me)) { HomeBox.Fallback(); return; }
             FirstPersonController p = Game.LocalPlayer;
             if (p == null)
             {
@@ -210,7 +210,7 @@ namespace Cymerio.Duels
             roster.Clear();
             roster.AddRange(ids);
             specs.Clear();
-            specs.AddRange(underdogs);
+            specs.AddRange(watchers);
             Spectating = index < 0;
 
             Board.Clear();
@@ -314,7 +314,7 @@ namespace Cymerio.Duels
 
         void StartCountdown()
         {
-            countdownEnd = Time.time + Cover.Left + 3f;
+            countdownEnd = Time.time + Cover.Left + CountdownTime;
             countdownTick = 4;
             if (screen != null) screen.SetActive(true);       // the GO slab, behind the player
             FirstPersonController p = Game.LocalPlayer;
@@ -351,7 +351,7 @@ namespace Cymerio.Duels
         {
             float until = Time.time + 3f;
             while (arena == null && Time.time < until) yield return null;
-            graceUntil = Time.time + 3f + 0.2f;
+            graceUntil = Time.time + CountdownTime + 0.2f;
             yield return new WaitForSeconds(0.5f);
 
             if (IsHost)
@@ -423,7 +423,7 @@ namespace Cymerio.Duels
                 RefreshGunList();
                 yield break;
             }
-            Net.Send(id, "gun", (int)nob.ObjectId);
+            Net.Send(id, "gun", nob.ObjectId);
         }
 
         // RegearAll: every player's gun for the next stage
@@ -437,7 +437,7 @@ namespace Cymerio.Duels
                 float wait = Time.time + 3f;
                 while (giving.Count > 0 && Time.time < wait) yield return null;
 
-                yield return new WaitForSeconds(BeamSend);
+                yield return new WaitForSeconds(0.1f);
                 if (!IsHost || arena == null || stageIndex != next) yield break;
 
                 Stage stage = Mode.Stages[next];
@@ -481,7 +481,7 @@ namespace Cymerio.Duels
                 if (!IsHost || stageIndex != next) yield break;
 
                 foreach (var kv in made)
-                    if (kv.Value != null) Net.Send(kv.Key, "gun", (int)kv.Value.ObjectId);
+                    if (kv.Value != null) Net.Send(kv.Key, "gun", kv.Value.ObjectId);
             }
             finally { regearing = false; }
 
@@ -615,9 +615,9 @@ namespace Cymerio.Duels
             {
                 if (Mathf.Abs(at.x - pad.Center.x) > pad.Half.x
                     || Mathf.Abs(at.z - pad.Center.z) > pad.Half.y) continue;
-                if (at.y < pad.Center.y - 0.3f || at.y > pad.Center.y + BoostLife) continue;
+                if (at.y < pad.Center.y - 0.3f || at.y > pad.Center.y + 1.2f) continue;
                 Knock.Launch(p, pad.Launch, true);
-                padReadyAt = Time.time + EnemyShotVolume;
+                padReadyAt = Time.time + 0.6f;
                 Cymerio.AimTrainer.Sounds.Tick();
                 return;
             }
@@ -690,9 +690,9 @@ namespace Cymerio.Duels
             if (boardDirtyAt >= 0f && Time.time >= boardDirtyAt) SendBoard();
             if (Over)
             {
-                if (Time.time - overAt > 10f) HostEnd();
+                if (Time.time - overAt > ResultsTime) HostEnd();
             }
-            else if (timeLimit > 0f && Time.time - startedAt >= timeLimit + 3f)
+            else if (timeLimit > 0f && Time.time - startedAt >= timeLimit + CountdownTime)
                 EndMatch(Leader(), 0);                    // time's up: the leader takes it
         }
     }

@@ -59,7 +59,7 @@ internal sealed partial class DuelSession : MonoBehaviour
             // The option is the time the round can run; 0 is unlimited. The frag limit is
             // its own option.
             int t = Cfg.InstagibMinutes.Value;
-            time = t <= 0 ? 0f : Mathf.Clamp(t, 5, 30) * MaxKnock;
+            time = t <= 0 ? 0f : Mathf.Clamp(t, 5, 30) * 60f;
             kills = Mathf.Clamp(Cfg.InstagibFrags.Value, 20, 50);
         }
     }
@@ -323,12 +323,12 @@ internal sealed partial class DuelSession : MonoBehaviour
         float r = cc != null ? cc.radius * Mathf.Abs(fpc.transform.lossyScale.x) : 0.5f;
         float height = cc != null ? cc.height * Mathf.Abs(fpc.transform.lossyScale.y) : 2f;
         Vector3 center = cc != null ? Vector3.Scale(cc.center, fpc.transform.lossyScale) : Vector3.up;
-        r = Mathf.Max(BeamShow, r * 0.9f);
+        r = Mathf.Max(0.05f, r * 0.9f);
         float half = Mathf.Max(0f, height * 0.5f - r);
         // The capsule's bottom is raised by the step height, so low steps do not stop it,
         // unless it is falling.
         bool falling = want.y < -0.1f;
-        float rise = falling ? 0f : Mathf.Min(cc != null ? cc.stepOffset + BeamShow : 0.35f, half * 2f);
+        float rise = falling ? 0f : Mathf.Min(cc != null ? cc.stepOffset + 0.05f : 0.35f, half * 2f);
         int mask = ~(((1 << fpc.gameObject.layer) | BodyLayer) | ((1 << 7) | (1 << 8)) | (1 << 2));
         Vector3 at = from;
         for (int i = 0; i < 2 && want.sqrMagnitude > 1e-6f; i++)
@@ -396,7 +396,7 @@ internal sealed partial class DuelSession : MonoBehaviour
     void KeepWatching(FirstPersonController p)
     {
         Vector3 at = arena.Local(p.transform.position);
-        if (at.y < specSpot.y - 3f || new Vector2(at.x - specSpot.x, at.z - specSpot.z).sqrMagnitude > RocketJump) GoWatch(p);
+        if (at.y < specSpot.y - 3f || new Vector2(at.x - specSpot.x, at.z - specSpot.z).sqrMagnitude > 16f) GoWatch(p);
     }
 
     void Guard()
