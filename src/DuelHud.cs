@@ -210,8 +210,7 @@ namespace Cymerio.Duels
                 h.Side = hitSide * UnityEngine.Random.Range(0.75f, 1f);
             }
 
-            int rounded = Mathf.RoundToInt(h.Value);
-            SetText(h.Text, rounded.ToString(CultureInfo.InvariantCulture));
+            SetText(h.Text, Mathf.RoundToInt(h.Value).ToString(CultureInfo.InvariantCulture));
             h.Text.color = KnockColor(h.Value);
         }
 

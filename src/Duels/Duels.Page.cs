@@ -48,7 +48,7 @@ namespace Cymerio.Duels
             // The band grows with the explanation, up to 72 units.
             TMP_Text descLabel = ui.Text(desc, 18f, UI.Mix(0.6f), 0f, top + 48f, 590f, 72f, TextAlignmentOptions.TopLeft);
             descLabel.characterSpacing = 0f;
-            float two = Mathf.Min(72f, descLabel.GetPreferredValues(desc, 590f, 0f).y);
+            float descHeight = Mathf.Min(72f, descLabel.GetPreferredValues(desc, 590f, 0f).y);
             if (mine)
             {
                 Component b = UI.Btn(ui.Root, duel.IsHost ? "end" : "leave", 24f, () => { duel.LeaveSelf(); ui.Rebuild(); });
@@ -61,7 +61,7 @@ namespace Cymerio.Duels
                 if (host && !DuelSession.Active && DuelSession.CanHost(out why))
                     UI.At(UI.Btn(ui.Root, "start", 24f, () => { duel.HostStart(mode.Id); }).transform as RectTransform, 620f, top + 4f, 190f, 54f);
             }
-            top += 56f + two;
+            top += 56f + descHeight;
             ui.Tags(mode.Tags, 0f, top);
             ui.Y = top + 48f;
 

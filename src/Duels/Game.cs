@@ -65,7 +65,7 @@ namespace Cymerio
                 {
                     SteamLobby lobby = SteamLobby.Instance;
                     return lobby != null && lobby.CurrentLobbyID != 0
-                        ? (ulong)SteamMatchmaking.GetLobbyOwner(new CSteamID(lobby.CurrentLobbyID)).m_SteamID
+                        ? SteamMatchmaking.GetLobbyOwner(new CSteamID(lobby.CurrentLobbyID)).m_SteamID
                         : 0UL;
                 }
                 catch { return 0UL; }
@@ -171,7 +171,7 @@ namespace Cymerio
             {
                 PlayerValues values = ph != null ? ph.sync___get_value_playerValues() : null;
                 ClientInstance client = values != null ? values.sync___get_value_playerClient() : null;
-                return client != null ? (ulong)client.PlayerSteamID : 0;
+                return client != null ? client.PlayerSteamID : 0;
             }
             catch { return 0; }
         }
@@ -265,8 +265,7 @@ namespace Cymerio
                 return false;
             }
 
-            bool sp = InstanceFinder.IsOffline;
-            if (!sp && !InstanceFinder.IsServer)
+            if (!InstanceFinder.IsOffline && !InstanceFinder.IsServer)
             {
                 why = "only the lobby host can start";
                 return false;
@@ -526,8 +525,8 @@ namespace Cymerio
 
         private static void LobbyCreatedPrefix(LobbyCreated_t callback)
         {
-            if ((EResult)callback.m_eResult != EResult.k_EResultOK)
-                Plugin.Log.LogWarning("Steam couldn't make the lobby: " + ((EResult)callback.m_eResult));
+            if (callback.m_eResult != EResult.k_EResultOK)
+                Plugin.Log.LogWarning("Steam couldn't make the lobby: " + callback.m_eResult);
         }
 
         private static readonly Dictionary<Type, Dictionary<string, FieldInfo>> fields
