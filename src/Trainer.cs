@@ -1486,10 +1486,10 @@ internal sealed class Trainer : MonoBehaviour
                 arena.DarkBox(new Vector3(x - LeapWallHalf, 0f, 11f), new Vector3(x + LeapWallHalf, 3f, 12.5f));
         }
         if (d.Ramp)
-            arena.Ramp(new Vector3(0f, 0f, -d.Back - 0.5f), new Vector3(0f, 7.5f, front + 0.5f), halfW * 2f + 1f, 1.2f);
+            arena.Ramp(new Vector3(0f, 0f, -d.Back - 0.5f), new Vector3(0f, Scenarios.RampRise, front + 0.5f), halfW * 2f + 1f, 1.2f);
         if (d.Tiers)
         {
-            arena.Box(new Vector3(-14f, 0f, RunZ), new Vector3(14f, TierStep, front));
+            arena.Box(new Vector3(-14f, 0f, 15f), new Vector3(14f, TierStep, front));
             arena.Box(new Vector3(-14f, TierStep, 18f), new Vector3(14f, TierStep * 2f, front));
             arena.Box(new Vector3(-14f, TierStep * 2f, 21f), new Vector3(14f, TierStep * 3f, front));
         }
@@ -1930,7 +1930,7 @@ internal sealed class Trainer : MonoBehaviour
         b.Gravity = d.Float ? 0f : 1f;
         var leaps = d.Id == ScenarioId.LeapTracking || d.Id == ScenarioId.FrogKilla || d.Id == ScenarioId.RevolverLeap ||
                     d.LeapWalls || (d.Id == ScenarioId.BounceHouse && b.Leaper);
-        b.AirControl = d.Float ? 8f : leaps ? 1f : 4.1f;
+        b.AirControl = d.Float ? 8f : leaps ? 1f : Bot.PlayerAir;
         b.BrakeUntil = 0f;
         b.EdgeAhead = Random.Range(1.5f, 3.2f);
         b.HoverFloor = b.T.position.y;
@@ -2763,7 +2763,7 @@ internal sealed class Trainer : MonoBehaviour
         var dist = to.magnitude;
         var dir = dist > 0.01f ? to / dist : Vector3.forward;
         var right = Vector3.Cross(Vector3.up, dir);
-        var airSteer = b.AirControl == 4.1f && !b.SlideAir;
+        var airSteer = b.AirControl == Bot.PlayerAir && !b.SlideAir;
         if (t >= b.SegEnd && (b.Grounded || airSteer || t > b.SegEnd + 2f))
         {
             if (b.HomeDist <= 0f) b.HomeDist = dist;
@@ -3275,8 +3275,8 @@ internal sealed class Trainer : MonoBehaviour
         wish.y = 0f;
         var target = wish.sqrMagnitude > 0.0001f ? wish.normalized * b.WishSpeed * b.MoveFactor : Vector3.zero;
         var accel = b.Grounded || b.Climb
-            ? (target == Vector3.zero ? (Clock < b.BrakeUntil ? 60f : 9f) : 15f)
-            : 0.75f * b.AirControl;
+            ? (target == Vector3.zero ? (Clock < b.BrakeUntil ? Bot.Brake : Bot.Decel) : Bot.Accel)
+            : Bot.AirAccel * b.AirControl;
         b.Vel = Vector3.Lerp(b.Vel, target, 1f - Mathf.Exp(-accel * dt));
         b.Vel.y = 0f;
 
@@ -3301,11 +3301,11 @@ internal sealed class Trainer : MonoBehaviour
             b.Vel.y = 0f;
         }
 
-        var cap = (b.Sliding || Clock - b.SlideLandAt < 0.35f ? 13.5f : 8.5f) * b.MoveFactor;
+        var cap = (b.Sliding || Clock - b.SlideLandAt < 0.35f ? 13.5f : Bot.GroundSpeed) * b.MoveFactor;
         if (b.Grounded)
         {
             var flat = new Vector3(b.Vel.x, 0f, b.Vel.z);
-            if (flat.magnitude > 8.5f * b.MoveFactor) b.Vel = flat.normalized * (8.5f * b.MoveFactor);
+            if (flat.magnitude > Bot.GroundSpeed * b.MoveFactor) b.Vel = flat.normalized * (Bot.GroundSpeed * b.MoveFactor);
         }
         if (!b.Grounded && b.SlideAir && b.SlideCurve != 0f)
         {

@@ -106,8 +106,8 @@ namespace Cymerio.AimTrainer
                 Tiers = true,
                 Move = new Dodge { TapMin = 0.2f, TapMax = 0.65f, Long = 0.2f, Crouch = 0.04f } },
             new ScenarioDef { Id = ScenarioId.LeapTracking, Title = "ar leaptrack", Group = "tracking", Kind = ScoreKind.Track,
-                Gun = GunKind.AR, HalfW = 23.4f, Back = RampFront, Front = 27f,
-                ZoneMin = new Vector2(-20.7f, -11.7f), ZoneMax = new Vector2(20.7f, 24.3f), MinDist = RampBack, MaxDist = 19.8f, WallH = 13f,
+                Gun = GunKind.AR, HalfW = 23.4f, Back = 14.4f, Front = 27f,
+                ZoneMin = new Vector2(-20.7f, -11.7f), ZoneMax = new Vector2(20.7f, 24.3f), MinDist = 5.4f, MaxDist = 19.8f, WallH = 13f,
                 Move = new Dodge { TapMin = 0.18f, TapMax = 0.5f, Jump = 0.08f } },
             new ScenarioDef { Id = ScenarioId.GroundPlaza, Title = "ar ground plaza", Group = "tracking", Kind = ScoreKind.Track,
                 Gun = GunKind.AR, HeadMult = 2f, Rules = 2, HalfW = 26f, Back = 6f, Front = 30f,
@@ -119,13 +119,13 @@ namespace Cymerio.AimTrainer
                 ZoneMin = new Vector2(-17f, 6f), ZoneMax = new Vector2(17f, 19f), MinDist = 7f, MaxDist = 16f,
                 Move = new Dodge { TapMin = 0.22f, TapMax = 0.7f } },
             new ScenarioDef { Id = ScenarioId.Switching, Title = "smg speed switching", Group = "switching", Kind = ScoreKind.Clear,
-                Gun = GunKind.Track, HalfW = 19.8f, Back = RampBack, Front = 20.7f,
-                ZoneMin = new Vector2(-17.1f, RampBack), ZoneMax = new Vector2(17.1f, 18f),
+                Gun = GunKind.Track, HalfW = 19.8f, Back = 5.4f, Front = 20.7f,
+                ZoneMin = new Vector2(-17.1f, 5.4f), ZoneMax = new Vector2(17.1f, 18f),
                 MinDist = 6.3f, MaxDist = 17.1f, Count = 3, Dual = true, Spread = 0.72f * 15f,
                 Move = new Dodge { TapMin = 0.2f, TapMax = 0.65f, Long = 0.18f, Circle = 0.14f,
                     Slide = 0.05f, Jump = 0.1f, Crouch = 0.05f, Walk = 0.12f, SideSlides = true } },
             new ScenarioDef { Id = ScenarioId.FrogKilla, Title = "smg frog killa", Group = "switching", Kind = ScoreKind.Clear,
-                Gun = GunKind.Track, Dual = true, HalfW = 19.8f, Back = RampBack, Front = 19.8f, WallH = 13f,
+                Gun = GunKind.Track, Dual = true, HalfW = 19.8f, Back = 5.4f, Front = 19.8f, WallH = 13f,
                 ZoneMin = new Vector2(-17f, 2.5f), ZoneMax = new Vector2(17f, 17f), MinDist = 4f, MaxDist = 13f,
                 Count = 4, Spread = 0.4f * 15f,
                 Move = new Dodge { TapMin = 0.18f, TapMax = 0.5f, Jump = 0.08f, LeapScale = 0.6f } },
@@ -232,7 +232,7 @@ namespace Cymerio.AimTrainer
             {
                 case ScoreKind.Kills: l.Add("100 per kill"); l.Add("accuracy penalty"); break;
                 case ScoreKind.Clear: l.Add("100 per kill"); l.Add("small accuracy penalty"); break;
-                case ScoreKind.Track: l.Add(Fmt(10f) + " per hit"); l.Add("no accuracy penalty"); break;
+                case ScoreKind.Track: l.Add(Fmt(Trainer.PerHit) + " per hit"); l.Add("no accuracy penalty"); break;
             }
             if (Headshots(d)) l.Add("headshot multiplier");
             return l;

@@ -180,19 +180,19 @@ namespace Cymerio.AimTrainer
 
         private static bool LocalSoundPrefix(Weapon __instance, int __0)
         {
-            int game;
+            int which;
             switch (__0)
             {
-                case 0: headLayerFrame = Time.frameCount; game = 1; break;
-                case 1: game = headLayerFrame == Time.frameCount ? 1 : 0; break;
-                case 2: game = 2; break;
+                case 0: headLayerFrame = Time.frameCount; which = 1; break;
+                case 1: which = headLayerFrame == Time.frameCount ? 1 : 0; break;
+                case 2: which = 2; break;
                 default: return true;
             }
             bool gear = __instance != null
                 && __instance.GetComponent<Gear.ShotSound>() != null;
             if (!Trainer.Active && !gear) return true;
-            if (Trainer.Active && !Sounds.GameSound(game)) return false;
-            if (Sounds.CombatSoundsReplaces(game)) return true;
+            if (Trainer.Active && !Sounds.GameSound(which)) return false;
+            if (Sounds.CombatSoundsReplaces(which)) return true;
             if (!gear) return true;
             var clip = __0 == 0 ? __instance.headHitClip
                      : __0 == 1 ? __instance.bodyHitClip
@@ -377,8 +377,8 @@ namespace Cymerio.AimTrainer
         private static bool ExplodePrefix(PlayerHealth __instance)
         {
             if (!Trainer.Active || !Game.IsBot(__instance)) return true;
-            var h = __instance.GetComponent<PlayerSetup>();
-            if (h != null) h.hat = null;
+            var setup = __instance.GetComponent<PlayerSetup>();
+            if (setup != null) setup.hat = null;
             return false;
         }
 

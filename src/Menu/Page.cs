@@ -175,7 +175,7 @@ namespace Cymerio.AimTrainer {
             const float textRight = 74f;
             bool open = r.Steam == opened;
             // Your row and the open one are accented.
-            UI.At((r.Steam == me || open ? (Graphic)UI.Accent(list) : UI.Panel(list, UI.MenuRow, UI.RoundSmall)).rectTransform, 0, y, w, rowH);
+            UI.At((r.Steam == me || open ? UI.Accent(list) : UI.Panel(list, UI.MenuRow, UI.RoundSmall)).rectTransform, 0, y, w, rowH);
             var hit = UI.Btn(list, null, 16, () => { opened = open ? 0UL : r.Steam; ui.Rebuild(); }, false);
             UI.At(hit.transform as RectTransform, 0, y, w, rowH);
             var rank = UI.Label(list, "#" + r.Rank.ToString(CultureInfo.InvariantCulture), 16, UI.Mix(0.6f), TextAlignmentOptions.MidlineLeft);
