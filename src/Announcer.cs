@@ -181,25 +181,25 @@ sealed class Announcer : MonoBehaviour
     {
         switch (line)
         {
-            case Line.Fight: data = VoiceData.Fight; samples = 25152; return true;
-            case Line.Victory: data = VoiceData.Victory; samples = 41483; return true;
-            case Line.Defeat: data = VoiceData.Defeat; samples = 36684; return true;
-            case Line.Knockout: data = VoiceData.Knockout; samples = 39589; return true;
-            case Line.DoubleKnockout: data = VoiceData.DoubleKnockout; samples = 57658; return true;
-            case Line.Eliminated: data = VoiceData.Eliminated; samples = 44674; return true;
-            case Line.LastLife: data = VoiceData.LastLife; samples = 48749; return true;
-            case Line.DoubleKill: data = VoiceData.DoubleKill; samples = 48266; return true;
-            case Line.MultiKill: data = VoiceData.MultiKill; samples = 50516; return true;
-            case Line.Streak5: data = VoiceData.Streak5; samples = 45439; return true;
-            case Line.Streak10: data = VoiceData.Streak10; samples = 64743; return true;
-            case Line.Streak15: data = VoiceData.Streak15; samples = 72813; return true;
-            case Line.TakenLead: data = VoiceData.TakenLead; samples = 56433; return true;
-            case Line.LostLead: data = VoiceData.LostLead; samples = 62211; return true;
-            case Line.FiveFragsLeft: data = VoiceData.FiveFragsLeft; samples = 55449; return true;
-            case Line.OneFragLeft: data = VoiceData.OneFragLeft; samples = 58003; return true;
-            case Line.OneMinute: data = VoiceData.OneMinute; samples = 63178; return true;
-            case Line.Welcome: data = VoiceData.Welcome; samples = 72725; return true;
-            case Line.NewRecord: data = VoiceData.NewRecord; samples = 50873; return true;
+            case Line.Fight: data = VoiceData.Fight; samples = VoiceData.FightSamples; return true;
+            case Line.Victory: data = VoiceData.Victory; samples = VoiceData.VictorySamples; return true;
+            case Line.Defeat: data = VoiceData.Defeat; samples = VoiceData.DefeatSamples; return true;
+            case Line.Knockout: data = VoiceData.Knockout; samples = VoiceData.KnockoutSamples; return true;
+            case Line.DoubleKnockout: data = VoiceData.DoubleKnockout; samples = VoiceData.DoubleKnockoutSamples; return true;
+            case Line.Eliminated: data = VoiceData.Eliminated; samples = VoiceData.EliminatedSamples; return true;
+            case Line.LastLife: data = VoiceData.LastLife; samples = VoiceData.LastLifeSamples; return true;
+            case Line.DoubleKill: data = VoiceData.DoubleKill; samples = VoiceData.DoubleKillSamples; return true;
+            case Line.MultiKill: data = VoiceData.MultiKill; samples = VoiceData.MultiKillSamples; return true;
+            case Line.Streak5: data = VoiceData.Streak5; samples = VoiceData.Streak5Samples; return true;
+            case Line.Streak10: data = VoiceData.Streak10; samples = VoiceData.Streak10Samples; return true;
+            case Line.Streak15: data = VoiceData.Streak15; samples = VoiceData.Streak15Samples; return true;
+            case Line.TakenLead: data = VoiceData.TakenLead; samples = VoiceData.TakenLeadSamples; return true;
+            case Line.LostLead: data = VoiceData.LostLead; samples = VoiceData.LostLeadSamples; return true;
+            case Line.FiveFragsLeft: data = VoiceData.FiveFragsLeft; samples = VoiceData.FiveFragsLeftSamples; return true;
+            case Line.OneFragLeft: data = VoiceData.OneFragLeft; samples = VoiceData.OneFragLeftSamples; return true;
+            case Line.OneMinute: data = VoiceData.OneMinute; samples = VoiceData.OneMinuteSamples; return true;
+            case Line.Welcome: data = VoiceData.Welcome; samples = VoiceData.WelcomeSamples; return true;
+            case Line.NewRecord: data = VoiceData.NewRecord; samples = VoiceData.NewRecordSamples; return true;
             default: data = null; samples = 0; return false;
         }
     }
@@ -208,7 +208,7 @@ sealed class Announcer : MonoBehaviour
     {
         try
         {
-            var c = AudioClip.Create("ST_" + line, samples, 1, 32000, false);
+            var c = AudioClip.Create("ST_" + line, samples, 1, VoiceData.Rate, false);
             c.SetData(Decode(data, samples), 0);
             clips[(int)line] = c;
         }

@@ -86,12 +86,12 @@ internal static class Cfg
         ShareScores = c.Bind("Settings", "Share scores", true, "Post your finished aim trainer runs to the leaderboard on leaderboard.example, under your Steam name.");
 
         // theme
-        MenuColor = c.Bind("Settings", "Menu color", "B5F7B7", "The text color of the CYMERIO menu, as hex. Easier to pick in the menu.");
-        MenuBackground = c.Bind("Settings", "Menu background", "151610", "The background color of the CYMERIO menu, as hex. Easier to pick in the menu.");
+        MenuColor = c.Bind("Settings", "Menu color", Theme.DefaultText, "The text color of the CYMERIO menu, as hex. Easier to pick in the menu.");
+        MenuBackground = c.Bind("Settings", "Menu background", Theme.DefaultBack, "The background color of the CYMERIO menu, as hex. Easier to pick in the menu.");
         HudColor = c.Bind("Settings", "Hud color", "", "The text color of the CYMERIO hud, as hex. Empty: the same as the menu. Easier to pick in the menu.");
         HudBackground = c.Bind("Settings", "Hud background", "", "The background color of the CYMERIO hud, as hex. Empty: the same as the menu. Easier to pick in the menu.");
-        PbOnPace = c.Bind("Settings", "Pb bar on pace", "33F233", "The pb bar's color while you're on pace for your best score, as hex. Easier to pick in the menu.");
-        PbBehind = c.Bind("Settings", "Pb bar behind", "F24040", "The pb bar's color while you're behind your best score, as hex. Easier to pick in the menu.");
+        PbOnPace = c.Bind("Settings", "Pb bar on pace", Theme.DefaultOnPace, "The pb bar's color while you're on pace for your best score, as hex. Easier to pick in the menu.");
+        PbBehind = c.Bind("Settings", "Pb bar behind", Theme.DefaultBehind, "The pb bar's color while you're behind your best score, as hex. Easier to pick in the menu.");
         Theme.Apply();
 
         // aim trainer

@@ -118,12 +118,12 @@ namespace Cymerio
         {
             if (i <= 0 || n <= 1) return Vector2.zero;
             int count = n - 1;
-            int ring = count >= 6 ? count / 3 : 0;
-            int hugging = count - ring;
+            int inner = count >= 6 ? count / 3 : 0;
+            int outer = count - inner;
             int k = i - 1;
-            if (k < ring) { float a = k / (float)ring * Mathf.PI * 2f + Mathf.PI * 0.5f; return new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 0.45f; }
-            k -= ring;
-            float b = k / (float)Mathf.Max(1, hugging) * Mathf.PI * 2f + Mathf.PI / Mathf.Max(1, hugging);
+            if (k < inner) { float a = k / (float)inner * Mathf.PI * 2f + Mathf.PI * 0.5f; return new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 0.45f; }
+            k -= inner;
+            float b = k / (float)Mathf.Max(1, outer) * Mathf.PI * 2f + Mathf.PI / Mathf.Max(1, outer);
             return new Vector2(Mathf.Cos(b), Mathf.Sin(b)) * 0.95f;
         }
 

@@ -32,8 +32,8 @@ namespace Cymerio
         public float Y;
 
         // Height and spacing of the rows being drawn.
-        public float RowHeight = 46f;
-        public float RowStep = 52f;
+        public float RowHeight = RowH;
+        public float RowStep = Step;
 
         // Labels of the rows, in the order they were drawn, while the page is being
         // read rather than shown.
@@ -348,7 +348,7 @@ namespace Cymerio
             Row(left, null, onClick, selected);
             // The top three get a medal-colored tag.
             var medal = Podium(rank);
-            if (medal.HasValue) ColorTag(Root, place, medal.Value, 804f, y + 11f, 26f, Pad, true, true);
+            if (medal.HasValue) ColorTag(Root, place, medal.Value, 804f, y + 11f, 26f, 16f, true, true);
             else
             {
                 var v = Text(place ?? "", 18f, UI.Mix(0.5f), 684f, y,
@@ -647,7 +647,7 @@ namespace Cymerio
 
             const float faceTop = 6f;
             Face(face, 8f, Y + faceTop, 34f);
-            float rank = RowButtons(buttons, Y, RowHeight, b);
+            float contentEnd = RowButtons(buttons, Y, RowHeight, b);
             float x = 54f;
             // The right column is measured first so the name can take whatever is
             // left beside it.
@@ -655,13 +655,13 @@ namespace Cymerio
             float rightW = 0f;
             if (!string.IsNullOrEmpty(right))
             {
-                var r = Text(right, 18f, UI.Dim, x, Y, rank - x - gap, RowH, TextAlignmentOptions.MidlineRight);
+                var r = Text(right, 18f, UI.Dim, x, Y, contentEnd - x - gap, RowH, TextAlignmentOptions.MidlineRight);
                 r.enableWordWrapping = false;
                 r.raycastTarget = false;
                 rightW = r.GetPreferredValues(right).x + Pad;
             }
 
-            float nameW = rank - x - gap - rightW;
+            float nameW = contentEnd - x - gap - rightW;
             var name_ = Text(name ?? "", 22f, UI.Txt, x, Y, nameW, RowH);
             name_.enableWordWrapping = false;
             name_.overflowMode = TextOverflowModes.Ellipsis;
@@ -686,7 +686,7 @@ namespace Cymerio
             string rank = null, Color rankColor = default, UnityAction onFace = null)
         {
             UI.At(UI.Panel(Root, UI.MenuRow, UI.RoundSmall).rectTransform, 0f, Y, CW, 80f);
-            if (onFace != null) UI.At((RectTransform)UI.Btn(Root, null, Pad, onFace).transform, 6f, Y + 6f, 68f, 68f);
+            if (onFace != null) UI.At((RectTransform)UI.Btn(Root, null, 16f, onFace).transform, 6f, Y + 6f, 68f, 68f);
             Face(face, 10f, Y + 10f, 60f);
             float right = RowButtons(buttons, Y, 80f);
             var title_ = Text(title ?? "", 26f, UI.Txt, 86f, Y + 12f, right - 86f - 12f, 32f);

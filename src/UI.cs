@@ -462,7 +462,7 @@ internal static class UI
         RectTransform hrt = handle.rectTransform;
         hrt.anchorMin = new Vector2(hrt.anchorMin.x, 0.5f);
         hrt.anchorMax = new Vector2(hrt.anchorMax.x, 0.5f);
-        hrt.sizeDelta = new Vector2(SmallText, SmallText);
+        hrt.sizeDelta = new Vector2(18f, 18f);
         if (onChange != null) s.onValueChanged.AddListener(onChange);
         base_.gameObject.AddComponent<MenuSound>();
         return s;
@@ -472,7 +472,7 @@ internal static class UI
     {
         GameObject go = new GameObject(name);
         Object.DontDestroyOnLoad(go);
-        if (cam != null) go.layer = 31;
+        if (cam != null) go.layer = Blur.MenuLayer;
         Canvas canvas = go.AddComponent<Canvas>();
         if (cam != null)
         {

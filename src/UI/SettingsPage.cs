@@ -68,9 +68,9 @@ namespace Cymerio
             ui.FillList(list, () =>
             {
                 string q = Shell.I.Query.Trim();
-                if (q.Length == 0) { ui.Text("type a scenario, a mode or a setting", 18, UI.Dim, 16, ui.Y + 8, 810, 30); ui.Y += 52; return; }
+                if (q.Length == 0) { ui.Text("type a scenario, a mode or a setting", 18, UI.Dim, PageUI.Pad, ui.Y + 8, PageUI.CW, 30); ui.Y += PageUI.Step; return; }
                 var hits = Shell.I.Find(q);
-                if (hits.Count == 0) { ui.Text("nothing matches that", 18, UI.Dim, 16, ui.Y + 8, 810, 30); ui.Y += 52; return; }
+                if (hits.Count == 0) { ui.Text("nothing matches that", 18, UI.Dim, PageUI.Pad, ui.Y + 8, PageUI.CW, 30); ui.Y += PageUI.Step; return; }
                 // Only the first forty matches are listed.
                 int n = 0;
                 foreach (var h in hits)
@@ -93,7 +93,7 @@ namespace Cymerio
         public Action<float> Set;
         float t;
         CanvasGroup fade;
-        const float Time_ = 0.2f;
+        const float Duration = 0.2f;
         const float Tuck = 40f;
 
         void Start()
@@ -106,7 +106,7 @@ namespace Cymerio
 
         void Step(float dt)
         {
-            t = Mathf.Min(1f, t + dt / Time_);
+            t = Mathf.Min(1f, t + dt / Duration);
             float e = 1f - (1f - t) * (1f - t) * (1f - t);
             float x = Mathf.Lerp(From, To, e);
             Set(x);

@@ -173,13 +173,13 @@ namespace Cymerio
             try
             {
                 if (ClientInstance.playerInstances == null) return;
-                string plist = Steamworks.SteamFriends.GetFriendPersonaName(new Steamworks.CSteamID(id)) ?? "";
-                if (plist.Length == 0 || plist == name) return;
+                string persona = Steamworks.SteamFriends.GetFriendPersonaName(new Steamworks.CSteamID(id)) ?? "";
+                if (persona.Length == 0 || persona == name) return;
                 foreach (var client in ClientInstance.playerInstances.Values)
                 {
                     if (client == null || client.PlayerSteamID != id) continue;
-                    if (string.IsNullOrEmpty(client.PlayerName) || !client.PlayerName.Contains(plist)) continue;
-                    client.PlayerName = client.PlayerName.Replace(plist, name);
+                    if (string.IsNullOrEmpty(client.PlayerName) || !client.PlayerName.Contains(persona)) continue;
+                    client.PlayerName = client.PlayerName.Replace(persona, name);
                     client.gameObject.name = client.PlayerName;
                 }
             }

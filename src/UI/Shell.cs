@@ -540,7 +540,7 @@ namespace Cymerio
             UI.Fill(catcher.rectTransform, 0f);
             catcher.raycastTarget = true;
 
-            var glass = UI.Glass(root, 0.66f, null, true);
+            var glass = UI.Glass(root, UI.MenuGlassAlpha, null, true);
             RectTransform win = glass.rectTransform;
             win.anchorMin = win.anchorMax = new Vector2(0.5f, 0.5f);
             win.sizeDelta = new Vector2(W, H);
@@ -657,10 +657,10 @@ namespace Cymerio
 
             // The page itself.
             RectTransform content = UI.Node("content", win);
-            UI.At(content, 240f, 88f, 830f, 572f);
+            UI.At(content, 240f, 88f, 830f, PageUI.ContentH);
             content.gameObject.AddComponent<RectMask2D>();
             RectTransform body = UI.Node("page", content);
-            UI.At(body, 0f, 0f, 810f, 572f);
+            UI.At(body, 0f, 0f, PageUI.CW, PageUI.ContentH);
             var ui = new PageUI(this, body, page);
             try
             {
@@ -672,10 +672,10 @@ namespace Cymerio
             {
                 Plugin.Log.LogError("Menu page failed: " + e);
                 UI.At(UI.Label(body, "this page failed to load, check the log", 18f, UI.Mix(0.6f),
-                    TextAlignmentOptions.Left, null).rectTransform, 0f, 60f, 810f, 30f);
+                    TextAlignmentOptions.Left, null).rectTransform, 0f, 60f, PageUI.CW, 30f);
             }
-            float tall = Mathf.Max(572f, ui.Y + 8f);
-            body.sizeDelta = new Vector2(810f, tall);
+            float tall = Mathf.Max(PageUI.ContentH, ui.Y + 8f);
+            body.sizeDelta = new Vector2(PageUI.CW, tall);
             if (tall > 572.5f)
             {
                 content.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
@@ -689,7 +689,7 @@ namespace Cymerio
                 content.gameObject.AddComponent<SmoothWheel>().Init(scroll);
 
                 RectTransform track = UI.Node("scroll bar", content);
-                UI.At(track, 815f, 0f, 6f, 572f);
+                UI.At(track, 815f, 0f, 6f, PageUI.ContentH);
                 RectTransform area = UI.Node("handle area", track);
                 UI.Fill(area, 0f);
                 var handle = UI.Panel(area, UI.Tint(0.35f), UI.RoundSmall);
@@ -703,9 +703,9 @@ namespace Cymerio
                 scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.Permanent;
 
                 if (scrolledPage == page)
-                    body.anchoredPosition = new Vector2(0f, Mathf.Clamp(scrolledTo, 0f, tall - 572f));
+                    body.anchoredPosition = new Vector2(0f, Mathf.Clamp(scrolledTo, 0f, tall - PageUI.ContentH));
                 Canvas.ForceUpdateCanvases();
-                scroll.verticalNormalizedPosition = 1f - Mathf.Clamp01(body.anchoredPosition.y / Mathf.Max(1f, tall - 572f));
+                scroll.verticalNormalizedPosition = 1f - Mathf.Clamp01(body.anchoredPosition.y / Mathf.Max(1f, tall - PageUI.ContentH));
                 MenuPage shownPage = page;
                 scroll.onValueChanged.AddListener(_ =>
                 {
@@ -758,7 +758,7 @@ namespace Cymerio
         RectTransform BuildSide(RectTransform win)
         {
             // Anchored to the window, not the canvas: it has to move with it.
-            var panel = UI.Glass(win, 0.66f, null, true);
+            var panel = UI.Glass(win, UI.MenuGlassAlpha, null, true);
             panel.raycastTarget = true;
             UI.At(panel.rectTransform, W + SideGap, 0f, SideW, H);
             var root = UI.Node("side", panel.rectTransform);
