@@ -23,7 +23,7 @@ namespace Cymerio
         private static Material darkMat;
 
         private readonly Vector3 site;
-        private readonly int style;
+        private readonly int layer;
         private readonly string ground;
         private bool roofed;
         private readonly List<GameObject> built = new List<GameObject>();
@@ -47,10 +47,10 @@ namespace Cymerio
         }
 
         /// <summary>A room at site; its parts take the layer and tag of the ground the player stood on.</summary>
-        public Arena(Vector3 site, int style, string ground)
+        public Arena(Vector3 site, int layer, string ground)
         {
             this.site = site;
-            this.style = style;
+            this.layer = layer;
             this.ground = string.IsNullOrEmpty(ground) ? "Untagged" : ground;
             MakeRoot();
             live.Add(this);
@@ -92,15 +92,15 @@ namespace Cymerio
         }
 
         /// <summary>The layer and tag of what the player stands on, so the game treats the room as ground.</summary>
-        public static void GroundStyle(FirstPersonController p, out int style, out string ground)
+        public static void GroundStyle(FirstPersonController p, out int layer, out string ground)
         {
-            style = 0;
+            layer = 0;
             ground = "Untagged";
             if (p == null) return;
             foreach (RaycastHit h in Physics.RaycastAll(p.transform.position + Vector3.up * 0.5f, Vector3.down, 5f, ~0, QueryTriggerInteraction.Ignore))
             {
                 if (h.collider == null || h.collider.transform.root == p.transform.root || h.collider.gameObject.layer == 11) continue;
-                style = h.collider.gameObject.layer;
+                layer = h.collider.gameObject.layer;
                 ground = h.collider.gameObject.tag;
                 return;
             }
@@ -497,7 +497,7 @@ namespace Cymerio
         private GameObject Made(string name, Vector3 center, Quaternion rot)
         {
             GameObject go = new GameObject(name);
-            go.layer = style;
+            go.layer = layer;
             go.tag = ground;
             go.transform.SetParent(Root.transform, false);
             go.transform.localPosition = center;

@@ -28,8 +28,8 @@ namespace Cymerio
             if (p == null) return;
             if (box == null || box.Root == null)
             {
-                Arena.GroundStyle(p, out int style, out string ground);
-                box = new Arena(Arena.FindSpace(new Vector3(Half * 2f, High, Half * 2f)), style, ground);
+                Arena.GroundStyle(p, out int layer, out string ground);
+                box = new Arena(Arena.FindSpace(new Vector3(Half * 2f, High, Half * 2f)), layer, ground);
                 box.Begin();
                 box.Room(Half, Half, Half, High);
                 box.Box(new Vector3(-Half - 1f, High, -Half - 1f), new Vector3(Half + 1f, High + 1f, Half + 1f));

@@ -114,7 +114,7 @@ namespace Cymerio
             return lc != null && lc.previews != null && seat < lc.previews.Length && lc.previews[seat] != null;
         }
 
-        private static readonly System.Type[] sevenArgs = { typeof(int), typeof(int), typeof(bool), typeof(Material[]) };
+        private static readonly System.Type[] slotArgs = { typeof(int), typeof(int), typeof(bool), typeof(Material[]) };
         private static MethodInfo pointsOne;
         private static readonly FieldInfo PrimaryMesh = AccessTools.Field(typeof(MatchPoitnsHUD), "primaryPointMesh");
 
@@ -209,7 +209,7 @@ namespace Cymerio
                         secondary[i].gameObject.SetActive(i < teams - 2);
 
                 if (pointsOne == null)
-                    pointsOne = AccessTools.Method(typeof(MatchPoitnsHUD), "UpdateVisuals", sevenArgs);
+                    pointsOne = AccessTools.Method(typeof(MatchPoitnsHUD), "UpdateVisuals", slotArgs);
                 var main = PrimaryMesh?.GetValue(__instance) as MeshRenderer;
                 if (main == null || pointsOne == null) return false;
 

@@ -294,10 +294,10 @@ namespace Cymerio.Routes
             Load();
             Info info;
             if (maps.TryGetValue(map, out info)) return info;
-            List<string> cats;
-            if (!RoutePool.MapItems.TryGetValue(map, out cats)) return null;
+            List<string> items;
+            if (!RoutePool.MapItems.TryGetValue(map, out items)) return null;
             info = new Info { Spawns = 4 };
-            info.Items.AddRange(cats);
+            info.Items.AddRange(items);
             return info;
         }
 

@@ -158,8 +158,8 @@ namespace Cymerio.Routes
             for (int i = 0; i < list.Rows.Count && i < 10; i++)
             {
                 var row = list.Rows[i];
-                bool it = row.Steam == me, shadow = row.Steam == ghost;
-                var col = it ? UI.Txt : UI.Mix(0.75f);
+                bool isMe = row.Steam == me, shadow = row.Steam == ghost;
+                var col = isMe ? UI.Txt : UI.Mix(0.75f);
                 var podium = PageUI.Podium(i + 1);
                 if (shadow) UI.At(UI.Accent(ui.Root).rectTransform, 10f, y + 2f, 340f, 36f);
                 // The whole row is clickable; a click picks that run as the ghost.

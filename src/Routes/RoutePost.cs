@@ -91,9 +91,9 @@ namespace Cymerio.Routes
             string me = Net.Me.ToString(CultureInfo.InvariantCulture);
             string name = "";
             try { name = SteamFriends.GetPersonaName(); } catch { }
-            string ticket = null;
+            string steamTicket = null;
             HAuthTicket handle = HAuthTicket.Invalid;
-            yield return Leaderboard.WebTicket((t, h) => { ticket = t; handle = h; });
+            yield return Leaderboard.WebTicket((t, h) => { steamTicket = t; handle = h; });
 
             StringBuilder b = new StringBuilder("{");
             Leaderboard.JsonField(b, "steam", me, true);
@@ -113,8 +113,8 @@ namespace Cymerio.Routes
             int trained = Trained.Unsent;
             Leaderboard.JsonField(b, "trained", trained.ToString(CultureInfo.InvariantCulture), false);
             if (!string.IsNullOrEmpty(runTicket)) Leaderboard.JsonField(b, "ticket", runTicket, true);
-            if (ticket != null) {
-                Leaderboard.JsonField(b, "steamticket", ticket, true);
+            if (steamTicket != null) {
+                Leaderboard.JsonField(b, "steamticket", steamTicket, true);
                 uint appId = 0;
                 try { appId = SteamUtils.GetAppID().m_AppId; } catch { }
                 Leaderboard.JsonField(b, "appid", appId.ToString(CultureInfo.InvariantCulture), false);

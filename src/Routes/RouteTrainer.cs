@@ -129,8 +129,7 @@ namespace Cymerio.Routes {
             TimerHud   = c.Bind("Route trainer", "Timer hud", true, "Time, your best and the record at the top on a route.");
             KeysHud    = c.Bind("Route trainer", "Keys hud", true, "The keys you press at the bottom on a route.");
             SpeedHud   = c.Bind("Route trainer", "Speed hud", true, "Your speed at the bottom on a route.");
-            var share  = c.Bind("Route trainer", "Share times", true, "Post your route times to the route times on speedboard.example, under your Steam name. Separate from sharing aim trainer scores.");
-            ShareTimes = share;
+            ShareTimes = c.Bind("Route trainer", "Share times", true, "Post your route times to the route times on speedboard.example, under your Steam name. Separate from sharing aim trainer scores.");
             Ghosts.BindConfig(c);
             CountdownCfg = c.Bind("Route trainer", "Countdown", 3, new ConfigDescription("Seconds of countdown before a route starts, 1 to 3, or 0 to start right away.", new AcceptableValueRange<int>(0, 3)));
         }

@@ -57,7 +57,7 @@ namespace Cymerio.Routes
             List<RoutePool.MapEntry> shown = new List<RoutePool.MapEntry>();
             foreach (RoutePool.MapEntry m in maps)
                 if ((RoutePool.RoutesOn(Pool, m.Map).Count > 0) != others) shown.Add(m);
-            shown.Sort((x2, y) => string.CompareOrdinal(MapName(x2.Map), MapName(y.Map)));
+            shown.Sort((a, b) => string.CompareOrdinal(MapName(a.Map), MapName(b.Map)));
             if (shown.Count == 0) {
                 ui.Text(others ? "every map has routes" : "no routes yet",
                         20, UI.Dim, 16, ui.Y, 810, 30, TextAlignmentOptions.Left);
