@@ -467,10 +467,10 @@ internal sealed class Trainer : MonoBehaviour
 
     private void MakeArena(FirstPersonController p)
     {
-        int style;
+        int layer;
         string ground;
-        Arena.GroundStyle(p, out style, out ground);
-        arena = new Arena(Arena.FindSpace(new Vector3(40f, 8f, 80f)), style, ground);
+        Arena.GroundStyle(p, out layer, out ground);
+        arena = new Arena(Arena.FindSpace(new Vector3(40f, 8f, 80f)), layer, ground);
         roomFor = null;
     }
 

@@ -159,7 +159,7 @@ namespace Cymerio.Duels
             if (ph != null && ph.health > 0f) normalHealth = ph.health;
 
             // Build the arena on a spare strip, where nothing else stands.
-            Arena.GroundStyle(Game.LocalPlayer, out int material, out string wallTag);
+            Arena.GroundStyle(Game.LocalPlayer, out int layer, out string ground);
             Vector3 site = Arena.FindSpace(def.Space);
 
             var all = new List<ulong>(ids); all.AddRange(watchers);
@@ -169,7 +169,7 @@ namespace Cymerio.Duels
             // reads the fields it knows.
             string ggLadder = def.GunGame ? GunGame.Resolve(GunGame.Picked()) : "";
             int demotion = def.GunGame && Cfg.GunGameDemotion.Value ? 1 : 0;
-            Net.SendAll(all, "start", site.x, site.y, site.z, material, wallTag,
+            Net.SendAll(all, "start", site.x, site.y, site.z, layer, ground,
                         string.Join(",", ids), (int)def.Id, stage,
                         string.Join(",", watchers), PickVariants(), time, kills, TeamsFor(def, ids), 0, ggLadder, demotion);
             StartCoroutine(HostSetup());      // arena, gun, weapon, health

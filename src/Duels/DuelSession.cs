@@ -95,7 +95,7 @@ internal sealed partial class DuelSession : MonoBehaviour
     {
         I = this;
         SceneManager.activeSceneChanged += OnSceneChanged;
-        Net.On("hi", (from, f) => Net.Send(from, "hey", Protocol, "2.0.7", RealNames.MineField()));
+        Net.On("hi", (from, f) => Net.Send(from, "hey", Protocol, "2.0.7", RealNames.OwnNameField()));
         Net.On("hey", OnHey);
         Net.On("start", OnStart);
         Net.On("gun", (from, f) =>
@@ -256,7 +256,7 @@ internal sealed partial class DuelSession : MonoBehaviour
         {
             int n;
             asked.TryGetValue(host, out n);
-            if (n < 6) { asked[host] = n + 1; Net.Send(host, "hey", Protocol, "2.0.7", RealNames.MineField()); }
+            if (n < 6) { asked[host] = n + 1; Net.Send(host, "hey", Protocol, "2.0.7", RealNames.OwnNameField()); }
         }
     }
 

@@ -108,7 +108,7 @@ namespace Cymerio
         static readonly System.Collections.Generic.Dictionary<ulong, System.Collections.Generic.KeyValuePair<bool, float>> nicknamed
             = new System.Collections.Generic.Dictionary<ulong, System.Collections.Generic.KeyValuePair<bool, float>>();
 
-        public static string MineField()
+        public static string OwnNameField()
         {
             try { return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Steamworks.SteamFriends.GetPersonaName() ?? "")); }
             catch { return ""; }

@@ -218,13 +218,13 @@ public class DuelsTests
         EngineLoop.Wait(3f);
         Assert.Equal(Host, Game.HostSteamId);
         Assert.Contains(SteamNetworkingMessages.Sent(), s => s.StartsWith("to " + Host + ": CYMERIO1|hey|8|"));
-        Arena.GroundStyle(Game.PlayerOf(Host), out int material, out string wall);
+        Arena.GroundStyle(Game.PlayerOf(Host), out int layer, out string ground);
         Vector3 site = Arena.FindSpace(ModeDef.Get(DuelMode.Vamp).Space);
         SteamNetworkingMessages.From(Host, "CYMERIO1|box");
         EngineLoop.Frames(3);
         Assert.True(HomeBox.InBox);
         SteamNetworkingMessages.From(Host, FormattableString.Invariant(
-            $"CYMERIO1|start|{site.x}|{site.y}|{site.z}|{material}|{wall}|{Host},{Net.Me}|{(int)DuelMode.Vamp}|0||2,1,0,0,1,2,2,0|0|0||0||0"));
+            $"CYMERIO1|start|{site.x}|{site.y}|{site.z}|{layer}|{ground}|{Host},{Net.Me}|{(int)DuelMode.Vamp}|0||2,1,0,0,1,2,2,0|0|0||0||0"));
         EngineLoop.Frames(3);
         Assert.True(DuelSession.Active);
         Assert.False(Duel.IsHost);
