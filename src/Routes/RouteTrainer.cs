@@ -505,6 +505,13 @@ namespace Cymerio.Routes {
             foreach (GameObject g in gotItems) if (g != null && InHands(p, g)) n++;
             return n >= Need(Weapon);
         }
+        // The guns no longer in hand are forgotten, so taking one again counts.
+        private void ForgetDropped(FirstPersonController p) {
+            foreach (GameObject g in gotItems) {
+                if (g == null || !InHands(p, g)) held.Remove(g != null ? g.GetInstanceID() : 0);
+            }
+            gotItems.RemoveAll(g => g == null || !InHands(p, g));
+        }
         private static bool InHands(FirstPersonController p, GameObject go) {
             try {
                 PlayerPickup pickup = p.GetComponent<PlayerPickup>();
@@ -606,10 +613,7 @@ namespace Cymerio.Routes {
             if (pickGo != null) {
                 // The gun left your hand before the second was up.
                 if (!HoldingAll(p)) {
-                    foreach (GameObject g in gotItems) {
-                        if (g == null || !InHands(p, g)) held.Remove(g != null ? g.GetInstanceID() : 0);
-                    }
-                    gotItems.RemoveAll(g => g == null || !InHands(p, g));
+                    ForgetDropped(p);
                     held.Remove(pickGo.GetInstanceID());
                     pickGo = null;
                     path.Append(holdPath);
@@ -628,10 +632,7 @@ namespace Cymerio.Routes {
             GameObject fromSpawner;
             if (Held(p, Base(Weapon), out fromSpawner)) {
                 if (!gotItems.Contains(fromSpawner)) gotItems.Add(fromSpawner);
-                gotItems.RemoveAll(g => {
-                    if (g != null && !InHands(p, g)) held.Remove(g.GetInstanceID());
-                    return g == null || !InHands(p, g);
-                });
+                ForgetDropped(p);
                 if (gotItems.Count >= Need(Weapon)) {
                     pickGo = fromSpawner;
                     pickT = t;
